@@ -1,0 +1,876 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.RateLimiting;
+using System.Threading.Tasks;
+using Valvoria.IssuingService;
+using Valvoria.IssuingService.Data;
+using Valvoria.IssuingService.Feedback;
+using Valvoria.IssuingService.Services;
+using Valvoria.IssuingService.Updates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+public partial class Program
+{
+    public static async Task Main(string[] args)
+    {
+        // Valvoria refuses to run as a privileged account (root on Unix).
+        if (!OperatingSystem.IsWindows() && Environment.IsPrivilegedProcess
+            && !string.Equals(Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER"), "true", StringComparison.OrdinalIgnoreCase)
+            && Environment.GetEnvironmentVariable("VALVORIA_ALLOW_ROOT") != "1")
+        {
+            Console.Error.WriteLine("Valvoria refuses to run as root. Install it with deploy/linux/install.sh (it runs Valvoria as the unprivileged 'valvoria' user), or set VALVORIA_ALLOW_ROOT=1 to override (not recommended).");
+            Environment.Exit(1);
+        }
+        // Management CLI: when invoked with a command verb, acts as the local admin tool for an existing instance.
+        await ConfigCli.Run(args);
+
+        // Settings live in one editable file. Env vars and appsettings.json still override.
+        var fileCfg = InstanceConfig.Load();
+
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Host.UseWindowsService();
+        var configuredDb = Environment.GetEnvironmentVariable("VALVORIA_DB")
+                 ?? builder.Configuration.GetConnectionString("Valvoria")
+                 ?? fileCfg.Db;
+        string connString = configuredDb ?? "Host=localhost;Port=5432;Database=valvoria;Username=valvoria;Password=valvoria";
+        string? adminToken = Environment.GetEnvironmentVariable("VALVORIA_ADMIN_TOKEN") ?? builder.Configuration["Valvoria:AdminToken"] ?? fileCfg.AdminToken;
+        string? signingKey = Environment.GetEnvironmentVariable("VALVORIA_SIGNING_KEY") ?? builder.Configuration["Valvoria:SigningKey"] ?? fileCfg.SigningKey;
+
+        if (!int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_LEASE_TTL_DAYS"), out var leaseTtlDays) || leaseTtlDays <= 0) leaseTtlDays = 14;
+        string? webhookSecret = Environment.GetEnvironmentVariable("VALVORIA_WEBHOOK_SECRET") ?? builder.Configuration["Valvoria:WebhookSecret"];
+        string? platformToken = Environment.GetEnvironmentVariable("VALVORIA_PLATFORM_TOKEN") ?? builder.Configuration["Valvoria:PlatformToken"];
+        byte[]? kek = TenantSigning.ParseKek(Environment.GetEnvironmentVariable("VALVORIA_KEK") ?? builder.Configuration["Valvoria:Kek"] ?? fileCfg.Kek);
+        string? cronSecret = Environment.GetEnvironmentVariable("VALVORIA_CRON_SECRET") ?? builder.Configuration["Valvoria:CronSecret"];
+
+        string updateFeedUrl = Environment.GetEnvironmentVariable("VALVORIA_UPDATE_FEED_URL") ?? builder.Configuration["Valvoria:UpdateFeedUrl"] ?? "https://vendor.example/version/valvoria.json";
+        string noUpdateCheck = (Environment.GetEnvironmentVariable("VALVORIA_NO_UPDATE_CHECK") ?? builder.Configuration["Valvoria:NoUpdateCheck"] ?? "").Trim();
+        bool noUpdateCheckSet;
+        if (noUpdateCheck == "1" || noUpdateCheck == "true" || noUpdateCheck == "TRUE")
+        {
+            noUpdateCheckSet = true;
+        }
+        else
+        {
+            noUpdateCheckSet = false;
+        }
+        bool updateCheckDisabled = noUpdateCheckSet;
+
+        string feedbackUrl = Environment.GetEnvironmentVariable("VALVORIA_FEEDBACK_URL") ?? builder.Configuration["Valvoria:FeedbackUrl"] ?? "https://telemetry.vendor.example/feedback";
+
+        string? selfLicense = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE") ?? builder.Configuration["Valvoria:SelfLicense"] ?? fileCfg.SelfLicense;
+        string? selfLicenseFile = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_FILE") ?? builder.Configuration["Valvoria:SelfLicenseFile"];
+        if (string.IsNullOrWhiteSpace(selfLicense) && !string.IsNullOrWhiteSpace(selfLicenseFile) && File.Exists(selfLicenseFile))
+        {
+            try { selfLicense = File.ReadAllText(selfLicenseFile); } catch { }
+        }
+
+        string? embeddedPubKey = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAv8B5EdSh6XPlsUUJi1GGOEnEcE9I5yyX+36ZIiHRLttcO3f/N9S73LtXTLTTsl8iH+sjwP0ye4iMIv7q2OznOkRMeKpGKEtrx/olwWaDnZozyDNXnYNaRueBCNA7bVV8O+mF+anUrgPUwkLR3CLwB4Yd9oSQ79rVVh896EtMPxbnAr99YoReBqZD1TkcYKyRktg7IYoBT5+zrN+7M1dE4Q0p+YJCWwERS7cG+xro0mJIpuHDCCd9uHHwgzdYrgDyZlOE507uv1E/92x7Q8orOxx+EPfMMOX4I4in0x9EcxlrgkYtGAV7SAwcrNENM3b6ZYAok9G7PdNaSkQQ83aADQIDAQAB";
+        string? selfLicensePubKey = string.IsNullOrEmpty(embeddedPubKey) ? null : embeddedPubKey;
+        string selfLicenseProduct = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_PRODUCT") ?? "valvoria-self-hosted";
+        int selfLicenseGraceDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_GRACE_DAYS"), out var graceDays) && graceDays > 0 ? graceDays : 15;
+        string? selfLicenseTenant = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_TENANT") ?? builder.Configuration["Valvoria:SelfLicenseTenant"];
+
+        string? selfTrialTier = Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_TIER") ?? builder.Configuration["Valvoria:SelfTrialTier"];
+        int selfTrialDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_DAYS"), out var trialDays) && trialDays > 0 ? trialDays : 30;
+
+        bool operatorMode = !string.IsNullOrEmpty(platformToken)
+                  && SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays)
+                         .HasFeature("hosted_operator");
+        HashSet<string> coverageEntitledPlans = new HashSet<string>(
+            (Environment.GetEnvironmentVariable("VALVORIA_COVERAGE_PLANS") ?? "scale,enterprise")
+                .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            StringComparer.OrdinalIgnoreCase);
+
+        // Built-in evaluation database (zero-setup).
+        EmbeddedPostgresManager? embeddedPg = null;
+        string appDir = AppContext.BaseDirectory;
+        string dataRoot = Path.GetDirectoryName(fileCfg.SourcePath ?? InstanceConfig.ResolvePath()) ?? appDir;
+        bool binariesPresent = EmbeddedPostgresManager.BinariesPresent(appDir);
+        string host = (Environment.GetEnvironmentVariable("VALVORIA_HOST") ?? "").Trim().ToLowerInvariant();
+        bool hostSet;
+        if (host == "kestrel" || host == "iis")
+        {
+            hostSet = true;
+        }
+        else
+        {
+            hostSet = false;
+        }
+        if (!hostSet)
+            host = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ASPNETCORE_IIS_PHYSICAL_PATH")) ? "kestrel" : "iis";
+        bool embeddedAllowed = binariesPresent && host != "iis";
+
+        bool setupAllowed = !operatorMode && !string.IsNullOrEmpty(selfLicensePubKey);
+        bool hasSelfLicense = !string.IsNullOrWhiteSpace(selfLicense);
+        bool useEmbedded = (configuredDb == null && fileCfg.IsEmbedded) & binariesPresent;
+        bool hasDatabase = configuredDb != null | useEmbedded;
+        if (useEmbedded)
+        {
+            embeddedPg = new EmbeddedPostgresManager(appDir, dataRoot, LogEmbeddedPostgres);
+            connString = await embeddedPg.EnsureStartedAsync(fileCfg);
+            fileCfg.Save();
+        }
+
+        // In-process first-run wizard.
+        if (setupAllowed && !hasDatabase)
+        {
+            bool offerCommunityTrial = !hasSelfLicense && !new InstantTrialService(InstantTrialService.ResolvePath(), true).UsedOnThisMachine();
+            string setupVersion = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "2.5.0";
+            string requestKeyUrl = Environment.GetEnvironmentVariable("VALVORIA_REQUEST_KEY_URL")
+                        ?? "https://vendor.example/request-key?product=valvoria-self-hosted";
+            await SetupHost.RunAsync(builder, fileCfg, selfLicensePubKey, selfLicenseProduct, selfLicenseGraceDays, requestKeyUrl, setupVersion, needLicense: !hasSelfLicense, needDatabase: !hasDatabase, appDir: appDir, dataRoot: dataRoot,
+                isEmbedded: embeddedAllowed, offerCommunityTrial: offerCommunityTrial);
+            return;
+        }
+
+        if (embeddedPg != null)
+        {
+            builder.Services.AddSingleton<IHostedService>(new EmbeddedPostgresLifetime(embeddedPg));
+            builder.Services.Configure<HostOptions>(hostOptions =>
+            {
+                hostOptions.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore;
+                hostOptions.ShutdownTimeout = TimeSpan.FromSeconds(30);
+            });
+        }
+
+        builder.Services.AddSingleton<MaintenanceGate>();
+        builder.Services.AddSingleton<DatabaseMigrationService>();
+        builder.Services.AddDbContext<ValvoriaDbContext>(o => o.UseNpgsql(connString),
+            ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+        builder.Services.AddScoped<ActivationService>();
+        builder.Services.AddScoped<ExportService>();
+        builder.Services.AddScoped<ResellerService>();
+        builder.Services.AddScoped<BulkAdminService>();
+        builder.Services.AddScoped<TransferService>();
+        builder.Services.AddScoped<FulfillmentService>();
+        builder.Services.AddScoped<TeamService>();
+        builder.Services.AddScoped<AuditService>();
+        builder.Services.AddScoped<CreditService>();
+        builder.Services.AddSingleton<SelfLicenseHolder>();
+        builder.Services.AddSingleton(new InstantTrialService(InstantTrialService.ResolvePath(), !operatorMode && !string.IsNullOrWhiteSpace(selfLicensePubKey)));
+        string? portalSecret = Environment.GetEnvironmentVariable("VALVORIA_PORTAL_SECRET") ?? builder.Configuration["Valvoria:PortalSecret"];
+        string publicUrl = Environment.GetEnvironmentVariable("VALVORIA_PUBLIC_URL") ?? builder.Configuration["Valvoria:PublicUrl"] ?? "";
+        string? vendorEmail = Environment.GetEnvironmentVariable("VALVORIA_VENDOR_EMAIL") ?? builder.Configuration["Valvoria:VendorEmail"];
+        var brand = BrandConfig.FromConfiguration(builder.Configuration);
+        if (!operatorMode
+            && !SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays).HasFeature("white_label"))
+            brand = BrandConfig.Neutral;
+        builder.Services.AddSingleton(brand);
+        string? smtpHost = Environment.GetEnvironmentVariable("VALVORIA_SMTP_HOST") ?? builder.Configuration["Valvoria:Smtp:Host"];
+        var smtp = new SmtpOptions
+        {
+            Host = smtpHost ?? "",
+            Port = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SMTP_PORT") ?? builder.Configuration["Valvoria:Smtp:Port"], out var smtpPort) ? smtpPort : 587,
+            User = Environment.GetEnvironmentVariable("VALVORIA_SMTP_USER") ?? builder.Configuration["Valvoria:Smtp:User"],
+            Password = Environment.GetEnvironmentVariable("VALVORIA_SMTP_PASSWORD") ?? builder.Configuration["Valvoria:Smtp:Password"],
+            FromAddress = Environment.GetEnvironmentVariable("VALVORIA_SMTP_FROM") ?? builder.Configuration["Valvoria:Smtp:From"] ?? "no-reply@localhost",
+            FromName = brand.Name,
+        };
+        builder.Services.AddSingleton(smtp);
+        if (!string.IsNullOrEmpty(smtpHost)) builder.Services.AddSingleton<IEmailSender, SmtpEmailSender>();
+        else builder.Services.AddSingleton<IEmailSender, LoggingEmailSender>();
+        builder.Services.AddSingleton(new KekHolder(kek));
+        builder.Services.AddScoped<AlertService>();
+        builder.Services.AddSingleton<NotificationService>(sp => new NotificationService(sp.GetRequiredService<IEmailSender>(), sp, portalSecret, publicUrl, vendorEmail, brand));
+        builder.Services.AddScoped<NotificationRunner>(sp => new NotificationRunner(
+            sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), sp.GetRequiredService<ILogger<NotificationRunner>>()));
+        builder.Services.AddHostedService<ExpiryNotificationService>(sp => new ExpiryNotificationService(sp, sp.GetRequiredService<ILogger<ExpiryNotificationService>>()));
+        builder.Services.AddHttpClient<WebhookDeliveryRunner>(client => client.Timeout = TimeSpan.FromSeconds(10));
+        builder.Services.AddHostedService<WebhookDeliveryService>(sp => new WebhookDeliveryService(sp));
+        var outboundGate = OutboundGate.FromEnvironment(Environment.GetEnvironmentVariable);
+        builder.Services.AddSingleton(outboundGate);
+
+        bool evalTelemetryEnabled = EvalTelemetryGate.Enabled(operatorMode, Environment.GetEnvironmentVariable("VALVORIA_NO_TELEMETRY"));
+        string telemetryDir = Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_DIR") ?? builder.Configuration["Valvoria:TelemetryDir"]
+                    ?? Path.Combine(builder.Environment.ContentRootPath, ".valvoria");
+        int telemetryBufferMax = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_BUFFER_MAX"), out var bufferMax) && bufferMax > 0 ? bufferMax : 500;
+        var telemetryBuffer = new TelemetryBuffer(Path.Combine(telemetryDir, "telemetry-buffer.jsonl"), telemetryBufferMax);
+        builder.Services.AddSingleton(telemetryBuffer);
+        builder.Services.AddHttpClient("valvoria-telemetry", c => c.Timeout = TimeSpan.FromSeconds(5))
+            .AddHttpMessageHandler(() => new TraceContextHandler());
+        if (evalTelemetryEnabled) builder.Services.AddHostedService<UsageTelemetryService>(sp => new UsageTelemetryService(sp));
+        builder.Services.AddHttpClient("valvoria-update-check", c => c.Timeout = TimeSpan.FromSeconds(8))
+            .AddHttpMessageHandler(() => new TraceContextHandler());
+        builder.Services.AddSingleton<UpdateChecker>(sp => new UpdateChecker(
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient("valvoria-update-check"),
+            telemetryDir, updateFeedUrl, updateCheckDisabled, sp.GetRequiredService<ILogger<UpdateChecker>>()));
+
+        builder.Services.AddHttpClient("valvoria-feedback", c => c.Timeout = TimeSpan.FromSeconds(8))
+            .AddHttpMessageHandler(() => new TraceContextHandler());
+        builder.Services.AddSingleton<FeedbackSender>(sp => new FeedbackSender(
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient("valvoria-feedback"),
+            feedbackUrl, sp.GetRequiredService<ILogger<FeedbackSender>>()));
+
+        var sso = new SsoOptions(
+            Environment.GetEnvironmentVariable("VALVORIA_SSO_ISSUER") ?? builder.Configuration["Valvoria:Sso:Issuer"],
+            Environment.GetEnvironmentVariable("VALVORIA_SSO_AUDIENCE") ?? builder.Configuration["Valvoria:Sso:Audience"],
+            Environment.GetEnvironmentVariable("VALVORIA_SSO_PUBLIC_KEY") ?? builder.Configuration["Valvoria:Sso:PublicKey"],
+            Environment.GetEnvironmentVariable("VALVORIA_SSO_AUTHORITY") ?? builder.Configuration["Valvoria:Sso:Authority"]);
+        if (sso.Enabled && !operatorMode && !SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays).HasFeature("sso"))
+            sso = new SsoOptions(null, null, null, null);
+        builder.Services.AddSingleton(sso);
+        var supabaseAuth = new SupabaseAuthOptions(
+            Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_URL") ?? builder.Configuration["Valvoria:Supabase:Url"],
+            Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_JWT_SECRET") ?? builder.Configuration["Valvoria:Supabase:JwtSecret"],
+            Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_ANON_KEY") ?? builder.Configuration["Valvoria:Supabase:AnonKey"]);
+        builder.Services.AddSingleton(supabaseAuth);
+        builder.Services.AddScoped<AuthService>();
+
+        string selfSignupPlan = (Environment.GetEnvironmentVariable("VALVORIA_SELF_SIGNUP_PLAN") ?? "free").Trim().ToLowerInvariant();
+
+        var oauth = new OAuthOptions
+        {
+            Google = LoadOAuthCredentials("VALVORIA_OAUTH_GOOGLE_CLIENT_ID", "VALVORIA_OAUTH_GOOGLE_CLIENT_SECRET"),
+            GitHub = LoadOAuthCredentials("VALVORIA_OAUTH_GITHUB_CLIENT_ID", "VALVORIA_OAUTH_GITHUB_CLIENT_SECRET"),
+        };
+        string? oauthBase = Environment.GetEnvironmentVariable("VALVORIA_OAUTH_BASE_URL");
+
+        string lsApiKey = Environment.GetEnvironmentVariable("VALVORIA_LS_API_KEY") ?? "";
+        string lsStoreId = Environment.GetEnvironmentVariable("VALVORIA_LS_STORE_ID") ?? "";
+        bool billingEnabled = !string.IsNullOrEmpty(lsApiKey) && !string.IsNullOrEmpty(lsStoreId);
+        var lsHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+
+        string? geoIpUrl = Environment.GetEnvironmentVariable("VALVORIA_GEOIP_URL") ?? "https://ipapi.co/{ip}/json/";
+        var geoIp = new GeoIpService(string.IsNullOrWhiteSpace(geoIpUrl) ? null : geoIpUrl);
+        builder.Services.AddSingleton(geoIp);
+
+        int trustedProxyHops = 1;
+        string? proxyHops = Environment.GetEnvironmentVariable("VALVORIA_TRUSTED_PROXY_HOPS");
+        if (!string.IsNullOrWhiteSpace(proxyHops) && int.TryParse(proxyHops, out var hops) && hops >= 0) trustedProxyHops = hops;
+        builder.Services.Configure<ForwardedHeadersOptions>(options =>
+        {
+            options.ForwardedHeaders =
+                Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor |
+                Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto;
+            options.ForwardLimit = trustedProxyHops;
+        });
+
+        builder.Services.AddRateLimiter(options =>
+        {
+            options.AddPolicy("client", context => RateLimitPartition.GetFixedWindowLimiter(
+                partitionKey: EffectiveIp(context),
+                factory: _ => new FixedWindowRateLimiterOptions
+                {
+                    PermitLimit = 15, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
+                }));
+            options.AddPolicy("auth", context => RateLimitPartition.GetFixedWindowLimiter(
+                partitionKey: EffectiveIp(context),
+                factory: _ => new FixedWindowRateLimiterOptions
+                {
+                    PermitLimit = 20, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
+                }));
+            options.AddPolicy("trial-resend", context => RateLimitPartition.GetFixedWindowLimiter(
+                partitionKey: EffectiveIp(context),
+                factory: _ => new FixedWindowRateLimiterOptions
+                {
+                    PermitLimit = 3, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
+                }));
+        });
+
+        var app = builder.Build();
+        MaintenanceGate gate = app.Services.GetRequiredService<MaintenanceGate>();
+        app.Use(async (HttpContext context, Func<Task> next) =>
+        {
+            if (gate.IsActive && context.Request.Method != HttpMethods.Options
+                && !context.Request.Path.StartsWithSegments("/health")
+                && context.Request.Path != "/portal/license/self-check"
+                && context.Request.Path != "/admin/database/move/status")
+            {
+                context.Response.StatusCode = 503;
+                context.Response.Headers["Retry-After"] = "120";
+                await context.Response.WriteAsync("Valvoria maintenance in progress - try again shortly.");
+                return;
+            }
+            await next();
+        });
+        // On first run: migrate the database, seed the plan catalog, and create the default tenant.
+        // Production refuses to start without a KEK (per-tenant signing-key encryption is mandatory).
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ValvoriaDbContext>();
+            // Startup can outrun Postgres (IIS host start, slow disk). Retry connection failures with backoff.
+            if (db.Database.IsRelational())
+            {
+                int startupDbRetries = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_STARTUP_DB_RETRIES"), out var retries) && retries > 0 ? retries : 12;
+                for (int attempt = 1; ; attempt++)
+                {
+                    try { db.Database.Migrate(); break; }
+                    catch (Exception ex) when (attempt < startupDbRetries)
+                    {
+                        var delay = TimeSpan.FromSeconds(Math.Min(5, attempt));
+                        Console.Error.WriteLine($"[startup] database not ready (attempt {attempt}/{startupDbRetries}): {ex.Message} — retrying in {delay.TotalSeconds:0}s");
+                        Thread.Sleep(delay);
+                    }
+                }
+            }
+            else db.Database.EnsureCreated();
+            if (!db.Tenants.Any(t => t.Id == "default"))
+            {
+                db.Tenants.Add(new Tenant { Id = "default", Name = "Default", Slug = "default" });
+                db.SaveChanges();
+            }
+            if (!db.Plans.Any())
+            {
+                db.Plans.AddRange(
+                    new Plan { Key = "free", Name = "Free", PriceMonthly = 0, PriceAnnual = 0, MaxActiveDevices = 25,
+                               MaxProducts = 1, CoreTypesOnly = true, SelfServe = true, IsPublic = true, SortOrder = 1,
+                               EventWebhooksEnabled = false, UsageHistoryRetentionDays = 30,
+                               MaxCreditBlockAmount = 1000, CreditBlockSyncIntervalHours = 24,
+                               Tagline = "Kick the tyres on a real product.", LimitLabel = "25 active devices",
+                               FeaturesJson = ToFeaturesJson(new[] { "25 active devices", "1 product", "Offline + online activation", "Node-locking & seats", "Entitlements & revocation", "All SDKs (.NET, Node, Python, Java)" }) },
+                    new Plan { Key = "starter", Name = "Starter", PriceMonthly = 49, PriceAnnual = 490, MaxActiveDevices = 500,
+                               MaxProducts = 3, SelfServe = true, IsPublic = true, SortOrder = 2,
+                               EventWebhooksEnabled = false, UsageHistoryRetentionDays = 90,
+                               MaxCreditBlockAmount = 10000, CreditBlockSyncIntervalHours = 72,
+                               Tagline = "For your first paying customers.", LimitLabel = "500 active devices",
+                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Free", "500 active devices", "3 products", "Self-service trials", "Customer self-service portal", "Merchant-of-Record checkout", "Email support" }) },
+                    new Plan { Key = "growth", Name = "Growth", PriceMonthly = 149, PriceAnnual = 1490, MaxActiveDevices = 3000, SelfServe = true, IsPublic = true, Highlight = true, SortOrder = 3,
+                               EventWebhooksEnabled = true, UsageHistoryRetentionDays = 365,
+                               MaxCreditBlockAmount = 100000, CreditBlockSyncIntervalHours = 168,
+                               Tagline = "Scaling revenue, more control.", LimitLabel = "3,000 active devices",
+                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Starter", "3,000 active devices", "Unlimited products", "Usage-based credit metering", "Outbound webhooks", "Team roles (RBAC)" }) },
+                    new Plan { Key = "scale", Name = "Scale", PriceMonthly = 449, PriceAnnual = 4490, MaxActiveDevices = 15000, Sso = true, Sla = true, WhiteLabel = true, SelfServe = true, IsPublic = true, SortOrder = 4,
+                               EventWebhooksEnabled = true, UsageHistoryRetentionDays = null,
+                               MaxCreditBlockAmount = 1000000, CreditBlockSyncIntervalHours = 720,
+                               Tagline = "High volume, enterprise controls.", LimitLabel = "15,000 active devices",
+                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Growth", "15,000 active devices", "SSO (SAML / OIDC)", "White-label portal", "Priority support" }) },
+                    new Plan { Key = "enterprise", Name = "Enterprise", PriceMonthly = null, PriceAnnual = null, MaxActiveDevices = null, Sso = true, Sla = true, WhiteLabel = true, SelfServe = false, IsPublic = true, SortOrder = 5,
+                               EventWebhooksEnabled = true, UsageHistoryRetentionDays = null,
+                               MaxCreditBlockAmount = null, CreditBlockSyncIntervalHours = null,
+                               Tagline = "Custom scale, SLA & deployment.", LimitLabel = "Unlimited devices",
+                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Scale", "Unlimited active devices", "SLA & dedicated support", "Self-hosted & air-gapped option", "Custom contract & invoicing" }) });
+                db.SaveChanges();
+            }
+
+            if (kek == null)
+            {
+                if (app.Environment.IsProduction())
+                {
+                    app.Logger.LogCritical("Refusing to start: VALVORIA_KEK is not set. In Production, per-tenant signing keys must be encrypted at rest (NFR-2). Set VALVORIA_KEK to a 32-byte base64 value (e.g. `openssl rand -base64 32`) and restart. A Postgres connection (VALVORIA_DB) is also required.");
+                    Environment.Exit(1);
+                }
+                app.Logger.LogWarning("VALVORIA_KEK is not set: per-tenant signing keys will be stored UNENCRYPTED. Set a 32-byte base64 KEK in production (NFR-2).");
+            }
+
+            DateTime installedAt = db.Tenants.Where(t => t.Id == "default").Select(t => (DateTime?)t.CreatedAt).FirstOrDefault() ?? DateTime.UtcNow;
+            SelfLicenseState selfLicenseState = operatorMode ? new SelfLicenseState { Status = SelfLicenseStatus.Unconfigured, Message = "Self-licensing does not apply to a multi-tenant SaaS operator instance." } : SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, installedAt, DateTime.UtcNow, selfLicenseGraceDays);
+            // Instant trial when no license is installed.
+            if (!operatorMode && selfLicenseState.Status == SelfLicenseStatus.Missing)
+            {
+                var trial = scope.ServiceProvider.GetRequiredService<InstantTrialService>();
+                var community = fileCfg.CommunityMode;
+                try
+                {
+                    db.Database.ExecuteSqlRaw("create table if not exists valvoria_meta (key text primary key, value text not null)");
+                    var stored = db.Database.SqlQueryRaw<string>("select value as \"Value\" from valvoria_meta where key = 'instant_trial_grant'").AsEnumerable().FirstOrDefault();
+                    trial.ImportSignedGrant(stored);
+                }
+                catch { }
+                SelfLicenseState? grant = trial.Evaluate(DateTime.UtcNow);
+                if (grant != null && !community) selfLicenseState = grant;
+                try
+                {
+                    var env = trial.ExportSignedGrant();
+                    if (!string.IsNullOrEmpty(env))
+                        db.Database.ExecuteSqlRaw("insert into valvoria_meta(key, value) values ('instant_trial_grant', {0}) on conflict (key) do update set value = excluded.value", env);
+                }
+                catch { }
+            }
+            scope.ServiceProvider.GetRequiredService<SelfLicenseHolder>().State = selfLicenseState;
+
+            if (selfLicenseState.Status == SelfLicenseStatus.Valid)
+                app.Logger.LogInformation("Valvoria self-license: {Message}", selfLicenseState.Message);
+            else if (selfLicenseState.Enforced)
+                app.Logger.LogWarning("Valvoria self-license [{Status}]: {Message} Provisioning blocked after {Grace:u}.", selfLicenseState.Status, selfLicenseState.Message, selfLicenseState.GraceUntilUtc);
+        }
+
+        System.Globalization.CultureInfo[] cultures = { new System.Globalization.CultureInfo("en"), new System.Globalization.CultureInfo("fr") };
+
+        app.Use(async (HttpContext context, Func<Task> next) =>
+        {
+            context.Response.Headers["X-Content-Type-Options"] = "nosniff";
+            context.Response.Headers["Referrer-Policy"] = "strict-origin-when-cross-origin";
+            await next();
+        });
+        app.UseForwardedHeaders();
+
+        string hsts = (Environment.GetEnvironmentVariable("VALVORIA_HSTS") ?? "").Trim();
+        bool hstsEnabled = !string.Equals(hsts, "off", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(hsts, "false", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(hsts, "0", StringComparison.Ordinal);
+        int hstsMaxAge = int.TryParse(hsts, out var hstsSeconds) && hstsSeconds > 0 ? hstsSeconds : 31536000;
+        app.Use((HttpContext context, Func<Task> next) => ApplyHstsAsync(context, next, hstsEnabled, hstsMaxAge));
+
+        app.UseRateLimiter();
+
+        app.UseStaticFiles(new StaticFileOptions { OnPrepareResponse = PrepareStaticFileResponse });
+        app.UseRequestLocalization(new RequestLocalizationOptions
+        {
+            DefaultRequestCulture = new Microsoft.AspNetCore.Localization.RequestCulture("en"),
+            SupportedCultures = cultures,
+            SupportedUICultures = cultures,
+        });
+        app.Use(HandleDatabaseMoveAsync);
+
+        string appVersion = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "2.0.0";
+        string databaseMode = fileCfg.IsEmbedded ? "embedded" : "external";
+        if (databaseMode == "embedded") app.Logger.LogWarning(
+            "Valvoria is running on the BUILT-IN evaluation database (single machine, no backups, no HA). "
+            + "For production, move to your own PostgreSQL: Settings -> Database -> Move to my own PostgreSQL.");
+        app.MapGet("/health", GetHealth);
+        app.MapGet("/health/ready", async (ValvoriaDbContext db) =>
+        {
+            try { return await db.Database.CanConnectAsync() ? Results.Ok(new { status = "ready" }) : Results.StatusCode(503); }
+            catch { return Results.StatusCode(503); }
+        });
+        app.MapPost("/internal/notifications/run", RunNotificationsAsync);
+        app.MapPost("/internal/webhooks/deliver", DeliverWebhooksAsync);
+        app.MapGet("/", GetRoot);
+        app.MapGet("/dashboard", GetDashboardAsync);
+
+        app.MapGet("/platform", GetPlatformPage);
+        app.MapGet("/branding", GetBranding);
+
+        // Public activation endpoint (rate-limited; SDK flow, not admin-tokened)
+        app.MapPost("/v1/activate", async (HttpContext ctx, ActivationService svc, AuditService audit, ValvoriaDbContext db, SelfLicenseHolder state) =>
+        {
+            ActivateRequest body;
+            try { body = await JsonBody<ActivateRequest>(ctx.Request); }
+            catch (Exception ex) { return Results.BadRequest(new { error = ex.Message }); }
+            if (state.State.EnforcementActive(DateTime.UtcNow))
+                return Results.Json(new
+                {
+                    ok = false,
+                    state = "self_license_expired",
+                    message = "Self-license has expired and grace has ended — activation is blocked. Renew on your portal and paste the file under Control → Account → Valvoria licence.",
+                    self_license_required = true,
+                }, statusCode: 402);
+            var activation = await svc.ActivateAsync(ctx.Request, body);
+            await audit.LogAsync(activation.Success ? "activate.success" : "activate.blocked", "license", body.LicenseKey, StateOf(activation), metadata: new { machine = body.MachineId, device = svc.LastDevice });
+            return Results.Json(activation);
+        }).RequireRateLimiting("client");
+
+        app.MapPost("/v1/consume", ConsumeAsync)
+            .RequireRateLimiting("client");
+        app.MapPost("/v1/balance", GetClientBalanceAsync)
+            .RequireRateLimiting("client");
+
+        var freeEmailDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            // Free / consumer
+            "gmail.com","googlemail.com","yahoo.com","yahoo.co.uk","yahoo.co.in","ymail.com","rocketmail.com",
+            "hotmail.com","hotmail.co.uk","outlook.com","outlook.fr","live.com","msn.com","passport.com",
+            "icloud.com","me.com","mac.com","aol.com",
+            "protonmail.com","proton.me","pm.me",
+            "gmx.com","gmx.net","mail.com","zoho.com","yandex.com","yandex.ru",
+            "qq.com","163.com","126.com","foxmail.com","hey.com","fastmail.com","tutanota.com","tuta.io","hushmail.com","inbox.com",
+            "mailinator.com","10minutemail.com","guerrillamail.com","yopmail.com","trashmail.com","getnada.com","temp-mail.org",
+        };
+
+        app.MapMethods("/v1/trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapPost("/v1/trial", async (HttpContext ctx, TrialRequest body, ValvoriaDbContext db, NotificationService notifications, BrandConfig trialBrand) =>
+        {
+            if (await body.ProofOfWorkAsync(ctx.RequestAborted) is { } powError)
+                return Results.BadRequest(new { error = powError });
+            if (freeEmailDomains.Contains(body.Email.Trim().ToLowerInvariant().Split('@').Last()))
+                return Results.BadRequest(new { error = "Please use a business email address to request a trial." });
+            Member? existing = await db.Members
+                .FirstOrDefaultAsync(m => m.TenantId == body.TenantId
+                                       && m.Email == body.Email
+                                       && (m.EmailVerifiedAt != null || m.EmailVerificationTokenExpiresAt > DateTime.UtcNow));
+            if (existing != null)
+            {
+                if (existing.EmailVerifiedAt == null)
+                    await notifications.EnqueueAsync(existing, NotificationService.EmailVerificationEvent,
+                        (await db.Tenants.AsNoTracking().Where(t => t.Id == existing.TenantId).Select(t => t.Name).FirstOrDefaultAsync()) ?? existing.TenantId,
+                        $"Verify email for {trialBrand.Name}");
+                return Results.Ok(new { status = "verification_sent", message = "If a recent trial request was made for that email, a new verification email has been sent. Please check your inbox." });
+            }
+            Member? owner = await db.Members.AsNoTracking().FirstOrDefaultAsync(m => m.TenantId == body.TenantId && m.Role == "owner")
+                            ?? await db.Members.AsNoTracking().FirstOrDefaultAsync(m => m.TenantId == body.TenantId);
+            if (owner == null) { return Results.NotFound(new { error = "Tenant not found." }); }
+
+            try
+            {
+                var (member, rawToken) = await ActivationService.ProvisionTrialAsync(db, body);
+                try { await db.SaveChangesAsync(); }
+                catch (OperationCanceledException) { throw; }
+                catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
+                {
+                    return Results.Ok(new { success = true, status = "verification_sent", message = "If a recent trial request was made for that email, a new verification email has been sent. Please check your inbox." });
+                }
+                var org = await db.Tenants.AsNoTracking().Where(t => t.Id == body.TenantId).Select(t => t.Name).FirstOrDefaultAsync() ?? body.TenantId;
+                await notifications.EnqueueAsync(member, NotificationService.EmailVerificationEvent, org, $"Verify email for {trialBrand.Name}");
+                return Results.Ok(new { success = true, status = "verification_sent", message = "If this is a new request, a verification email has been sent. Check your inbox." });
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.Contains("do not match any foreign key")) return Results.NotFound(new { error = "Tenant not found." });
+                return Results.BadRequest(new { error = ex.Message });
+            }
+        }).RequireRateLimiting("client");
+        app.MapMethods("/v1/trial/resend", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapPost("/v1/trial/resend", async (HttpContext ctx, TrialRequest body, ValvoriaDbContext db, NotificationService notifications) =>
+        {
+            var r = await ActivationService.RequestTrialResendAsync(db, body, notifications, ctx.RequestAborted);
+            return r.StatusCode == 200 ? Results.Ok(r.Body) : Results.BadRequest(r.Body);
+        }).RequireRateLimiting("trial-resend");
+
+        app.MapMethods("/v1/self-trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapPost("/v1/self-trial", StartSelfTrialAsync).RequireRateLimiting("client");
+
+        app.MapPost("/v1/validate", ValidateLicenseAsync).RequireRateLimiting("client");
+        app.MapPost("/v1/coverage", CheckCoverageEligibilityAsync).RequireRateLimiting("client");
+        app.MapPost("/v1/free-seat", ClaimFreeSeatAsync).RequireRateLimiting("client");
+
+        app.MapPost("/webhooks/fulfill", FulfillWebhookAsync);
+        app.MapPost("/webhooks/fulfill/{tenant}", FulfillTenantWebhookAsync);
+        app.MapPost("/webhooks/commerce/{provider}/{tenant}", CommerceWebhookAsync);
+
+        // Admin: generate or rotate the outbound-webhook HMAC secret.
+        app.MapPost("/admin/webhook-secret/rotate", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db) =>
+        {
+            if (!await team.RequireManageAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant? t = await team.CurrentTenantAsync(ctx.Request);
+            if (t == null) return Results.Unauthorized();
+            // The raw value is shown ONCE; only the hash is stored.
+            var secret = WebhookDeliveryService.GenerateSecret();
+            t.WebhookSecretHash = WebhookDeliveryService.HashSecret(secret);
+            await db.SaveChangesAsync();
+            await audit.LogAsync("webhook.secret-rotated", "tenant", t.Slug, metadata: new { tenant = t.Slug });
+            return Results.Ok(new { secret });
+        });
+
+        app.MapPost("/admin/event-webhook", SetEventWebhookAsync);
+        app.MapGet("/admin/event-webhook", GetEventWebhookAsync);
+
+        app.MapGet("/admin/event-webhook/deliveries", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, int? limit, string? state) =>
+        {
+            if (!await team.RequireManageAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant? t = await team.CurrentTenantAsync(ctx.Request);
+            if (t == null) return Results.Unauthorized();
+            var query = db.Deliveries.AsNoTracking().Where(d => d.WebhookUrl == t.EventWebhookUrl);
+            if (!string.IsNullOrWhiteSpace(state)) query = query.Where(d => d.State == state);
+            var take = Math.Clamp(limit ?? 50, 1, 200);
+            var rows = await query.OrderByDescending(d => d.CreatedAt)
+                .Take(take)
+                .Select(d => new
+                {
+                    id = d.Id,
+                    eventId = d.EventId,
+                    createdAt = d.CreatedAt,
+                    state = d.State,
+                    attempts = d.Attempts,
+                    maxAttempts = d.MaxAttempts,
+                    nextAttemptAt = d.NextAttemptAt,
+                    lastAttemptAt = d.LastAttemptAt,
+                    deliveredAt = d.DeliveredAt,
+                    lastError = d.LastError,
+                })
+                .ToListAsync();
+            return Results.Ok(new { tenant = t.Slug, configuredUrl = t.EventWebhookUrl, count = rows.Count, deliveries = rows });
+        });
+
+        app.MapDelete("/admin/event-webhook", ClearEventWebhookAsync);
+
+        // Platform: rotate a tenant's outbound-webhook secret (shown once). Platform-tokened.
+        app.MapPost("/platform/tenants/{id}/rotate-webhook-secret", async (HttpContext ctx, ValvoriaDbContext db, string id) =>
+        {
+            if (!IsPlatform(ctx.Request)) return Results.Unauthorized();
+            Tenant? t = await db.Tenants.FirstOrDefaultAsync(t => t.Id == id);
+            if (t == null) return Results.NotFound();
+            var secret = WebhookDeliveryService.GenerateSecret();
+            t.WebhookSecretHash = WebhookDeliveryService.HashSecret(secret);
+            await db.SaveChangesAsync();
+            return Results.Ok(new { secret });
+        });
+
+        app.MapPost("/platform/tenants/{id}/signing-key", ImportSigningKeyAsync);
+        app.MapPost("/platform/tenants/{id}/rotate-signing-key", RotateSigningKeyAsync);
+        app.MapGet("/admin/public-key", GetPublicKeyAsync);
+
+        app.MapPost("/admin/licenses", CreateLicenseAsync);
+        app.MapGet("/admin/licenses/{id}", GetLicenseAsync);
+        app.MapGet("/admin/licenses", ListLicensesAsync);
+
+        // Revocation feed: only this tenant's revoked licences.
+        app.MapGet("/admin/revocation-list", async (HttpContext ctx, TeamService team, string? product, ValvoriaDbContext db) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+            var revoked = await db.Licenses.AsNoTracking().Where(l => l.TenantId == tenant.Id && l.RevokedAt != null).ToListAsync(ctx.RequestAborted);
+            return Results.Ok(new { revoked = revoked.Select(l => new { license_key = l.LicenseKey, product_slug = l.ProductSlug, revoked_at = l.RevokedAt, reason = l.RevokedReason ?? "" }) });
+        });
+
+        app.MapGet("/admin/export", ExportLicensesAsync);
+        app.MapGet("/admin/stats", GetStatsAsync);
+
+        app.MapPost("/admin/licenses/bulk-revoke", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkRevokeRequest body, BulkAdminService bulk) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+
+            var result = await bulk.BulkRevokeAsync(tenant.Id, body.LicenseIds ?? new(), body.Reason ?? "bulk admin revoke");
+            await audit.LogAsync("license.bulk_revoke", "licenses", tenant.Id, metadata: new { selected = (body.LicenseIds ?? new()).Count, result });
+            return Results.Ok(result);
+        });
+
+        app.MapPost("/admin/licenses/bulk-seats", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkSeatsRequest body, BulkAdminService bulk) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+
+            var result = await bulk.BulkSetSeatsAsync(tenant.Id, body.LicenseIds ?? new(), body.Seats);
+            await audit.LogAsync("license.bulk_seats", "licenses", tenant.Id, metadata: new { selected = (body.LicenseIds ?? new()).Count, seats = body.Seats, result });
+            return Results.Ok(result);
+        });
+
+        app.MapPost("/admin/licenses/{id}/revoke", RevokeLicenseAsync);
+        app.MapPost("/admin/licenses/{id}/transfer", TransferLicenseAsync);
+        app.MapGet("/admin/licenses/{id}/transfers", GetLicenseTransfersAsync);
+        app.MapGet("/admin/licenses/{id}/file", GetLicenseFileAsync);
+        app.MapGet("/admin/licenses/{id}/coverage", GetCoverageAsync);
+        app.MapPost("/admin/licenses/{id}/coverage/grants", GrantCoverageAsync);
+        app.MapPost("/admin/licenses/{id}/coverage/revoke", RevokeCoverageAsync);
+        app.MapPost("/admin/licenses/{id}/coverage/mode", SetCoverageModeAsync);
+        app.MapPost("/admin/licenses/{id}/coverage/preset", ApplyCoveragePresetAsync);
+        app.MapGet("/admin/licenses/{id}/coverage/block", GetCoverageBlockAsync);
+        app.MapGet("/admin/licenses/{id}/coverage/check", CheckLicenseCoverageAsync);
+        app.MapPost("/admin/licenses/{id}/renew", RenewLicenseAsync);
+        app.MapPost("/admin/licenses/{id}/free-seat", GrantFreeSeatAsync);
+        app.MapGet("/admin/audit", GetAuditAsync);
+
+        app.MapGet("/admin/notifications", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, int? page, string? state) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+
+            var query = db.NotificationDeliveries.Where(n => n.TenantId == tenant.Id);
+            if (!string.IsNullOrWhiteSpace(state))
+                query = query.Where(n => n.State == state.Trim());
+            var total = await query.CountAsync(ctx.RequestAborted);
+            var pageSize = 50;
+            var pageNum = Math.Max(1, page ?? 1);
+            var items = await query.OrderByDescending(n => n.CreatedAt)
+                .Skip((pageNum - 1) * pageSize).Take(pageSize)
+                .Select(n => new
+                {
+                    id = n.Id,
+                    eventName = n.Event,
+                    recipient = n.Recipient,
+                    state = n.State,
+                    attempts = n.Attempts,
+                    maxAttempts = n.MaxAttempts,
+                    lastError = n.LastError,
+                    nextAttemptAt = n.NextAttemptAt,
+                    createdAt = n.CreatedAt,
+                    sentAt = n.SentAt,
+                })
+                .ToListAsync(ctx.RequestAborted);
+            return Results.Json(new { items, totalCount = total, page = pageNum, pageSize, totalPages = Math.Max(1, (int)Math.Ceiling(total / (double)pageSize)) });
+        });
+
+        // Admin: tenant profile (plan, timezone, business hours, grace) + workspace usage counts.
+        app.MapGet("/admin/account", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, SelfLicenseHolder holder) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+            return Results.Ok(new
+            {
+                slug = tenant.Slug,
+                name = tenant.Name,
+                plan = tenant.Plan,
+                timezone = tenant.Timezone,
+                businessHours = tenant.BusinessHoursStart,
+                graceDays = tenant.DefaultGraceDays,
+                offlineLeaseDays = tenant.DefaultOfflineLeaseDays,
+                nodeLockMode = tenant.DefaultNodeLockMode,
+                allowOfflineLease = tenant.DefaultAllowOfflineLease,
+                counts = new
+                {
+                    teamMembers = await db.Members.CountAsync(m => m.TenantId == tenant.Id, ctx.RequestAborted),
+                    alertRules = await db.AlertRules.CountAsync(r => r.TenantId == tenant.Id, ctx.RequestAborted),
+                    eventSubscriptions = await db.EventSubscriptions.CountAsync(s => s.TenantId == tenant.Id, ctx.RequestAborted),
+                    webhookMappings = await db.WebhookEventMappings.CountAsync(m => m.TenantId == tenant.Id, ctx.RequestAborted),
+                },
+                selfLicense = holder.State.Public(),
+            });
+        });
+
+        app.MapGet("/admin/overview", GetOverviewAsync);
+
+        // Write workspace profile: display name + customer-facing self-billing only.
+        app.MapPost("/admin/workspace", async (HttpContext httpContext, TeamService team, AuditService audit, ValvoriaDbContext db, RenameWorkspaceRequest body) =>
+        {
+            if (!await team.RequireAuthAsync(httpContext.Request, httpContext.RequestAborted)) return Results.Unauthorized();
+            Tenant workspace = await team.CurrentTenantAsync(httpContext.Request);
+            if (workspace == null) return Results.Unauthorized();
+
+            var name = (body.Name ?? "").Trim();
+            if (name.Length < 2) return Results.BadRequest(new { error = "Name must be at least 2 characters." });
+            if (name.Length > 120) return Results.BadRequest(new { error = "Name must be at most 120 characters." });
+            workspace.Name = name;
+            if (body.SelfBillingEnabled is { } enabled)
+            {
+                workspace.SelfBillingEnabled = enabled;
+                await db.SaveChangesAsync();
+                await audit.LogAsync("self_billing.changed", target: workspace.Id, metadata: new { enabled });
+                return Results.Ok(new { success = true, name = workspace.Name, selfBillingEnabled = workspace.SelfBillingEnabled });
+            }
+            await db.SaveChangesAsync();
+            return Results.Ok(new { success = true, name = workspace.Name });
+        });
+
+        app.MapGet("/admin/alerts", ListAlertsAsync);
+
+        // Admin: configure tenant-scoped SMTP for security alert emails.
+        app.MapPost("/admin/alerts/smtp", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertSmtpRequest body) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
+            if (tenant == null) return Results.Unauthorized();
+
+            if (string.IsNullOrWhiteSpace(body.Host) || body.Port <= 0 || string.IsNullOrWhiteSpace(body.FromAddress))
+                return Results.UnprocessableEntity(new { errors = new { host = new[] { "SMTP host, port and from address are required." } } });
+
+            tenant.AlertSmtpHost = body.Host.Trim();
+            tenant.AlertSmtpPort = body.Port;
+            tenant.AlertSmtpUser = body.User?.Trim();
+            tenant.AlertSmtpPassword = body.Password;
+            tenant.AlertSmtpTls = body.Tls != false;
+            tenant.AlertSmtpStartTls = body.StartTls != false;
+            tenant.AlertSmtpFrom = body.FromAddress.Trim();
+            tenant.AlertSmtpEnabled = body.Enabled != false;
+            await db.SaveChangesAsync();
+            await audit.LogAsync("alert.smtp_configured", "tenant", tenant.Id, metadata: new { viaPlatform = false, host = tenant.AlertSmtpHost, port = tenant.AlertSmtpPort, enabled = tenant.AlertSmtpEnabled });
+            return Results.Ok(new { success = true, enabled = tenant.AlertSmtpEnabled, host = tenant.AlertSmtpHost, port = tenant.AlertSmtpPort, tls = tenant.AlertSmtpTls, startTls = tenant.AlertSmtpStartTls, from = tenant.AlertSmtpFrom });
+        });
+
+        app.MapPost("/admin/alerts/rules", CreateAlertRuleAsync);
+        app.MapPost("/admin/alerts/test", SendTestAlertAsync);
+        app.MapPost("/admin/licenses/{id}/offline-lease", RefreshOfflineLeaseAsync);
+        app.MapPost("/admin/licenses/{id}/deactivate", DeactivateMachineAsync);
+        app.MapPost("/admin/billing/checkout", CreateCheckoutAsync);
+        app.MapGet("/admin/usage", GetUsageAsync);
+
+        app.MapPost("/admin/credit-pools", CreateCreditPoolAsync);
+        app.MapGet("/admin/credit-pools", ListCreditPoolsAsync);
+        app.MapGet("/admin/credit-pools/{id}", GetCreditPoolAsync);
+        app.MapGet("/admin/credit-pools/{id}/balance", GetCreditPoolBalanceAsync);
+        app.MapPost("/admin/credit-pools/{id}/grant", GrantCreditsAsync);
+        app.MapPost("/admin/credit-pools/{id}/topup", TopUpCreditsAsync);
+        app.MapPost("/admin/credit-pools/{id}/deduct", DeductCreditsAsync);
+        app.MapPost("/admin/credit-pools/{id}/transfer", TransferCreditsAsync);
+        app.MapPost("/admin/products/{slug}/action-costs", SetActionCostAsync);
+        app.MapGet("/admin/products/{slug}/action-costs", ListActionCostsAsync);
+        app.MapDelete("/admin/products/{slug}/action-costs/{action}", DeleteActionCostAsync);
+        app.MapPost("/admin/licenses/{key}/consume", ConsumeByActionAsync);
+        app.MapGet("/admin/credit-events", ListCreditEventsAsync);
+        app.MapGet("/admin/credit-pools/{id}/usage", GetCreditPoolUsageAsync);
+        app.MapGet("/admin/credit-pools/{id}/usage.csv", ExportCreditPoolUsageCsvAsync);
+        app.MapGet("/admin/credit-usage", GetCreditUsageAsync);
+        app.MapPost("/admin/credit-pools/{id}/blocks", IssueCreditBlockAsync);
+        app.MapPost("/admin/credit-blocks/{blockId}/reconcile", ReconcileCreditBlockAsync);
+        app.MapGet("/admin/credit-blocks", ListCreditBlocksAsync);
+
+        app.MapGet("/admin/self-license", GetSelfLicenseAsync);
+        app.MapPost("/admin/self-license/instant-trial", StartInstantTrialAsync);
+        app.MapPost("/admin/self-license/use-community", UseCommunityAsync);
+        app.MapPost("/admin/self-license/use-trial", UseTrialAsync);
+        app.MapPost("/admin/self-license/apply", ApplySelfLicenseAsync);
+
+        app.MapGet("/admin/update-check", CheckForUpdatesAsync);
+        app.MapPost("/admin/feedback", SendFeedbackAsync);
+
+        app.MapGet("/admin/database", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, DatabaseMigrationService migration) =>
+        {
+            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            return Results.Ok(await BuildDatabaseStatusAsync(db, migration, ctx.RequestAborted));
+        });
+        app.MapPost("/admin/database/backup", BackupDatabaseAsync);
+        app.MapGet("/admin/database/export", ExportDatabaseAsync);
+        app.MapPost("/admin/database/move", MoveDatabaseAsync);
+        app.MapGet("/admin/database/move/status", GetDatabaseMoveStatusAsync);
+        app.MapGet("/admin/self-diagnostics", GetSelfDiagnosticsAsync);
+
+        app.MapGet("/admin/products", GetProductsAsync);
+        app.MapPost("/admin/products", RegisterProductAsync);
+        app.MapPost("/admin/products/{slug}/signing-key", SetProductSigningKeyAsync);
+        app.MapPost("/admin/products/{slug}/trial", SetProductTrialAsync);
+        app.MapPost("/admin/products/{slug}/tiers", UpsertProductTierAsync);
+        app.MapPost("/admin/products/{slug}/releases", RegisterReleaseAsync);
+        app.MapGet("/admin/products/{slug}/releases", ListReleasesAsync);
+        app.MapGet("/admin/products/{slug}/releases/preview", PreviewReleaseAsync);
+        app.MapPost("/admin/products/{slug}/coverage/migrate", MigrateCoverageAsync);
+        app.MapGet("/admin/products/{slug}/coverage/readiness", GetCoverageReadinessAsync);
+        app.MapPost("/admin/products/{slug}/coverage/backfill", BackfillCoverageAsync);
+        app.MapGet("/admin/products/{slug}/coverage/export", ExportCoverageAsync);
+        app.MapPost("/admin/products/{slug}/coverage/reconcile-fallback", ReconcileCoverageFallbackAsync);
+        app.MapDelete("/admin/products/{slug}/tiers/{name}", DeleteProductTierAsync);
+        app.MapGet("/admin/licenses/{id}/activations", ListActivationsAsync);
+
+        app.MapPost("/admin/tiers", UpsertTierAsync);
+        app.MapGet("/admin/tiers", ListTiersAsync);
+        app.MapDelete("/admin/tiers/{name}", DeleteTierAsync);
+
+        app.MapPost("/admin/resellers", CreateResellerAsync);
+        app.MapGet("/admin/resellers", ListResellersAsync);
+        app.MapPost("/admin/resellers/{id}", UpdateResellerAsync);
+
+        app.MapPost("/admin/team", AddTeamMemberAsync);
+        app.MapGet("/admin/team", ListTeamAsync);
+        app.MapPost("/admin/team/{id}", UpdateTeamMemberAsync);
+        app.MapDelete("/admin/team/{id}", RemoveTeamMemberAsync);
+        app.MapPost("/admin/team/{id}/reset-mfa", ResetMemberMfaAsync);
+        app.MapPost("/admin/team/{id}/set-password", SetMemberPasswordAsync);
+
+        app.MapGet("/auth/methods", GetAuthMethods);
+        app.MapPost("/auth/login", LoginAsync).RequireRateLimiting("auth");
+        app.MapPost("/auth/mfa", VerifyMfaAsync).RequireRateLimiting("auth");
+        app.MapPost("/auth/sso", SsoLoginAsync).RequireRateLimiting("auth");
+        app.MapPost("/auth/session", CreateSessionAsync).RequireRateLimiting("auth");
+        app.MapGet("/auth/me", GetCurrentUserAsync).RequireRateLimiting("auth");
+        app.MapGet("/auth/oauth/{provider}", StartOAuth);
+        app.MapGet("/auth/oauth/{provider}/callback", OAuthCallbackAsync);
+
+        app.MapPost("/platform/tenants", CreateTenantAsync);
+        app.MapGet("/platform/tenants", ListTenantsAsync);
+        app.MapPost("/platform/tenants/{id}", UpdateTenantAsync);
+        app.MapGet("/plans", ListPublicPlansAsync);
+        app.MapGet("/platform/plans", ListPlatformPlansAsync);
+        app.MapPost("/platform/plans/{key}", UpsertPlanAsync);
+        app.MapPost("/platform/self-licenses", IssueSelfLicenseAsync);
+        app.MapGet("/platform/self-licenses", ListSelfLicensesAsync);
+
+        app.MapPost("/portal/request-link", RequestPortalLinkAsync).RequireRateLimiting("auth");
+        app.MapGet("/portal/licenses", ListPortalLicensesAsync);
+        app.MapGet("/portal/license/{id}/key", GetPortalLicenseKeyAsync);
+        app.MapGet("/portal/license/{id}/coverage", GetPortalLicenseCoverageAsync);
+        app.MapGet("/portal/license/{id}/file", GetPortalLicenseFileAsync);
+        app.MapGet("/portal/license/{id}/credits", GetPortalLicenseCreditsAsync);
+        app.MapPost("/portal/license/{id}/free-seat", ClaimPortalFreeSeatAsync);
+        app.MapGet("/portal", GetPortalPage);
+
+        app.MapPost("/reseller/licenses", IssueResellerLicenseAsync);
+        app.MapGet("/reseller/licenses", ListResellerLicensesAsync);
+        app.MapPost("/reseller/licenses/{id}/revoke", RevokeResellerLicenseAsync);
+
+        app.Run();
+    }
+}

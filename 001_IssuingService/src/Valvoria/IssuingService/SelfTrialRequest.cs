@@ -1,0 +1,8 @@
+namespace Valvoria.IssuingService;
+
+/// <summary>
+/// Request payload for triggering a self-service trial.
+/// </summary>
+public sealed record SelfTrialRequest(
+    string Email,
+    string Company);

@@ -1,0 +1,11 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using Valvoria.IssuingService.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace Valvoria.IssuingService.Services;
+
+/// <summary>
+/// Returned when a member is added: their public view plus issued token.
+/// </summary>
+public sealed record CreateMemberResult(TeamMemberView Member, string Token);
