@@ -11,7 +11,7 @@ public partial class Program
     // action — it never signs or mints). Each row's supportUntil becomes an append-only grant;
     // without rows, every unrevoked licence without configured coverage gets one. Recorded in the
     // audit log; a re-run adds a fresh grant per licence.
-    public static async Task<Microsoft.AspNetCore.Http.IResult> CoverageBackfill(string slug, Valvoria.IssuingService.Services.TeamService team, ValvoriaDbContext db, CoverageBackfillRequest req, Valvoria.IssuingService.Services.AuditService audit, Microsoft.AspNetCore.Http.HttpContext ctx)
+    public static async Task<Microsoft.AspNetCore.Http.IResult> BackfillCoverageAsync(string slug, Valvoria.IssuingService.Services.TeamService team, ValvoriaDbContext db, CoverageBackfillRequest req, Valvoria.IssuingService.Services.AuditService audit, Microsoft.AspNetCore.Http.HttpContext ctx)
     {
         var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied != null) return denied;
@@ -36,7 +36,7 @@ public partial class Program
                     .AnyAsync(l => l.TenantId == who.TenantId && l.Id == row.LicenseId && l.Product == slug);
                 if (!owned) continue;
 
-                await coverage.AppendGrantAsync(who.TenantId, row.LicenseId, NormalizeUntil(ToDate(row.SupportUntil)));
+                await coverage.AppendGrantAsync(who.TenantId, row.LicenseId, SupportGrantInput(ParseUtcOpt(row.SupportUntil)));
                 count++;
             }
         }
@@ -52,7 +52,7 @@ public partial class Program
 
             foreach (var licence in licences)
             {
-                await coverage.AppendGrantAsync(who.TenantId, licence.Id, NormalizeUntil(useSupportEnd ? licence.ExpiryUtc : null));
+                await coverage.AppendGrantAsync(who.TenantId, licence.Id, SupportGrantInput(useSupportEnd ? licence.ExpiryUtc : null));
                 count++;
             }
         }

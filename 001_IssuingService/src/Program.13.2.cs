@@ -11,7 +11,7 @@ public partial class Program
     // Fallback-coverage reconcile: every expired, unrevoked licence of a subscription-with-fallback
     // tier that ran at least minMonths (default 12, clamped 0-240) gets one open-ended grant up to
     // its expiry date. Idempotent via the source ref; dryRun only counts.
-    private static async Task<IResult> ReconcileFallbackCoverageAsync(string slug, HttpContext ctx, TeamService team,
+    private static async Task<IResult> ReconcileCoverageFallbackAsync(string slug, HttpContext ctx, TeamService team,
         ValvoriaDbContext db, int? minMonths, bool? dryRun, AuditService audit)
     {
         var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);

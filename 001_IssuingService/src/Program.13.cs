@@ -37,7 +37,7 @@ public partial class Program
         return Results.Ok(new { blocks });
     }
 
-    private static async Task<IResult> ListProductsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
+    private static async Task<IResult> GetProductsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
     {
         var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied != null)
@@ -63,6 +63,6 @@ public partial class Program
                 .ToListAsync())
             .ToDictionary(x => x.Product, x => x.C);
 
-        return Results.Ok(products.Select(p => DescribeProduct(p, tiers, counts, activeCounts, nowP)));
+        return Results.Ok(products.Select(p => ToProductView(p, counts, activeCounts, tiers)));
     }
 }

@@ -1,11 +1,7 @@
 using Valvoria.IssuingService;
 using Valvoria.IssuingService.Coverage;
 using Valvoria.IssuingService.Data;
-using Valvoria.IssuingService.Integrations;
-using Valvoria.IssuingService.Kerberos;
-using Valvoria.IssuingService.Leases;
 using Valvoria.IssuingService.Services;
-using Valvoria.IssuingService.UsageEvents;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.EntityFrameworkCore;
@@ -20,11 +16,11 @@ using System.Threading.Tasks;
 
 public partial class Program
 {
-    private static async Task<IResult> GetPortalLicensesAsync(HttpContext ctx, ValvoriaDbContext db)
+    private static async Task<IResult> ListPortalLicensesAsync(HttpContext ctx, ValvoriaDbContext db)
     {
         // Licenses are matched only by the portal email, so a caller sees every license whose
         // contact email equals it.
-        var (ok, email) = TryGetPortalEmail(ctx, db);
+        var (ok, email) = AuthenticatePortal(ctx, db);
         if (!ok)
         {
             return Results.Unauthorized();
@@ -64,7 +60,7 @@ public partial class Program
 
     private static async Task<IResult> ListCreditEventsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, int? limit, string? status)
     {
-        var (denied, _) = await AuthorizeAsync(ctx, Capability.Read, team, db);
+        var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied != null)
         {
             return denied;

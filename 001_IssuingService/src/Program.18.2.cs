@@ -9,7 +9,7 @@ public partial class Program
     // caller's role, plan limits, licence/device counters, a per-product
     // breakdown, the last six months of issued licences and the licences
     // that expire within the next 60 days.
-    static async Task<IResult> DashboardOverviewAsync(HttpContext ctx, TeamService team, LicensingDb db)
+    static async Task<IResult> GetOverviewAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
     {
         // Only callers holding the Read capability get past this point; any refusal result is
         // returned to them unchanged.

@@ -10,14 +10,12 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private sealed partial class EndpointScope
-    {
         // Reports whether a given version of the license's product is covered.
-        internal async Task<IResult> CheckCoverageAsync(
+        internal static async Task<IResult> CheckLicenseCoverageAsync(
             string id, HttpContext ctx, TeamService team, ValvoriaDbContext db,
             string version, string? on, string? channel)
         {
-            var (denied, who) = await AuthorizeAsync(ctx, Capability.Read, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (denied != null) return denied;
 
             // The version is validated before any database lookup, so a malformed version gets 400
@@ -46,13 +44,13 @@ public partial class Program
             {
                 // Errors from resolving the entitlement date and from reading coverage both end up
                 // in the same problem response.
-                return CoverageProblem(ex);
+                return Problem(ex);
             }
         }
 
         // Issues the signed coverage block for a successful activation and,
         // when the client sent a version, the coverage decision for it.
-        internal async Task<(string?, CoverageDecisionDto?)> IssueCoverageBlockAsync(
+        internal static async Task<(string?, CoverageDecisionDto?)> IssueCoverageBlockAsync(
             ActivateRequest req, ActivationOutcome o, ValvoriaDbContext db, SelfLicenseHolder self)
         {
             // No block is issued unless the client asked for one with CoverageV, the activation
@@ -70,7 +68,7 @@ public partial class Program
             if (operatorMode)
             {
                 var plans = coverageEntitledPlans;
-                var plan = await FindPlanAsync(o.License.TenantId, db);
+                var plan = await TenantPlanAsync(o.License.TenantId, db);
                 entitled = plans.Contains(plan?.Key ?? "");
             }
             else
@@ -104,7 +102,7 @@ public partial class Program
                 var view = await coverage.ReadAsync(o.License.TenantId, o.License.Id);
                 // Forcing mode Off for unentitled tenants makes the decision match the block just
                 // issued, whatever mode the license has configured.
-                var mode = entitled ? view.Mode : CoverageMode.Off;
+                var mode = entitled ? view.Mode : CoverageMode.Unenforced;
                 var set = CoverageLedger.ToCoverageSet(view.Configured, mode, view.Ledger);
                 var entitlementDate = await coverage.ResolveEntitlementDateAsync(
                     o.License.TenantId, o.License.Product, req.CoverageVersion, req.CoverageOn, now);
@@ -119,7 +117,6 @@ public partial class Program
 
             return (block, decision);
         }
-    }
 
     // While maintenance is active, state-changing requests are answered with 503.
     private static Func<HttpContext, Func<Task>, Task> RejectWritesDuringMaintenance(MaintenanceGate gate) =>
@@ -237,7 +234,7 @@ public partial class Program
                 .Select(t => new ProductTierView(
                     t.Name,
                     t.Seats,
-                    ParseEntitlements(t.EntitlementsJson),
+                    ParseEntitlementsOrEmpty(t.EntitlementsJson),
                     t.CreditAllowance,
                     t.CreditUnit,
                     t.CreditCadence,

@@ -19,6 +19,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using static Valvoria.IssuingService.Endpoints;
 
 public partial class Program
 {
@@ -36,7 +37,7 @@ public partial class Program
         await ConfigCli.Run(args);
 
         // Settings live in one editable file. Env vars and appsettings.json still override.
-        var fileCfg = InstanceConfig.Load();
+        fileCfg = InstanceConfig.Load();
 
         var builder = WebApplication.CreateBuilder(args);
         builder.Host.UseWindowsService();
@@ -44,14 +45,14 @@ public partial class Program
                  ?? builder.Configuration.GetConnectionString("Valvoria")
                  ?? fileCfg.Db;
         string connString = configuredDb ?? "Host=localhost;Port=5432;Database=valvoria;Username=valvoria;Password=valvoria";
-        string? adminToken = Environment.GetEnvironmentVariable("VALVORIA_ADMIN_TOKEN") ?? builder.Configuration["Valvoria:AdminToken"] ?? fileCfg.AdminToken;
-        string? signingKey = Environment.GetEnvironmentVariable("VALVORIA_SIGNING_KEY") ?? builder.Configuration["Valvoria:SigningKey"] ?? fileCfg.SigningKey;
+        adminToken = Environment.GetEnvironmentVariable("VALVORIA_ADMIN_TOKEN") ?? builder.Configuration["Valvoria:AdminToken"] ?? fileCfg.AdminToken;
+        signingKey = Environment.GetEnvironmentVariable("VALVORIA_SIGNING_KEY") ?? builder.Configuration["Valvoria:SigningKey"] ?? fileCfg.SigningKey;
 
-        if (!int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_LEASE_TTL_DAYS"), out var leaseTtlDays) || leaseTtlDays <= 0) leaseTtlDays = 14;
-        string? webhookSecret = Environment.GetEnvironmentVariable("VALVORIA_WEBHOOK_SECRET") ?? builder.Configuration["Valvoria:WebhookSecret"];
-        string? platformToken = Environment.GetEnvironmentVariable("VALVORIA_PLATFORM_TOKEN") ?? builder.Configuration["Valvoria:PlatformToken"];
-        byte[]? kek = TenantSigning.ParseKek(Environment.GetEnvironmentVariable("VALVORIA_KEK") ?? builder.Configuration["Valvoria:Kek"] ?? fileCfg.Kek);
-        string? cronSecret = Environment.GetEnvironmentVariable("VALVORIA_CRON_SECRET") ?? builder.Configuration["Valvoria:CronSecret"];
+        if (!int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_LEASE_TTL_DAYS"), out leaseTtlDays) || leaseTtlDays <= 0) leaseTtlDays = 14;
+        webhookSecret = Environment.GetEnvironmentVariable("VALVORIA_WEBHOOK_SECRET") ?? builder.Configuration["Valvoria:WebhookSecret"];
+        platformToken = Environment.GetEnvironmentVariable("VALVORIA_PLATFORM_TOKEN") ?? builder.Configuration["Valvoria:PlatformToken"];
+        kek = TenantSigning.ParseKek(Environment.GetEnvironmentVariable("VALVORIA_KEK") ?? builder.Configuration["Valvoria:Kek"] ?? fileCfg.Kek);
+        cronSecret = Environment.GetEnvironmentVariable("VALVORIA_CRON_SECRET") ?? builder.Configuration["Valvoria:CronSecret"];
 
         string updateFeedUrl = Environment.GetEnvironmentVariable("VALVORIA_UPDATE_FEED_URL") ?? builder.Configuration["Valvoria:UpdateFeedUrl"] ?? "https://vendor.example/version/valvoria.json";
         string noUpdateCheck = (Environment.GetEnvironmentVariable("VALVORIA_NO_UPDATE_CHECK") ?? builder.Configuration["Valvoria:NoUpdateCheck"] ?? "").Trim();
@@ -64,7 +65,7 @@ public partial class Program
         {
             noUpdateCheckSet = false;
         }
-        bool updateCheckDisabled = noUpdateCheckSet;
+        updateCheckDisabled = noUpdateCheckSet;
 
         string feedbackUrl = Environment.GetEnvironmentVariable("VALVORIA_FEEDBACK_URL") ?? builder.Configuration["Valvoria:FeedbackUrl"] ?? "https://telemetry.vendor.example/feedback";
 
@@ -76,26 +77,26 @@ public partial class Program
         }
 
         string? embeddedPubKey = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAv8B5EdSh6XPlsUUJi1GGOEnEcE9I5yyX+36ZIiHRLttcO3f/N9S73LtXTLTTsl8iH+sjwP0ye4iMIv7q2OznOkRMeKpGKEtrx/olwWaDnZozyDNXnYNaRueBCNA7bVV8O+mF+anUrgPUwkLR3CLwB4Yd9oSQ79rVVh896EtMPxbnAr99YoReBqZD1TkcYKyRktg7IYoBT5+zrN+7M1dE4Q0p+YJCWwERS7cG+xro0mJIpuHDCCd9uHHwgzdYrgDyZlOE507uv1E/92x7Q8orOxx+EPfMMOX4I4in0x9EcxlrgkYtGAV7SAwcrNENM3b6ZYAok9G7PdNaSkQQ83aADQIDAQAB";
-        string? selfLicensePubKey = string.IsNullOrEmpty(embeddedPubKey) ? null : embeddedPubKey;
-        string selfLicenseProduct = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_PRODUCT") ?? "valvoria-self-hosted";
-        int selfLicenseGraceDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_GRACE_DAYS"), out var graceDays) && graceDays > 0 ? graceDays : 15;
-        string? selfLicenseTenant = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_TENANT") ?? builder.Configuration["Valvoria:SelfLicenseTenant"];
+        selfLicensePubKey = string.IsNullOrEmpty(embeddedPubKey) ? null : embeddedPubKey;
+        selfLicenseProduct = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_PRODUCT") ?? "valvoria-self-hosted";
+        selfLicenseGraceDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_GRACE_DAYS"), out var graceDays) && graceDays > 0 ? graceDays : 15;
+        selfLicenseTenant = Environment.GetEnvironmentVariable("VALVORIA_SELF_LICENSE_TENANT") ?? builder.Configuration["Valvoria:SelfLicenseTenant"];
 
-        string? selfTrialTier = Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_TIER") ?? builder.Configuration["Valvoria:SelfTrialTier"];
-        int selfTrialDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_DAYS"), out var trialDays) && trialDays > 0 ? trialDays : 30;
+        selfTrialTier = Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_TIER") ?? builder.Configuration["Valvoria:SelfTrialTier"];
+        selfTrialDays = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_SELF_TRIAL_DAYS"), out var trialDays) && trialDays > 0 ? trialDays : 30;
 
-        bool operatorMode = !string.IsNullOrEmpty(platformToken)
+        operatorMode = !string.IsNullOrEmpty(platformToken)
                   && SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays)
                          .HasFeature("hosted_operator");
-        HashSet<string> coverageEntitledPlans = new HashSet<string>(
+        coverageEntitledPlans = new HashSet<string>(
             (Environment.GetEnvironmentVariable("VALVORIA_COVERAGE_PLANS") ?? "scale,enterprise")
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
             StringComparer.OrdinalIgnoreCase);
 
         // Built-in evaluation database (zero-setup).
-        EmbeddedPostgresManager? embeddedPg = null;
+        embeddedPg = null;
         string appDir = AppContext.BaseDirectory;
-        string dataRoot = Path.GetDirectoryName(fileCfg.SourcePath ?? InstanceConfig.ResolvePath()) ?? appDir;
+        dataRoot = Path.GetDirectoryName(fileCfg.SourcePath ?? InstanceConfig.ResolvePath()) ?? appDir;
         bool binariesPresent = EmbeddedPostgresManager.BinariesPresent(appDir);
         string host = (Environment.GetEnvironmentVariable("VALVORIA_HOST") ?? "").Trim().ToLowerInvariant();
         bool hostSet;
@@ -129,8 +130,8 @@ public partial class Program
             string setupVersion = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "2.5.0";
             string requestKeyUrl = Environment.GetEnvironmentVariable("VALVORIA_REQUEST_KEY_URL")
                         ?? "https://vendor.example/request-key?product=valvoria-self-hosted";
-            await SetupHost.RunAsync(builder, fileCfg, selfLicensePubKey, selfLicenseProduct, selfLicenseGraceDays, requestKeyUrl, setupVersion, needLicense: !hasSelfLicense, needDatabase: !hasDatabase, appDir: appDir, dataRoot: dataRoot,
-                isEmbedded: embeddedAllowed, offerCommunityTrial: offerCommunityTrial);
+            await SetupHost.RunAsync(builder, fileCfg, selfLicensePubKey, selfLicenseProduct, selfLicenseGraceDays, requestKeyUrl, setupVersion, licenseNeeded: !hasSelfLicense, dbNeeded: !hasDatabase, appDir: appDir, dataRoot: dataRoot,
+                quickStartAvailable: embeddedAllowed, trialAvailable: offerCommunityTrial);
             return;
         }
 
@@ -159,10 +160,10 @@ public partial class Program
         builder.Services.AddScoped<CreditService>();
         builder.Services.AddSingleton<SelfLicenseHolder>();
         builder.Services.AddSingleton(new InstantTrialService(InstantTrialService.ResolvePath(), !operatorMode && !string.IsNullOrWhiteSpace(selfLicensePubKey)));
-        string? portalSecret = Environment.GetEnvironmentVariable("VALVORIA_PORTAL_SECRET") ?? builder.Configuration["Valvoria:PortalSecret"];
-        string publicUrl = Environment.GetEnvironmentVariable("VALVORIA_PUBLIC_URL") ?? builder.Configuration["Valvoria:PublicUrl"] ?? "";
-        string? vendorEmail = Environment.GetEnvironmentVariable("VALVORIA_VENDOR_EMAIL") ?? builder.Configuration["Valvoria:VendorEmail"];
-        var brand = BrandConfig.FromConfiguration(builder.Configuration);
+        portalSecret = Environment.GetEnvironmentVariable("VALVORIA_PORTAL_SECRET") ?? builder.Configuration["Valvoria:PortalSecret"];
+        publicUrl = Environment.GetEnvironmentVariable("VALVORIA_PUBLIC_URL") ?? builder.Configuration["Valvoria:PublicUrl"] ?? "";
+        vendorEmail = Environment.GetEnvironmentVariable("VALVORIA_VENDOR_EMAIL") ?? builder.Configuration["Valvoria:VendorEmail"];
+        brand = BrandConfig.FromConfiguration(builder.Configuration);
         if (!operatorMode
             && !SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays).HasFeature("white_label"))
             brand = BrandConfig.Neutral;
@@ -182,16 +183,16 @@ public partial class Program
         else builder.Services.AddSingleton<IEmailSender, LoggingEmailSender>();
         builder.Services.AddSingleton(new KekHolder(kek));
         builder.Services.AddScoped<AlertService>();
-        builder.Services.AddSingleton<NotificationService>(sp => new NotificationService(sp.GetRequiredService<IEmailSender>(), sp, portalSecret, publicUrl, vendorEmail, brand));
+        builder.Services.AddSingleton<NotificationService>(sp => new NotificationService(sp.GetRequiredService<IEmailSender>(), brand, publicUrl));
         builder.Services.AddScoped<NotificationRunner>(sp => new NotificationRunner(
             sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), sp.GetRequiredService<ILogger<NotificationRunner>>()));
         builder.Services.AddHostedService<ExpiryNotificationService>(sp => new ExpiryNotificationService(sp, sp.GetRequiredService<ILogger<ExpiryNotificationService>>()));
         builder.Services.AddHttpClient<WebhookDeliveryRunner>(client => client.Timeout = TimeSpan.FromSeconds(10));
-        builder.Services.AddHostedService<WebhookDeliveryService>(sp => new WebhookDeliveryService(sp));
-        var outboundGate = OutboundGate.FromEnvironment(Environment.GetEnvironmentVariable);
+        builder.Services.AddHostedService<WebhookDeliveryService>(sp => new WebhookDeliveryService(sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<WebhookDeliveryService>>()));
+        outboundGate = OutboundGate.FromEnvironment(Environment.GetEnvironmentVariable);
         builder.Services.AddSingleton(outboundGate);
 
-        bool evalTelemetryEnabled = EvalTelemetryGate.Enabled(operatorMode, Environment.GetEnvironmentVariable("VALVORIA_NO_TELEMETRY"));
+        evalTelemetryEnabled = EvalTelemetryGate.Enabled(operatorMode, Environment.GetEnvironmentVariable("VALVORIA_NO_TELEMETRY"));
         string telemetryDir = Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_DIR") ?? builder.Configuration["Valvoria:TelemetryDir"]
                     ?? Path.Combine(builder.Environment.ContentRootPath, ".valvoria");
         int telemetryBufferMax = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_BUFFER_MAX"), out var bufferMax) && bufferMax > 0 ? bufferMax : 500;
@@ -199,20 +200,22 @@ public partial class Program
         builder.Services.AddSingleton(telemetryBuffer);
         builder.Services.AddHttpClient("valvoria-telemetry", c => c.Timeout = TimeSpan.FromSeconds(5))
             .AddHttpMessageHandler(() => new TraceContextHandler());
-        if (evalTelemetryEnabled) builder.Services.AddHostedService<UsageTelemetryService>(sp => new UsageTelemetryService(sp));
+        if (evalTelemetryEnabled) builder.Services.AddHostedService<UsageTelemetryService>(sp => new UsageTelemetryService(
+            sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<UsageTelemetryService>>(), sp.GetRequiredService<IHttpClientFactory>(),
+            outboundGate, telemetryBuffer,
+            () => { var s = sp.GetRequiredService<SelfLicenseHolder>().State; return (s.IsLicensed && !s.IsTrial, string.IsNullOrWhiteSpace(s.Edition) ? "unlicensed" : s.Edition); },
+            UsageTelemetryService.DefaultEndpoint, TimeSpan.FromHours(12)));
         builder.Services.AddHttpClient("valvoria-update-check", c => c.Timeout = TimeSpan.FromSeconds(8))
             .AddHttpMessageHandler(() => new TraceContextHandler());
         builder.Services.AddSingleton<UpdateChecker>(sp => new UpdateChecker(
-            sp.GetRequiredService<IHttpClientFactory>().CreateClient("valvoria-update-check"),
-            telemetryDir, updateFeedUrl, updateCheckDisabled, sp.GetRequiredService<ILogger<UpdateChecker>>()));
+            sp.GetRequiredService<IHttpClientFactory>(), sp.GetRequiredService<ILogger<UpdateChecker>>(), updateFeedUrl));
 
         builder.Services.AddHttpClient("valvoria-feedback", c => c.Timeout = TimeSpan.FromSeconds(8))
             .AddHttpMessageHandler(() => new TraceContextHandler());
         builder.Services.AddSingleton<FeedbackSender>(sp => new FeedbackSender(
-            sp.GetRequiredService<IHttpClientFactory>().CreateClient("valvoria-feedback"),
-            feedbackUrl, sp.GetRequiredService<ILogger<FeedbackSender>>()));
+            sp.GetRequiredService<IHttpClientFactory>(), sp.GetRequiredService<ILogger<FeedbackSender>>(), feedbackUrl));
 
-        var sso = new SsoOptions(
+        sso = new SsoOptions(
             Environment.GetEnvironmentVariable("VALVORIA_SSO_ISSUER") ?? builder.Configuration["Valvoria:Sso:Issuer"],
             Environment.GetEnvironmentVariable("VALVORIA_SSO_AUDIENCE") ?? builder.Configuration["Valvoria:Sso:Audience"],
             Environment.GetEnvironmentVariable("VALVORIA_SSO_PUBLIC_KEY") ?? builder.Configuration["Valvoria:Sso:PublicKey"],
@@ -220,26 +223,26 @@ public partial class Program
         if (sso.Enabled && !operatorMode && !SelfLicenseState.Evaluate(selfLicense, selfLicensePubKey, selfLicenseProduct, DateTime.UtcNow, DateTime.UtcNow, selfLicenseGraceDays).HasFeature("sso"))
             sso = new SsoOptions(null, null, null, null);
         builder.Services.AddSingleton(sso);
-        var supabaseAuth = new SupabaseAuthOptions(
+        supabaseAuth = new SupabaseAuthOptions(
             Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_URL") ?? builder.Configuration["Valvoria:Supabase:Url"],
             Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_JWT_SECRET") ?? builder.Configuration["Valvoria:Supabase:JwtSecret"],
             Environment.GetEnvironmentVariable("VALVORIA_SUPABASE_ANON_KEY") ?? builder.Configuration["Valvoria:Supabase:AnonKey"]);
         builder.Services.AddSingleton(supabaseAuth);
         builder.Services.AddScoped<AuthService>();
 
-        string selfSignupPlan = (Environment.GetEnvironmentVariable("VALVORIA_SELF_SIGNUP_PLAN") ?? "free").Trim().ToLowerInvariant();
+        selfSignupPlan = (Environment.GetEnvironmentVariable("VALVORIA_SELF_SIGNUP_PLAN") ?? "free").Trim().ToLowerInvariant();
 
-        var oauth = new OAuthOptions
+        oauth = new OAuthOptions
         {
             Google = LoadOAuthCredentials("VALVORIA_OAUTH_GOOGLE_CLIENT_ID", "VALVORIA_OAUTH_GOOGLE_CLIENT_SECRET"),
             GitHub = LoadOAuthCredentials("VALVORIA_OAUTH_GITHUB_CLIENT_ID", "VALVORIA_OAUTH_GITHUB_CLIENT_SECRET"),
         };
-        string? oauthBase = Environment.GetEnvironmentVariable("VALVORIA_OAUTH_BASE_URL");
+        oauthBase = Environment.GetEnvironmentVariable("VALVORIA_OAUTH_BASE_URL");
 
-        string lsApiKey = Environment.GetEnvironmentVariable("VALVORIA_LS_API_KEY") ?? "";
-        string lsStoreId = Environment.GetEnvironmentVariable("VALVORIA_LS_STORE_ID") ?? "";
-        bool billingEnabled = !string.IsNullOrEmpty(lsApiKey) && !string.IsNullOrEmpty(lsStoreId);
-        var lsHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        lsApiKey = Environment.GetEnvironmentVariable("VALVORIA_LS_API_KEY") ?? "";
+        lsStoreId = Environment.GetEnvironmentVariable("VALVORIA_LS_STORE_ID") ?? "";
+        billingEnabled = !string.IsNullOrEmpty(lsApiKey) && !string.IsNullOrEmpty(lsStoreId);
+        lsHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
         string? geoIpUrl = Environment.GetEnvironmentVariable("VALVORIA_GEOIP_URL") ?? "https://ipapi.co/{ip}/json/";
         var geoIp = new GeoIpService(string.IsNullOrWhiteSpace(geoIpUrl) ? null : geoIpUrl);
@@ -282,7 +285,7 @@ public partial class Program
         MaintenanceGate gate = app.Services.GetRequiredService<MaintenanceGate>();
         app.Use(async (HttpContext context, Func<Task> next) =>
         {
-            if (gate.IsActive && context.Request.Method != HttpMethods.Options
+            if (gate.Active && context.Request.Method != HttpMethods.Options
                 && !context.Request.Path.StartsWithSegments("/health")
                 && context.Request.Path != "/portal/license/self-check"
                 && context.Request.Path != "/admin/database/move/status")
@@ -423,7 +426,7 @@ public partial class Program
         });
         app.Use(HandleDatabaseMoveAsync);
 
-        string appVersion = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "2.0.0";
+        appVersion = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "2.0.0";
         string databaseMode = fileCfg.IsEmbedded ? "embedded" : "external";
         if (databaseMode == "embedded") app.Logger.LogWarning(
             "Valvoria is running on the BUILT-IN evaluation database (single machine, no backups, no HA). "
@@ -448,7 +451,7 @@ public partial class Program
             ActivateRequest body;
             try { body = await JsonBody<ActivateRequest>(ctx.Request); }
             catch (Exception ex) { return Results.BadRequest(new { error = ex.Message }); }
-            if (state.State.EnforcementActive(DateTime.UtcNow))
+            if (state.State.RuntimeBlocked(DateTime.UtcNow))
                 return Results.Json(new
                 {
                     ok = false,
@@ -456,9 +459,7 @@ public partial class Program
                     message = "Self-license has expired and grace has ended — activation is blocked. Renew on your portal and paste the file under Control → Account → Valvoria licence.",
                     self_license_required = true,
                 }, statusCode: 402);
-            var activation = await svc.ActivateAsync(ctx.Request, body);
-            await audit.LogAsync(activation.Success ? "activate.success" : "activate.blocked", "license", body.LicenseKey, StateOf(activation), metadata: new { machine = body.MachineId, device = svc.LastDevice });
-            return Results.Json(activation);
+            return await ActivateAsync(ctx, body, svc, audit, db, state);
         }).RequireRateLimiting("client");
 
         app.MapPost("/v1/consume", ConsumeAsync)
@@ -466,7 +467,7 @@ public partial class Program
         app.MapPost("/v1/balance", GetClientBalanceAsync)
             .RequireRateLimiting("client");
 
-        var freeEmailDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        freeEmailDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             // Free / consumer
             "gmail.com","googlemail.com","yahoo.com","yahoo.co.uk","yahoo.co.in","ymail.com","rocketmail.com",
@@ -479,53 +480,9 @@ public partial class Program
         };
 
         app.MapMethods("/v1/trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
-        app.MapPost("/v1/trial", async (HttpContext ctx, TrialRequest body, ValvoriaDbContext db, NotificationService notifications, BrandConfig trialBrand) =>
-        {
-            if (await body.ProofOfWorkAsync(ctx.RequestAborted) is { } powError)
-                return Results.BadRequest(new { error = powError });
-            if (freeEmailDomains.Contains(body.Email.Trim().ToLowerInvariant().Split('@').Last()))
-                return Results.BadRequest(new { error = "Please use a business email address to request a trial." });
-            Member? existing = await db.Members
-                .FirstOrDefaultAsync(m => m.TenantId == body.TenantId
-                                       && m.Email == body.Email
-                                       && (m.EmailVerifiedAt != null || m.EmailVerificationTokenExpiresAt > DateTime.UtcNow));
-            if (existing != null)
-            {
-                if (existing.EmailVerifiedAt == null)
-                    await notifications.EnqueueAsync(existing, NotificationService.EmailVerificationEvent,
-                        (await db.Tenants.AsNoTracking().Where(t => t.Id == existing.TenantId).Select(t => t.Name).FirstOrDefaultAsync()) ?? existing.TenantId,
-                        $"Verify email for {trialBrand.Name}");
-                return Results.Ok(new { status = "verification_sent", message = "If a recent trial request was made for that email, a new verification email has been sent. Please check your inbox." });
-            }
-            Member? owner = await db.Members.AsNoTracking().FirstOrDefaultAsync(m => m.TenantId == body.TenantId && m.Role == "owner")
-                            ?? await db.Members.AsNoTracking().FirstOrDefaultAsync(m => m.TenantId == body.TenantId);
-            if (owner == null) { return Results.NotFound(new { error = "Tenant not found." }); }
-
-            try
-            {
-                var (member, rawToken) = await ActivationService.ProvisionTrialAsync(db, body);
-                try { await db.SaveChangesAsync(); }
-                catch (OperationCanceledException) { throw; }
-                catch (DbUpdateException ex) when (ex.InnerException is Npgsql.PostgresException { SqlState: Npgsql.PostgresErrorCodes.UniqueViolation })
-                {
-                    return Results.Ok(new { success = true, status = "verification_sent", message = "If a recent trial request was made for that email, a new verification email has been sent. Please check your inbox." });
-                }
-                var org = await db.Tenants.AsNoTracking().Where(t => t.Id == body.TenantId).Select(t => t.Name).FirstOrDefaultAsync() ?? body.TenantId;
-                await notifications.EnqueueAsync(member, NotificationService.EmailVerificationEvent, org, $"Verify email for {trialBrand.Name}");
-                return Results.Ok(new { success = true, status = "verification_sent", message = "If this is a new request, a verification email has been sent. Check your inbox." });
-            }
-            catch (Exception ex)
-            {
-                if (ex.Message.Contains("do not match any foreign key")) return Results.NotFound(new { error = "Tenant not found." });
-                return Results.BadRequest(new { error = ex.Message });
-            }
-        }).RequireRateLimiting("client");
+        app.MapPost("/v1/trial", RequestTrialAsync).RequireRateLimiting("client");
         app.MapMethods("/v1/trial/resend", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
-        app.MapPost("/v1/trial/resend", async (HttpContext ctx, TrialRequest body, ValvoriaDbContext db, NotificationService notifications) =>
-        {
-            var r = await ActivationService.RequestTrialResendAsync(db, body, notifications, ctx.RequestAborted);
-            return r.StatusCode == 200 ? Results.Ok(r.Body) : Results.BadRequest(r.Body);
-        }).RequireRateLimiting("trial-resend");
+        app.MapPost("/v1/trial/resend", ResendTrialAsync).RequireRateLimiting("trial-resend");
 
         app.MapMethods("/v1/self-trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
         app.MapPost("/v1/self-trial", StartSelfTrialAsync).RequireRateLimiting("client");
@@ -539,43 +496,34 @@ public partial class Program
         app.MapPost("/webhooks/commerce/{provider}/{tenant}", CommerceWebhookAsync);
 
         // Admin: generate or rotate the outbound-webhook HMAC secret.
-        app.MapPost("/admin/webhook-secret/rotate", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db) =>
-        {
-            if (!await team.RequireManageAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant? t = await team.CurrentTenantAsync(ctx.Request);
-            if (t == null) return Results.Unauthorized();
-            // The raw value is shown ONCE; only the hash is stored.
-            var secret = WebhookDeliveryService.GenerateSecret();
-            t.WebhookSecretHash = WebhookDeliveryService.HashSecret(secret);
-            await db.SaveChangesAsync();
-            await audit.LogAsync("webhook.secret-rotated", "tenant", t.Slug, metadata: new { tenant = t.Slug });
-            return Results.Ok(new { secret });
-        });
+        app.MapPost("/admin/webhook-secret/rotate", RotateOwnWebhookSecretAsync);
 
         app.MapPost("/admin/event-webhook", SetEventWebhookAsync);
         app.MapGet("/admin/event-webhook", GetEventWebhookAsync);
 
         app.MapGet("/admin/event-webhook/deliveries", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, int? limit, string? state) =>
         {
-            if (!await team.RequireManageAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant? t = await team.CurrentTenantAsync(ctx.Request);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
+            if (denied != null) return denied;
+            Tenant? t = await db.Tenants.FirstOrDefaultAsync(t => t.Id == who.TenantId);
             if (t == null) return Results.Unauthorized();
-            var query = db.Deliveries.AsNoTracking().Where(d => d.WebhookUrl == t.EventWebhookUrl);
-            if (!string.IsNullOrWhiteSpace(state)) query = query.Where(d => d.State == state);
+            var query = db.CreditEvents.AsNoTracking().Where(d => d.TenantId == t.Id);
+            if (state == "delivered") query = query.Where(d => d.DeliveredUtc != null);
+            else if (state == "failed") query = query.Where(d => d.DeliveredUtc == null && d.Attempts >= 6);
+            else if (state == "pending") query = query.Where(d => d.DeliveredUtc == null && d.Attempts < 6);
             var take = Math.Clamp(limit ?? 50, 1, 200);
-            var rows = await query.OrderByDescending(d => d.CreatedAt)
+            var rows = await query.OrderByDescending(d => d.At)
                 .Take(take)
                 .Select(d => new
                 {
                     id = d.Id,
-                    eventId = d.EventId,
-                    createdAt = d.CreatedAt,
-                    state = d.State,
+                    eventId = d.Id,
+                    createdAt = d.At,
+                    state = d.DeliveredUtc != null ? "delivered" : d.Attempts >= 6 ? "failed" : "pending",
                     attempts = d.Attempts,
-                    maxAttempts = d.MaxAttempts,
-                    nextAttemptAt = d.NextAttemptAt,
-                    lastAttemptAt = d.LastAttemptAt,
-                    deliveredAt = d.DeliveredAt,
+                    maxAttempts = 6,
+                    nextAttemptAt = d.NextAttemptUtc,
+                    deliveredAt = d.DeliveredUtc,
                     lastError = d.LastError,
                 })
                 .ToListAsync();
@@ -585,16 +533,7 @@ public partial class Program
         app.MapDelete("/admin/event-webhook", ClearEventWebhookAsync);
 
         // Platform: rotate a tenant's outbound-webhook secret (shown once). Platform-tokened.
-        app.MapPost("/platform/tenants/{id}/rotate-webhook-secret", async (HttpContext ctx, ValvoriaDbContext db, string id) =>
-        {
-            if (!IsPlatform(ctx.Request)) return Results.Unauthorized();
-            Tenant? t = await db.Tenants.FirstOrDefaultAsync(t => t.Id == id);
-            if (t == null) return Results.NotFound();
-            var secret = WebhookDeliveryService.GenerateSecret();
-            t.WebhookSecretHash = WebhookDeliveryService.HashSecret(secret);
-            await db.SaveChangesAsync();
-            return Results.Ok(new { secret });
-        });
+        app.MapPost("/platform/tenants/{id}/rotate-webhook-secret", RotateTenantWebhookSecretAsync);
 
         app.MapPost("/platform/tenants/{id}/signing-key", ImportSigningKeyAsync);
         app.MapPost("/platform/tenants/{id}/rotate-signing-key", RotateSigningKeyAsync);
@@ -605,39 +544,14 @@ public partial class Program
         app.MapGet("/admin/licenses", ListLicensesAsync);
 
         // Revocation feed: only this tenant's revoked licences.
-        app.MapGet("/admin/revocation-list", async (HttpContext ctx, TeamService team, string? product, ValvoriaDbContext db) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
-            var revoked = await db.Licenses.AsNoTracking().Where(l => l.TenantId == tenant.Id && l.RevokedAt != null).ToListAsync(ctx.RequestAborted);
-            return Results.Ok(new { revoked = revoked.Select(l => new { license_key = l.LicenseKey, product_slug = l.ProductSlug, revoked_at = l.RevokedAt, reason = l.RevokedReason ?? "" }) });
-        });
+        app.MapGet("/admin/revocation-list", GetRevocationListAsync);
 
         app.MapGet("/admin/export", ExportLicensesAsync);
         app.MapGet("/admin/stats", GetStatsAsync);
 
-        app.MapPost("/admin/licenses/bulk-revoke", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkRevokeRequest body, BulkAdminService bulk) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
+        app.MapPost("/admin/licenses/bulk-revoke", BulkRevokeLicensesAsync);
 
-            var result = await bulk.BulkRevokeAsync(tenant.Id, body.LicenseIds ?? new(), body.Reason ?? "bulk admin revoke");
-            await audit.LogAsync("license.bulk_revoke", "licenses", tenant.Id, metadata: new { selected = (body.LicenseIds ?? new()).Count, result });
-            return Results.Ok(result);
-        });
-
-        app.MapPost("/admin/licenses/bulk-seats", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkSeatsRequest body, BulkAdminService bulk) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
-
-            var result = await bulk.BulkSetSeatsAsync(tenant.Id, body.LicenseIds ?? new(), body.Seats);
-            await audit.LogAsync("license.bulk_seats", "licenses", tenant.Id, metadata: new { selected = (body.LicenseIds ?? new()).Count, seats = body.Seats, result });
-            return Results.Ok(result);
-        });
+        app.MapPost("/admin/licenses/bulk-seats", BulkSetLicenseSeatsAsync);
 
         app.MapPost("/admin/licenses/{id}/revoke", RevokeLicenseAsync);
         app.MapPost("/admin/licenses/{id}/transfer", TransferLicenseAsync);
@@ -654,113 +568,20 @@ public partial class Program
         app.MapPost("/admin/licenses/{id}/free-seat", GrantFreeSeatAsync);
         app.MapGet("/admin/audit", GetAuditAsync);
 
-        app.MapGet("/admin/notifications", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, int? page, string? state) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
-
-            var query = db.NotificationDeliveries.Where(n => n.TenantId == tenant.Id);
-            if (!string.IsNullOrWhiteSpace(state))
-                query = query.Where(n => n.State == state.Trim());
-            var total = await query.CountAsync(ctx.RequestAborted);
-            var pageSize = 50;
-            var pageNum = Math.Max(1, page ?? 1);
-            var items = await query.OrderByDescending(n => n.CreatedAt)
-                .Skip((pageNum - 1) * pageSize).Take(pageSize)
-                .Select(n => new
-                {
-                    id = n.Id,
-                    eventName = n.Event,
-                    recipient = n.Recipient,
-                    state = n.State,
-                    attempts = n.Attempts,
-                    maxAttempts = n.MaxAttempts,
-                    lastError = n.LastError,
-                    nextAttemptAt = n.NextAttemptAt,
-                    createdAt = n.CreatedAt,
-                    sentAt = n.SentAt,
-                })
-                .ToListAsync(ctx.RequestAborted);
-            return Results.Json(new { items, totalCount = total, page = pageNum, pageSize, totalPages = Math.Max(1, (int)Math.Ceiling(total / (double)pageSize)) });
-        });
+        app.MapGet("/admin/notifications", ListNotificationsAsync);
 
         // Admin: tenant profile (plan, timezone, business hours, grace) + workspace usage counts.
-        app.MapGet("/admin/account", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, SelfLicenseHolder holder) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
-            return Results.Ok(new
-            {
-                slug = tenant.Slug,
-                name = tenant.Name,
-                plan = tenant.Plan,
-                timezone = tenant.Timezone,
-                businessHours = tenant.BusinessHoursStart,
-                graceDays = tenant.DefaultGraceDays,
-                offlineLeaseDays = tenant.DefaultOfflineLeaseDays,
-                nodeLockMode = tenant.DefaultNodeLockMode,
-                allowOfflineLease = tenant.DefaultAllowOfflineLease,
-                counts = new
-                {
-                    teamMembers = await db.Members.CountAsync(m => m.TenantId == tenant.Id, ctx.RequestAborted),
-                    alertRules = await db.AlertRules.CountAsync(r => r.TenantId == tenant.Id, ctx.RequestAborted),
-                    eventSubscriptions = await db.EventSubscriptions.CountAsync(s => s.TenantId == tenant.Id, ctx.RequestAborted),
-                    webhookMappings = await db.WebhookEventMappings.CountAsync(m => m.TenantId == tenant.Id, ctx.RequestAborted),
-                },
-                selfLicense = holder.State.Public(),
-            });
-        });
+        app.MapGet("/admin/account", GetAccountAsync);
 
         app.MapGet("/admin/overview", GetOverviewAsync);
 
         // Write workspace profile: display name + customer-facing self-billing only.
-        app.MapPost("/admin/workspace", async (HttpContext httpContext, TeamService team, AuditService audit, ValvoriaDbContext db, RenameWorkspaceRequest body) =>
-        {
-            if (!await team.RequireAuthAsync(httpContext.Request, httpContext.RequestAborted)) return Results.Unauthorized();
-            Tenant workspace = await team.CurrentTenantAsync(httpContext.Request);
-            if (workspace == null) return Results.Unauthorized();
-
-            var name = (body.Name ?? "").Trim();
-            if (name.Length < 2) return Results.BadRequest(new { error = "Name must be at least 2 characters." });
-            if (name.Length > 120) return Results.BadRequest(new { error = "Name must be at most 120 characters." });
-            workspace.Name = name;
-            if (body.SelfBillingEnabled is { } enabled)
-            {
-                workspace.SelfBillingEnabled = enabled;
-                await db.SaveChangesAsync();
-                await audit.LogAsync("self_billing.changed", target: workspace.Id, metadata: new { enabled });
-                return Results.Ok(new { success = true, name = workspace.Name, selfBillingEnabled = workspace.SelfBillingEnabled });
-            }
-            await db.SaveChangesAsync();
-            return Results.Ok(new { success = true, name = workspace.Name });
-        });
+        app.MapPost("/admin/workspace", RenameWorkspaceAsync);
 
         app.MapGet("/admin/alerts", ListAlertsAsync);
 
         // Admin: configure tenant-scoped SMTP for security alert emails.
-        app.MapPost("/admin/alerts/smtp", async (HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertSmtpRequest body) =>
-        {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
-            Tenant tenant = await team.CurrentTenantAsync(ctx.Request);
-            if (tenant == null) return Results.Unauthorized();
-
-            if (string.IsNullOrWhiteSpace(body.Host) || body.Port <= 0 || string.IsNullOrWhiteSpace(body.FromAddress))
-                return Results.UnprocessableEntity(new { errors = new { host = new[] { "SMTP host, port and from address are required." } } });
-
-            tenant.AlertSmtpHost = body.Host.Trim();
-            tenant.AlertSmtpPort = body.Port;
-            tenant.AlertSmtpUser = body.User?.Trim();
-            tenant.AlertSmtpPassword = body.Password;
-            tenant.AlertSmtpTls = body.Tls != false;
-            tenant.AlertSmtpStartTls = body.StartTls != false;
-            tenant.AlertSmtpFrom = body.FromAddress.Trim();
-            tenant.AlertSmtpEnabled = body.Enabled != false;
-            await db.SaveChangesAsync();
-            await audit.LogAsync("alert.smtp_configured", "tenant", tenant.Id, metadata: new { viaPlatform = false, host = tenant.AlertSmtpHost, port = tenant.AlertSmtpPort, enabled = tenant.AlertSmtpEnabled });
-            return Results.Ok(new { success = true, enabled = tenant.AlertSmtpEnabled, host = tenant.AlertSmtpHost, port = tenant.AlertSmtpPort, tls = tenant.AlertSmtpTls, startTls = tenant.AlertSmtpStartTls, from = tenant.AlertSmtpFrom });
-        });
+        app.MapPost("/admin/alerts/smtp", SaveAlertSmtpAsync);
 
         app.MapPost("/admin/alerts/rules", CreateAlertRuleAsync);
         app.MapPost("/admin/alerts/test", SendTestAlertAsync);
@@ -800,7 +621,8 @@ public partial class Program
 
         app.MapGet("/admin/database", async (HttpContext ctx, TeamService team, ValvoriaDbContext db, DatabaseMigrationService migration) =>
         {
-            if (!await team.RequireAuthAsync(ctx.Request, ctx.RequestAborted)) return Results.Unauthorized();
+            var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
+            if (denied != null) return denied;
             return Results.Ok(await BuildDatabaseStatusAsync(db, migration, ctx.RequestAborted));
         });
         app.MapPost("/admin/database/backup", BackupDatabaseAsync);

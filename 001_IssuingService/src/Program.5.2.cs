@@ -30,13 +30,11 @@ using Microsoft.EntityFrameworkCore;
 /// </summary>
 public partial class Program
 {
-    private sealed partial class ApiHandlers
-    {
-        internal async Task<IResult> RenameWorkspaceAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, RenameWorkspaceRequest req)
+        internal static async Task<IResult> RenameWorkspaceAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, RenameWorkspaceRequest req)
         {
             // Every handler first resolves the caller and required capability. A non-null denial
             // is returned as is, and who is used only after this check.
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -72,9 +70,9 @@ public partial class Program
             return Results.Ok(new { t.Id, t.Name, t.LogoUrl, t.Onboarded });
         }
 
-        internal async Task<IResult> GetAlertSettingsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
+        internal static async Task<IResult> ListAlertsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
         {
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -101,9 +99,9 @@ public partial class Program
             });
         }
 
-        internal async Task<IResult> SaveAlertSmtpAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertSmtpRequest req)
+        internal static async Task<IResult> SaveAlertSmtpAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertSmtpRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -135,9 +133,9 @@ public partial class Program
             return Results.Ok(new { ok = true, passwordSet = !string.IsNullOrEmpty(cfg.PasswordEnc) });
         }
 
-        internal async Task<IResult> SaveAlertRuleAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertRuleRequest req)
+        internal static async Task<IResult> CreateAlertRuleAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, AlertRuleRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -165,9 +163,9 @@ public partial class Program
             return Results.Ok(new { ok = true, rule.Event, rule.Enabled, rule.Recipients });
         }
 
-        internal async Task<IResult> SendTestAlertAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, AlertService alerts, AlertTestRequest req)
+        internal static async Task<IResult> SendTestAlertAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, AlertService alerts, AlertTestRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -184,9 +182,9 @@ public partial class Program
                 : Results.Problem(error ?? "Failed to send the test email.", statusCode: 400);
         }
 
-        internal async Task<IResult> IssueOfflineLeaseAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, ActivationService svc, string id, OfflineLeaseRequest req)
+        internal static async Task<IResult> RefreshOfflineLeaseAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, ActivationService svc, string id, OfflineLeaseRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Manage, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null)
             {
                 return denied;
@@ -228,7 +226,7 @@ public partial class Program
             }
             // The signing key is looked up only after the seat is taken. If it is empty, the call
             // fails with 503 but the activation made above remains.
-            var signingKey = await coi(lic.TenantId, lic.Product, db);
+            var signingKey = await ResolveSigningKeyAsync(lic.TenantId, lic.Product, db);
             if (string.IsNullOrEmpty(signingKey))
             {
                 return Results.Json(new { error = UiMessages.Get("err.tenantNotFoundGeneric") }, statusCode: 503);
@@ -255,9 +253,9 @@ public partial class Program
             return Results.Ok(new { machineId = req.MachineId, days = ttlDays, document = lease.ToJson() });
         }
 
-        internal async Task<IResult> DeactivateMachineAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, ActivationService svc, string id, DeactivateMachineRequest req)
+        internal static async Task<IResult> DeactivateMachineAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, ActivationService svc, string id, DeactivateMachineRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Manage, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null)
             {
                 return denied;
@@ -278,9 +276,9 @@ public partial class Program
             return Results.Ok(new { status, licenseId = id, machineId = req.MachineId });
         }
 
-        internal async Task<IResult> CreateUpgradeCheckoutAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, UpgradeCheckoutRequest req)
+        internal static async Task<IResult> CreateCheckoutAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, UpgradeCheckoutRequest req)
         {
-            var (denied, who) = await coj(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
             {
                 return denied;
@@ -377,5 +375,4 @@ public partial class Program
             }
             return Results.Ok(new { url });
         }
-    }
 }

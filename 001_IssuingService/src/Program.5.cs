@@ -18,32 +18,28 @@ using Microsoft.EntityFrameworkCore;
 public partial class Program
 {
     // Route handlers sharing the issuer's startup configuration (brand, signing material, trial settings).
-    private sealed partial class Endpoints
-    {
         // Dashboard shell: offers the instant trial only while no self-license exists and it is unused here.
-        internal async Task<IResult> DashboardAsync(SelfLicenseHolder self, InstantTrialService instantTrial, ValvoriaDbContext db)
+        internal static async Task<IResult> GetDashboardAsync(SelfLicenseHolder self, InstantTrialService instantTrial, ValvoriaDbContext db)
         {
             bool offerTrial = self.State.Status == SelfLicenseStatus.Missing && instantTrial.Enabled && !instantTrial.UsedOnThisMachine();
             bool needsSetup = !operatorMode && !await db.TeamMembers.IgnoreQueryFilters().AnyAsync();
             var html = DashboardPage.Render(brand, supabaseAuth, oauth.Has("google"), oauth.Has("github"), self.State, DateTime.UtcNow,
-                SetupState() with { NeedsSetup = needsSetup }, appVersion, updateCheckDisabled,
-                evalTelemetryEnabled && !outboundGate.IsBlocked && !HasValidSelfLicense(self.State), offerTrial);
+                SetupState() with { NeedsSetup = needsSetup }, appVersion);
             return Results.Content(html, "text/html");
         }
 
-        internal IResult RenderPlatform()
+        internal static IResult GetPlatformPage()
         {
             return Results.Content(PlatformPage.Render(brand, operatorMode, appVersion), "text/html");
         }
 
-        internal IResult BrandInfo()
+        internal static IResult GetBranding()
         {
             return Results.Ok(new { brand.Name, brand.Company, brand.LogoUrl, brand.Color, brand.SupportUrl });
         }
 
-        internal async Task<IResult> ActivateAsync(HttpContext ctx, ActivationService svc, AuditService audit, ValvoriaDbContext db, SelfLicenseHolder self)
+        internal static async Task<IResult> ActivateAsync(HttpContext ctx, ActivateRequest? req, ActivationService svc, AuditService audit, ValvoriaDbContext db, SelfLicenseHolder self)
         {
-            var req = await ReadActivateRequestAsync(ctx);
             if (req is null)
                 return Results.BadRequest(new { error = "Request body is not valid JSON." });
             if (string.IsNullOrWhiteSpace(req.Key) || string.IsNullOrWhiteSpace(req.MachineId))
@@ -54,21 +50,21 @@ public partial class Program
             if (outcome.NewActivation && outcome.License != null)
             {
                 await audit.RecordAsync(new Principal(outcome.License.TenantId, "self-service", req.MachineId, TeamRole.Viewer),
-                    "license.activate", outcome.License.Id, DescribeMachine(req.Os, req.Hostname, req.AppVersion), true);
+                    "license.activate", outcome.License.Id, DeviceSummary(req.Os, req.Hostname, req.AppVersion), true);
             }
 
             // Sign with the owning tenant's key; fall back to the issuer key when no license was resolved.
             var key = outcome.License != null
                 ? await ResolveSigningKeyAsync(outcome.License.TenantId, outcome.License.Product, db)
                 : signingKey;
-            var (coverageToken, coverage) = await ResolveCoverageAsync(outcome, req, self, db);
-            return ActivationResult(outcome, SignedBundle(outcome, req.MachineId, key), coverageToken, coverage);
+            var (coverageToken, coverage) = await IssueCoverageBlockAsync(req, outcome, db, self);
+            return ActivateOk(outcome, SignedBundle(outcome, req.MachineId, key), coverageToken, coverage);
         }
 
         // Self-hosted trial: one signed trial license per work email; a repeat request re-sends the existing one.
-        internal async Task<IResult> SelfTrialAsync(HttpContext ctx, SelfTrialRequest req, ValvoriaDbContext db, NotificationService notify)
+        internal static async Task<IResult> StartSelfTrialAsync(HttpContext ctx, SelfTrialRequest req, ValvoriaDbContext db, NotificationService notify)
         {
-            ApplyPublicHeaders(ctx);
+            AddPublicCors(ctx);
             if (string.IsNullOrWhiteSpace(selfLicenseTenant) || string.IsNullOrWhiteSpace(selfTrialTier))
                 return Results.Json(new { error = "self-hosted trials are not enabled" }, statusCode: 503);
             if (string.IsNullOrWhiteSpace(req.Email))
@@ -78,7 +74,7 @@ public partial class Program
             if (email.Length < 3 || !email.Contains('@') || !email.Contains('.'))
                 return Results.BadRequest(new { error = "a valid email is required" });
             var domain = email.Substring(email.LastIndexOf('@') + 1);
-            if (FreeEmailDomains.Contains(domain))
+            if (freeEmailDomains.Contains(domain))
                 return Results.BadRequest(new { error = "please use your work email — personal email providers aren't accepted for trials" });
 
             var tierRow = await db.ProductTiers.IgnoreQueryFilters()
@@ -199,7 +195,7 @@ public partial class Program
             });
         }
 
-        internal async Task<IResult> ValidateAsync(HttpContext ctx, ActivationService svc, ValvoriaDbContext db, SelfLicenseHolder self)
+        internal static async Task<IResult> ValidateLicenseAsync(HttpContext ctx, ActivationService svc, ValvoriaDbContext db, SelfLicenseHolder self)
         {
             var req = await ReadActivateRequestAsync(ctx);
             if (req is null)
@@ -212,12 +208,12 @@ public partial class Program
             var key = outcome.License != null
                 ? await ResolveSigningKeyAsync(outcome.License.TenantId, outcome.License.Product, db)
                 : signingKey;
-            var (coverageToken, coverage) = await ResolveCoverageAsync(outcome, req, self, db);
-            return ActivationResult(outcome, SignedBundle(outcome, req.MachineId, key), coverageToken, coverage);
+            var (coverageToken, coverage) = await IssueCoverageBlockAsync(req, outcome, db, self);
+            return ActivateOk(outcome, SignedBundle(outcome, req.MachineId, key), coverageToken, coverage);
         }
 
         // Fulfillment webhook: body must carry a valid X-Valvoria-Signature for the shared secret.
-        internal async Task<IResult> FulfillWebhookAsync(HttpContext ctx, FulfillmentService svc)
+        internal static async Task<IResult> FulfillWebhookAsync(HttpContext ctx, FulfillmentService svc)
         {
             if (string.IsNullOrEmpty(webhookSecret))
                 return Results.Problem(UiMessages.Get("err.webhookDisabled"), statusCode: 503);
@@ -245,9 +241,9 @@ public partial class Program
             return Results.Ok(new { status = result.Status, licenseId = result.License?.Id, product = result.License?.Product });
         }
 
-        internal async Task<IResult> RotateOwnWebhookSecretAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db)
+        internal static async Task<IResult> RotateOwnWebhookSecretAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db)
         {
-            var (denied, who) = await AuthorizeAsync(ctx, Capability.Own, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
             if (denied != null)
                 return denied;
 
@@ -261,9 +257,9 @@ public partial class Program
             return Results.Ok(new { webhookSecret = t.WebhookSecret, fulfillPath = "/webhooks/fulfill/" + t.Slug });
         }
 
-        internal async Task<IResult> SetEventWebhookAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, SetEventWebhookRequest req)
+        internal static async Task<IResult> SetEventWebhookAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, SetEventWebhookRequest req)
         {
-            var (denied, who) = await AuthorizeAsync(ctx, Capability.Manage, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null)
                 return denied;
 
@@ -288,9 +284,9 @@ public partial class Program
             return Results.Ok(new { url = t.EventWebhookUrl, secret = t.EventWebhookSecret });
         }
 
-        internal async Task<IResult> GetEventWebhookAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
+        internal static async Task<IResult> GetEventWebhookAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
         {
-            var (denied, who) = await AuthorizeAsync(ctx, Capability.Read, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (denied != null)
                 return denied;
 
@@ -306,9 +302,9 @@ public partial class Program
             });
         }
 
-        internal async Task<IResult> DisableEventWebhookAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db)
+        internal static async Task<IResult> ClearEventWebhookAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db)
         {
-            var (denied, who) = await AuthorizeAsync(ctx, Capability.Manage, team, db);
+            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null)
                 return denied;
 
@@ -323,7 +319,7 @@ public partial class Program
         }
 
         // Operator-only: rotate a given tenant's fulfillment webhook secret.
-        internal async Task<IResult> RotateTenantWebhookSecretAsync(HttpContext ctx, ValvoriaDbContext db, string id)
+        internal static async Task<IResult> RotateTenantWebhookSecretAsync(HttpContext ctx, ValvoriaDbContext db, string id)
         {
             var denied = RequireOperator(ctx);
             if (denied != null)
@@ -339,7 +335,7 @@ public partial class Program
         }
 
         // Operator-only: import a tenant's PKCS#8 signing key, or generate a new one when none is supplied.
-        internal async Task<IResult> ImportSigningKeyAsync(HttpContext ctx, ValvoriaDbContext db, string id, ImportSigningKeyRequest req)
+        internal static async Task<IResult> ImportSigningKeyAsync(HttpContext ctx, ValvoriaDbContext db, string id, ImportSigningKeyRequest req)
         {
             var denied = RequireOperator(ctx);
             if (denied != null)
@@ -373,5 +369,41 @@ public partial class Program
             await db.SaveChangesAsync();
             return Results.Ok(new { tenantId = t.Id, publicKey = pub });
         }
-    }
+
+        static async Task<ActivateRequest?> ReadActivateRequestAsync(HttpContext ctx)
+        {
+            try { return await ctx.Request.ReadFromJsonAsync<ActivateRequest>(); }
+            catch { return null; }
+        }
+
+        // Signed lease for a successful activation; null when the activation failed or no signing key is available.
+        static string? SignedBundle(ActivationOutcome o, string machineId, string? tenantSigningKey)
+        {
+            if (o.Status != "ok" || string.IsNullOrEmpty(tenantSigningKey) || o.License is null) return null;
+            var lic = o.License;
+            Dictionary<string, string>? entitlements = null;
+            if (!string.IsNullOrEmpty(lic.EntitlementsJson))
+            {
+                try { entitlements = JsonSerializer.Deserialize<Dictionary<string, string>>(lic.EntitlementsJson); }
+                catch { /* malformed entitlements are left out of the lease */ }
+            }
+            var lease = LeaseSigner.Issue(lic.Id, machineId, lic.Product, lic.Licensee, lic.Tier,
+                lic.ExpiryUtc?.ToUniversalTime().ToString("O"), leaseTtlDays, tenantSigningKey, DateTime.UtcNow, entitlements, lic.Trial);
+            return lease.ToJson();
+        }
+
+        // Sign-in methods the dashboard shell offers: only configured providers get a button.
+        static UiAuthMethods SetupState()
+        {
+            var supabase = supabaseAuth.Enabled && !string.IsNullOrEmpty(supabaseAuth.AnonKey);
+            var google = oauth.Has("google");
+            var github = oauth.Has("github");
+            // In operator mode the password form is shown only when no external provider is configured.
+            return new(Password: !operatorMode || (!supabase && !google && !github),
+                Supabase: supabase,
+                Google: google,
+                GitHub: github,
+                Sso: sso.Enabled,
+                SelfSignup: !string.IsNullOrEmpty(selfSignupPlan) && supabase);
+        }
 }

@@ -14,12 +14,10 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private sealed partial class EndpointHandlers
-    {
         // --- Plans (marketplace) ----------------------------------------------------
-        internal async Task<IResult> UpsertPlanAsync(HttpContext ctx, ValvoriaDbContext db, string key, UpsertPlanRequest req)
+        internal static async Task<IResult> UpsertPlanAsync(HttpContext ctx, ValvoriaDbContext db, string key, UpsertPlanRequest req)
         {
-            if (RequireAdmin(ctx) is { } denied) return denied;
+            if (RequireOperator(ctx) is { } denied) return denied;
             key = key.Trim().ToLowerInvariant();
             if (string.IsNullOrWhiteSpace(key))
                 return Results.BadRequest(new { error = UiMessages.Get("err.nameSlugRequired") });
@@ -54,18 +52,18 @@ public partial class Program
             plan.UpdatedAt = DateTime.UtcNow;
             if (created) db.Plans.Add(plan);
             await db.SaveChangesAsync();
-            return Results.Ok(ToPlanView(plan, true));
+            return Results.Ok(PlanCardRow(plan, true));
         }
 
         // --- Self-licenses ----------------------------------------------------------
-        internal async Task<IResult> IssueSelfLicenseAsync(HttpContext ctx, ValvoriaDbContext db, IssueSelfLicenseRequest req)
+        internal static async Task<IResult> IssueSelfLicenseAsync(HttpContext ctx, ValvoriaDbContext db, IssueSelfLicenseRequest req)
         {
-            if (RequireAdmin(ctx) is { } denied) return denied;
+            if (RequireOperator(ctx) is { } denied) return denied;
             if (string.IsNullOrWhiteSpace(selfLicenseTenant))
                 return Results.Problem("Self-license issuing is not configured (VALVORIA_SELF_LICENSE_TENANT unset).", statusCode: 503);
             if (string.IsNullOrWhiteSpace(req.Licensee))
                 return Results.BadRequest(new { error = "licensee is required." });
-            var signingKey = await LoadSigningKeyAsync(selfLicenseTenant, selfLicenseProduct, db);
+            var signingKey = await ResolveSigningKeyAsync(selfLicenseTenant, selfLicenseProduct, db);
             if (string.IsNullOrEmpty(signingKey))
                 return Results.Problem($"Issuing tenant '{selfLicenseTenant}' has no signing key configured.", statusCode: 503);
 
@@ -154,9 +152,9 @@ public partial class Program
             });
         }
 
-        internal async Task<IResult> ListSelfLicensesAsync(HttpContext ctx, ValvoriaDbContext db, int? limit)
+        internal static async Task<IResult> ListSelfLicensesAsync(HttpContext ctx, ValvoriaDbContext db, int? limit)
         {
-            if (RequireAdmin(ctx) is { } denied) return denied;
+            if (RequireOperator(ctx) is { } denied) return denied;
             var take = limit is int requested && requested > 0 ? Math.Min(requested, 1000) : 100;
             var rows = await db.SelfLicenseRecords
                 .OrderByDescending(r => r.IssuedUtc)
@@ -183,7 +181,7 @@ public partial class Program
         // --- Customer portal --------------------------------------------------------
         // The portal token arrives as ?token= or X-Portal-Token; a valid token
         // scopes the context to the token's tenant and yields the customer email.
-        internal (bool Ok, string Email) AuthenticatePortal(HttpContext ctx, ValvoriaDbContext db)
+        internal static (bool Ok, string Email) AuthenticatePortal(HttpContext ctx, ValvoriaDbContext db)
         {
             var token = ctx.Request.Query["token"].ToString();
             if (string.IsNullOrEmpty(token))
@@ -196,7 +194,7 @@ public partial class Program
         }
 
         // Always answers 202 so the endpoint does not reveal which emails hold licenses.
-        internal async Task<IResult> RequestPortalLinkAsync(HttpContext ctx, ValvoriaDbContext db, NotificationService notify, PortalRequest req)
+        internal static async Task<IResult> RequestPortalLinkAsync(HttpContext ctx, ValvoriaDbContext db, NotificationService notify, PortalRequest req)
         {
             if (string.IsNullOrEmpty(portalSecret))
                 return Results.Problem(UiMessages.Get("err.portalDisabled"), statusCode: 503);
@@ -216,7 +214,7 @@ public partial class Program
             return Results.Accepted();
         }
 
-        internal async Task<IResult> GetPortalLicenseAsync(HttpContext ctx, ValvoriaDbContext db, string id)
+        internal static async Task<IResult> GetPortalLicenseKeyAsync(HttpContext ctx, ValvoriaDbContext db, string id)
         {
             var (ok, email) = AuthenticatePortal(ctx, db);
             if (!ok) return Results.Unauthorized();
@@ -226,7 +224,7 @@ public partial class Program
                 : Results.Ok(new { id = license.Id, product = license.Product });
         }
 
-        internal async Task<IResult> GetPortalCoverageAsync(HttpContext ctx, ValvoriaDbContext db, string id)
+        internal static async Task<IResult> GetPortalLicenseCoverageAsync(HttpContext ctx, ValvoriaDbContext db, string id)
         {
             var (ok, email) = AuthenticatePortal(ctx, db);
             if (!ok) return Results.Unauthorized();
@@ -240,20 +238,20 @@ public partial class Program
             return Results.Ok(new PortalCoverageView(status, view.SupportUntilUtc?.ToString("O")));
         }
 
-        internal async Task<IResult> DownloadPortalLicenseAsync(HttpContext ctx, ValvoriaDbContext db, string id)
+        internal static async Task<IResult> GetPortalLicenseFileAsync(HttpContext ctx, ValvoriaDbContext db, string id)
         {
             var (ok, email) = AuthenticatePortal(ctx, db);
             if (!ok) return Results.Unauthorized();
             var license = await db.Licenses.FirstOrDefaultAsync(x => x.Id == id && x.ContactEmail == email);
             if (license is null) return Results.NotFound(new { error = "not_found" });
-            var signingKey = await LoadSigningKeyAsync(license.TenantId, license.Product, db);
+            var signingKey = await ResolveSigningKeyAsync(license.TenantId, license.Product, db);
             if (string.IsNullOrEmpty(signingKey))
                 return Results.Problem(UiMessages.Get("err.fileUnavailable"), statusCode: 503);
-            var signed = LicenseSigner.Sign(ToLicenseDocument(license), signingKey);
+            var signed = LicenseSigner.Sign(ToWireLicense(license), signingKey);
             return Results.Content(signed.ToJson(), "application/json");
         }
 
-        internal async Task<IResult> ListPortalCreditsAsync(HttpContext ctx, ValvoriaDbContext db, CreditService credits, string id)
+        internal static async Task<IResult> GetPortalLicenseCreditsAsync(HttpContext ctx, ValvoriaDbContext db, CreditService credits, string id)
         {
             var (ok, email) = AuthenticatePortal(ctx, db);
             if (!ok) return Results.Unauthorized();
@@ -282,7 +280,7 @@ public partial class Program
             return Results.Ok(new { licenseId = license.Id, pools = views });
         }
 
-        internal async Task<IResult> FreePortalSeatAsync(HttpContext ctx, ValvoriaDbContext db, string id, PortalFreeSeatRequest req, ActivationService svc)
+        internal static async Task<IResult> ClaimPortalFreeSeatAsync(HttpContext ctx, ValvoriaDbContext db, string id, PortalFreeSeatRequest req, ActivationService svc)
         {
             var (ok, email) = AuthenticatePortal(ctx, db);
             if (!ok) return Results.Unauthorized();
@@ -294,7 +292,6 @@ public partial class Program
             return Results.Ok(new { token, licenseId = id, machineId = req.MachineId });
         }
 
-        internal IResult RenderPortalPage(SelfLicenseHolder self) =>
+        internal static IResult GetPortalPage(SelfLicenseHolder self) =>
             Results.Content(PortalPage.Render(brand, self.State, DateTime.UtcNow), "text/html");
-    }
 }

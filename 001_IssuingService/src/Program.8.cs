@@ -12,11 +12,9 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private sealed partial class Endpoints
-    {
-        internal async Task<IResult> UpsertTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, UpsertProductTierRequest req)
+        internal static async Task<IResult> UpsertProductTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, UpsertProductTierRequest req)
         {
-            var (err, who) = await Br(ctx, Capability.Manage, team, db);
+            var (err, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (err != null) return err;
 
             if (string.IsNullOrWhiteSpace(req.Name)) return Results.BadRequest(new { error = UiMessages.Get("err.nameRequired") });
@@ -75,9 +73,9 @@ public partial class Program
             return Results.Ok(new { slug, name, seats = t.Seats, entitlements = req.Entitlements ?? new Dictionary<string, string>(), creditAllowance = allowance, creditUnit = unit, creditCadence = cadence, creditOveragePolicy = overage });
         }
 
-        internal async Task<IResult> RegisterReleaseAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, ReleaseRegisterRequest req)
+        internal static async Task<IResult> RegisterReleaseAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, ReleaseRegisterRequest req)
         {
-            var (err, who) = await Br(ctx, Capability.Manage, team, db);
+            var (err, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (err != null) return err;
 
             if (string.IsNullOrWhiteSpace(req.Version)) return Results.BadRequest(new { error = "version is required" });
@@ -86,9 +84,9 @@ public partial class Program
             if (!owned) return Results.NotFound(new { error = UiMessages.Get("err.productNotFound") });
 
             var version = req.Version.Trim();
-            var rel = Program.NormalizeDate(req.ReleaseDate) ?? DateTime.UtcNow;
+            var rel = ParseUtcOpt(req.ReleaseDate) ?? DateTime.UtcNow;
             // When neither date is given, both default to the same UtcNow value.
-            var ent = Program.NormalizeDate(req.EntitlementDate) ?? rel; // default = release date
+            var ent = ParseUtcOpt(req.EntitlementDate) ?? rel; // default = release date
             var channel = string.IsNullOrWhiteSpace(req.Channel) ? "stable" : req.Channel!.Trim().ToLowerInvariant();
 
             var r = await db.Releases.IgnoreQueryFilters()
@@ -102,9 +100,9 @@ public partial class Program
             return Results.Ok(new ReleaseView(slug, version, rel.ToString("yyyy-MM-dd"), ent.ToString("yyyy-MM-dd"), channel));
         }
 
-        internal async Task<IResult> ListReleasesAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug)
+        internal static async Task<IResult> ListReleasesAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug)
         {
-            var (err, who) = await Br(ctx, Capability.Read, team, db);
+            var (err, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (err != null) return err;
             slug = slug.Trim().ToLowerInvariant();
             var rows = await db.Releases.IgnoreQueryFilters()
@@ -113,9 +111,9 @@ public partial class Program
         }
 
         // Coverage readiness counts for a product.
-        internal async Task<IResult> CoverageReadinessAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug)
+        internal static async Task<IResult> GetCoverageReadinessAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug)
         {
-            var (err, who) = await Br(ctx, Capability.Read, team, db);
+            var (err, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (err != null) return err;
 
             slug = slug.Trim().ToLowerInvariant();
@@ -128,13 +126,13 @@ public partial class Program
         }
 
         // Coverage export: one signed block per active license.
-        internal async Task<IResult> ExportCoverageAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug, SelfLicenseHolder self)
+        internal static async Task<IResult> ExportCoverageAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug, SelfLicenseHolder self)
         {
-            var (err, who) = await Br(ctx, Capability.Read, team, db);
+            var (err, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (err != null) return err;
 
             slug = slug.Trim().ToLowerInvariant();
-            var signKey = await SigningKeyBase64Async(who!.TenantId, slug, db);
+            var signKey = await ResolveSigningKeyAsync(who!.TenantId, slug, db);
             // This check runs before any license is read, so a product without a key yields 503
             // even when it has no licenses.
             if (string.IsNullOrEmpty(signKey))
@@ -145,7 +143,7 @@ public partial class Program
             // matches as an empty key. Otherwise it comes from this service's own license.
             if (operatorMode)
             {
-                var plan = await Program.ResolvePlanAsync(who!.TenantId, db);
+                var plan = await TenantPlanAsync(who!.TenantId, db);
                 entitled = coverageEntitledPlans.Contains(plan?.Key ?? "");
             }
             else
@@ -170,76 +168,4 @@ public partial class Program
             }
             return Results.Ok(new CoverageExportView(slug, items.Count, items));
         }
-
-        internal async Task<IResult> DeleteTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, string name)
-        {
-            var (err, who) = await Br(ctx, Capability.Manage, team, db);
-            if (err != null) return err;
-
-            slug = slug.Trim().ToLowerInvariant();
-            name = name.Trim();
-            var t = await db.ProductTiers.IgnoreQueryFilters()
-                .FirstOrDefaultAsync(x => x.TenantId == who!.TenantId && x.Product == slug && x.Name == name);
-            if (t == null) return Results.NotFound(new { error = $"Tier '{name}' not found on product '{slug}'." });
-            db.ProductTiers.Remove(t);
-            await db.SaveChangesAsync();
-            await audit.RecordAsync(who!, "tier.delete", $"{slug}/{name}", null, true);
-            return Results.Ok(new { deleted = true, slug, name });
-        }
-
-        internal async Task<IResult> LicenseDetailAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, GeoIpService geo, string id)
-        {
-            var (err, who) = await Br(ctx, Capability.Read, team, db);
-            if (err != null) return err;
-
-            // The lookup is by id alone, with the context's query filters in force, unlike the
-            // handlers above.
-            var lic = await db.Licenses.FirstOrDefaultAsync(l => l.Id == id);
-            if (lic == null) return Results.NotFound(new { error = UiMessages.Format("err.licenseNotFound", id) });
-
-            var acts = await db.Activations
-                .Where(a => a.LicenseId == id)
-                .OrderByDescending(a => a.LastSeen)
-                .ToListAsync();
-
-            // Lazy-fill geo on first detail view; only rows that have an IP
-            // but no country are looked up, and changes are saved once.
-            if (geo.Enabled)
-            {
-                var dirty = false;
-                foreach (var a in acts)
-                {
-                    if (string.IsNullOrEmpty(a.Ip) || !string.IsNullOrEmpty(a.Country)) continue;
-                    var (country, city) = await geo.LookupAsync(a.Ip);
-                    // When both country and city come back null, nothing is stored, so that row is
-                    // looked up again on the next view.
-                    if (country != null || city != null)
-                    {
-                        a.Country = country; a.City = city;
-                        dirty = true;
-                    }
-                }
-                // A single save covers every filled row, and it runs only if at least one row
-                // changed.
-                if (dirty) await db.SaveChangesAsync();
-            }
-
-            // drift is the count of activation rows and is returned alongside the licensed seat
-            // count.
-            return Results.Ok(new
-            {
-                id, licensee = lic.Licensee, product = lic.Product,
-                seats = lic.Seats, drift = acts.Count,
-                activations = acts.Select(a => new
-                {
-                    fingerprint = a.MachineId, os = a.Os, hostname = a.Hostname,
-                    appVersion = a.AppVersion, ip = a.Ip,
-                    country = a.Country, city = a.City,
-                    offline = a.Offline,
-                    firstSeen = a.FirstSeen.ToString("O"), lastSeen = a.LastSeen.ToString("O"),
-                    leaseExpiresUtc = a.LeaseExpiresUtc?.ToString("O"),
-                }),
-            });
-        }
-    }
 }

@@ -23,8 +23,8 @@ public sealed partial class ValvoriaClient
         var state = LocalLicenseState.Read(LocalStatePath);
         if (!state.Licenses.TryGetValue(id, out var entry) || string.IsNullOrEmpty(entry.CoverageBlock))
             return CoverageInfo.Unavailable;
-        var verify = CoverageBlock.Verify(entry.CoverageBlock!, TrustedCoverageKeys(), minSeq: entry.CoverageSeq,
-                                          expectLicenseId: info.LicenseId, expectProduct: _options.Product);
+        var verify = CoverageBlock.Verify(entry.CoverageBlock!, TrustedCoverageKeys(), highestSeenSeq: entry.CoverageSeq,
+                                          expectedLicenseId: info.LicenseId, expectedProduct: _options.Product);
         // minSeq rejects a block older than the last accepted one, so an older signed block can't
         // be swapped back in.
         if (!verify.Ok || verify.Content == null) return CoverageInfo.Unavailable; // tampering can't press Covered

@@ -45,7 +45,7 @@ public static class CoverageBlock
     public static CoverageVerifyResult Verify(
         string envelopeJson,
         IReadOnlyList<string> trustedSpkiBase64,
-        long? highestSeenSeq,
+        long? highestSeenSeq = null,
         string? expectedLicenseId = null,
         string? expectedProduct = null,
         int supportedVersion = CurrentVersion)

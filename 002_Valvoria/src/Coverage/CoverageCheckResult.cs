@@ -14,9 +14,9 @@ public sealed class CoverageCheckResult
     private CoverageCheckResult(CoverageCheckStatus status, NotCoveredReason reason, SemVer? newestCovered, bool refreshed)
     { Status = status; Reason = reason; NewestCovered = newestCovered; Refreshed = refreshed; }
 
-    public static CoverageCheckResult Covered(SemVer? newestCovered, bool refreshed)
+    public static CoverageCheckResult Covered(SemVer? newestCovered, bool refreshed = false)
         => new(CoverageCheckStatus.Covered, NotCoveredReason.None, newestCovered, refreshed);
-    public static CoverageCheckResult NotConfigured(bool refreshed)
+    public static CoverageCheckResult NotConfigured(bool refreshed = false)
         => new(CoverageCheckStatus.NotConfigured, NotCoveredReason.None, null, refreshed);
     public static CoverageCheckResult NotCovered(NotCoveredReason reason, SemVer? newestCovered, bool refreshed)
         => new(CoverageCheckStatus.NotCovered, reason, newestCovered, refreshed);

@@ -62,4 +62,5 @@ public enum GrantReason
     Fallback,
     Migration,
     Legacy,
+    Other,
 }

@@ -2,8 +2,6 @@ using System.Text.Json;
 
 namespace Valvoria.IssuingService;
 
-public sealed record UiAuthMethods(bool Password, bool Supabase, bool Google, bool GitHub, bool Sso, bool SelfSignup);
-
 public static class DashboardPage
 {
     /// <summary>Tenant-facing self-serve SPA (/dashboard). Password sign-in is offered by default only

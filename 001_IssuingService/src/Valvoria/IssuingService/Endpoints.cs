@@ -5,7 +5,7 @@ using Valvoria.IssuingService.Data;
 using Valvoria.IssuingService.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using static Valvoria.IssuingService.HubAuth;
+using static Program;
 
 namespace Valvoria.IssuingService;
 
@@ -17,10 +17,10 @@ public sealed record TransferView(string Id, string LicenseId, string? FromLicen
 /// <summary>Admin endpoints for licenses, their coverage and the audit log.</summary>
 public static partial class Endpoints
 {
-    private static async Task<IResult> ListTransfers(HttpContext ctx, TeamService team, ValvoriaDbContext db,
+    internal static async Task<IResult> GetLicenseTransfersAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db,
         string id, TransferService svc)
     {
-        var (denied, _) = await RequireCap(ctx, Capability.Read, team, db);
+        var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied is not null) return denied;
         // Checking the license first means an unknown id gets a 404 instead of an empty history
         // list.
@@ -33,30 +33,30 @@ public static partial class Endpoints
     }
 
     /// <summary>The license's signed license file; 503 when no signing key is configured.</summary>
-    private static async Task<IResult> GetLicenseFile(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> GetLicenseFileAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Read, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied is not null) return denied;
         if (await db.Licenses.FirstOrDefaultAsync(x => x.Id == id) is not { } l)
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
         // The key is looked up by the license's own tenant, while the coverage export looks it up
         // by the caller's tenant.
-        var key = await SigningKeys.ActiveKeyJsonAsync(l.TenantId, l.Product, db);
+        var key = await ResolveSigningKeyAsync(l.TenantId, l.Product, db);
         if (string.IsNullOrEmpty(key))
             return Results.Problem(Resources.UiMessages.Get("err.fileUnavailable"), statusCode: 503);
         // The file is signed anew on every request and never stored. Only successful downloads are
         // audited.
-        var signed = Valvoria.Signing.LicenseSigner.Sign(ToLicenseSpec(l), key);
+        var signed = Valvoria.Signing.LicenseSigner.Sign(ToWireLicense(l), key);
         await audit.RecordAsync(who, "license.file", id, null, true);
         return Results.Content(signed.ToJson(), "application/json");
     }
 
     /// <summary>The license's coverage state.</summary>
-    private static async Task<IResult> GetCoverage(HttpContext ctx, TeamService team, ValvoriaDbContext db,
+    internal static async Task<IResult> GetCoverageAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db,
         string id)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Read, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied is not null) return denied;
         if (!await db.Licenses.AnyAsync(l => l.Id == id))
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
@@ -66,10 +66,10 @@ public static partial class Endpoints
     }
 
     /// <summary>Grant cover on a license.</summary>
-    private static async Task<IResult> AddCoverageGrant(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> GrantCoverageAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, CoverageGrantRequest req)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Manage, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied is not null) return denied;
         if (!await db.Licenses.AnyAsync(l => l.Id == id))
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
@@ -88,15 +88,15 @@ public static partial class Endpoints
         }
         catch (CoverageException ex)
         {
-            return MapCoverageError(ex);
+            return Problem(ex);
         }
     }
 
     /// <summary>Revoke a grant; the grant id must be a GUID.</summary>
-    private static async Task<IResult> RevokeCoverageGrant(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> RevokeCoverageAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, CoverageRevokeRequest req)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Manage, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied is not null) return denied;
         // The GUID is checked before the license lookup, so a malformed id gets a 400 even when
         // the license does not exist.
@@ -113,15 +113,15 @@ public static partial class Endpoints
         }
         catch (CoverageException ex)
         {
-            return MapCoverageError(ex);
+            return Problem(ex);
         }
     }
 
     /// <summary>Set the license's coverage mode.</summary>
-    private static async Task<IResult> SetCoverageMode(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> SetCoverageModeAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, CoverageModeRequest req)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Manage, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied is not null) return denied;
         // Any mode other than "unenforced" (ignoring case), including null or a misspelling,
         // selects Enforced rather than being rejected.
@@ -138,15 +138,15 @@ public static partial class Endpoints
         }
         catch (CoverageException ex)
         {
-            return MapCoverageError(ex);
+            return Problem(ex);
         }
     }
 
     /// <summary>Apply a preset; it is expanded into ordinary grants.</summary>
-    private static async Task<IResult> ApplyCoveragePreset(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> ApplyCoveragePresetAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, CoveragePresetRequest req)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Manage, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied is not null) return denied;
         // Matching ignores case. A numeric string that names no defined member can still parse,
         // and Expand is then the only check on it.
@@ -172,20 +172,20 @@ public static partial class Endpoints
         }
         catch (CoverageException ex)
         {
-            return MapCoverageError(ex);
+            return Problem(ex);
         }
     }
 
     /// <summary>Issue a signed coverage block for a license.</summary>
-    private static async Task<IResult> ExportCoverageBlock(HttpContext ctx, TeamService team, ValvoriaDbContext db,
+    internal static async Task<IResult> GetCoverageBlockAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db,
         string id)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Read, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied is not null) return denied;
         if (await db.Licenses.FirstOrDefaultAsync(l => l.Id == id) is not { } license)
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
         // A missing key gives a 503 rather than a 404, because the license itself exists.
-        var key = await SigningKeys.ActiveKeyJsonAsync(who.TenantId, license.Product, db);
+        var key = await ResolveSigningKeyAsync(who.TenantId, license.Product, db);
         if (string.IsNullOrEmpty(key))
             return Results.Json(new { message = "no signing key configured for this product" }, statusCode: 503);
         var svc = new CoverageService(db);
@@ -198,15 +198,15 @@ public static partial class Endpoints
         }
         catch (CoverageException ex)
         {
-            return MapCoverageError(ex);
+            return Problem(ex);
         }
     }
 
     /// <summary>Renew a license: new expiry or added months, and optionally a new seat count.</summary>
-    private static async Task<IResult> RenewLicense(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> RenewLicenseAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, RenewRequest req, CreditService credits)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Manage, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied is not null) return denied;
         if (await db.Licenses.FirstOrDefaultAsync(l => l.Id == id) is not { } license)
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
@@ -246,16 +246,16 @@ public static partial class Endpoints
         // see the updated expiry and seat count.
         await db.SaveChangesAsync();
         await audit.RecordAsync(who, "license.renew", id, detail, true);
-        await SettleCreditsAsync(license, credits, db, DateTime.UtcNow, true);
+        await ApplyTierAllowanceAsync(license, credits, db, DateTime.UtcNow, true);
         var activations = await db.Activations.CountAsync(a => a.LicenseId == id);
-        return Results.Ok(ToAdminView(license, activations));
+        return Results.Ok(LicenseAdminView(license, activations));
     }
 
     /// <summary>Free the seat a machine holds on a license.</summary>
-    private static async Task<IResult> FreeSeat(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> GrantFreeSeatAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, AdminFreeSeatRequest req, ActivationService svc)
     {
-        var (denied, who) = await RequireCap(ctx, Capability.Write, team, db);
+        var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Write, team, db);
         if (denied is not null) return denied;
         if (await db.Licenses.FirstOrDefaultAsync(l => l.Id == id) is not { } license)
             return Results.NotFound(new { message = Resources.UiMessages.Format("err.licenseNotFound", id) });
@@ -271,17 +271,17 @@ public static partial class Endpoints
     }
 
     /// <summary>Filtered, paged audit log.</summary>
-    private static async Task<IResult> ListAudit(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> GetAuditAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, int? limit, string? target, string? actor, string? action, string? q,
         string? from, string? to, int? offset)
     {
-        var (denied, _) = await RequireCap(ctx, Capability.Read, team, db);
+        var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied is not null) return denied;
         // A missing from or to is assumed to parse as no bound; only text that is present but
         // malformed gives a 400.
-        if (!TryParseTimestamp(from, out var fromUtc))
+        if (!TryParseOptionalUtc(from, out var fromUtc))
             return Results.BadRequest(new { message = "from is not a valid timestamp." });
-        if (!TryParseTimestamp(to, out var toUtc))
+        if (!TryParseOptionalUtc(to, out var toUtc))
             return Results.BadRequest(new { message = "to is not a valid timestamp." });
         // With no limit the page holds 200 rows, and with no offset it starts at 0. Both values
         // are passed on without a range check.

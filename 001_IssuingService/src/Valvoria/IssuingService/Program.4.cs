@@ -6,67 +6,14 @@ using Valvoria.IssuingService.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
-namespace Valvoria.IssuingService;
+using Valvoria.IssuingService;
 
 public partial class Program
 {
     // ---------------------------------------------------------------
     // Operator API — coverage export, tiers, activations, resellers, team.
     // ---------------------------------------------------------------
-    private sealed partial class AdminRoutes
-    {
-        internal async Task<IResult> ExportCoverageAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string slug, SelfLicenseHolder self)
-        {
-            var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
-            if (denied != null) return denied;
-
-            // Slugs are matched trimmed and lower-cased, so " Pro " and "pro" name the same
-            // product.
-            slug = slug.Trim().ToLowerInvariant();
-            var signKey = await ResolveSigningKeyAsync(who.TenantId, slug, db);
-            // A missing signing key stops the export with 503 before any block is issued.
-            if (string.IsNullOrEmpty(signKey))
-                return Results.Json(new { error = "no signing key configured for this product" }, statusCode: 503);
-
-            bool entitled;
-            // In operator mode entitlement comes from the tenant's plan; otherwise it comes from
-            // this installation's own licence feature "coverage".
-            if (operatorMode)
-            {
-                var plan = await Program.GetTenantPlanAsync(who.TenantId, db);
-                // A tenant with no plan is checked as the empty key, so it is entitled only if
-                // that key is in the entitled plan set.
-                entitled = coverageEntitledPlans.Contains(plan?.Key ?? "");
-            }
-            else
-            {
-                entitled = self.State.HasFeature("coverage");
-            }
-
-            var now = DateTime.UtcNow;
-            var cov = new CoverageService(db);
-            // Query filters are bypassed, so the tenant and product conditions here are what scope
-            // the export; revoked licences are left out.
-            var licenseIds = await db.Licenses
-                .IgnoreQueryFilters()
-                .Where(l => l.TenantId == who.TenantId && l.Product == slug && !l.Revoked)
-                .Select(l => l.Id)
-                .ToListAsync();
-
-            var items = new List<CoverageExportItem>(licenseIds.Count);
-            foreach (var licenseId in licenseIds)
-            {
-                // The block is issued even when the tenant is not entitled; the last argument
-                // passes the lack of entitlement to the coverage service instead of refusing the
-                // export.
-                var block = await cov.IssueBlockAsync(who.TenantId, licenseId, slug, signKey, now, !entitled);
-                items.Add(new CoverageExportItem(licenseId, block));
-            }
-
-            return Results.Ok(new CoverageExportView(slug, items.Count, items));
-        }
-
-        internal async Task<IResult> DeleteProductTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, string name)
+        internal static async Task<IResult> DeleteProductTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string slug, string name)
         {
             var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null) return denied;
@@ -86,7 +33,7 @@ public partial class Program
             return Results.Ok(new { deleted = true, product = slug, name });
         }
 
-        internal async Task<IResult> GetLicenseActivationsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, GeoIpService geo, string id)
+        internal static async Task<IResult> ListActivationsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, GeoIpService geo, string id)
         {
             var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (denied != null) return denied;
@@ -148,7 +95,7 @@ public partial class Program
             });
         }
 
-        internal async Task<IResult> UpsertTierTemplateAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, UpsertTierRequest req)
+        internal static async Task<IResult> UpsertTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, UpsertTierRequest req)
         {
             var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null) return denied;
@@ -185,7 +132,7 @@ public partial class Program
             return Results.Ok(new { name, entitlements = req.Entitlements ?? new Dictionary<string, string>() });
         }
 
-        internal async Task<IResult> ListTierTemplatesAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
+        internal static async Task<IResult> ListTiersAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
         {
             var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (denied != null) return denied;
@@ -202,7 +149,7 @@ public partial class Program
             }));
         }
 
-        internal async Task<IResult> DeleteTierTemplateAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string name)
+        internal static async Task<IResult> DeleteTierAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string name)
         {
             var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null) return denied;
@@ -222,7 +169,7 @@ public partial class Program
             return Results.Ok(new { deleted = true, name });
         }
 
-        internal async Task<IResult> CreateResellerAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, CreateResellerRequest req, ResellerService svc)
+        internal static async Task<IResult> CreateResellerAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, CreateResellerRequest req, ResellerService svc)
         {
             var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null) return denied;
@@ -237,7 +184,7 @@ public partial class Program
                 new CreateResellerResponse(reseller.Id, reseller.Name, reseller.SeatAllocation, reseller.Product, token));
         }
 
-        internal async Task<IResult> ListResellersAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, ResellerService svc)
+        internal static async Task<IResult> ListResellersAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, ResellerService svc)
         {
             var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (denied != null) return denied;
@@ -245,7 +192,7 @@ public partial class Program
             return Results.Ok(await svc.ListAsync());
         }
 
-        internal async Task<IResult> UpdateResellerAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string id, UpdateResellerRequest req, ResellerService svc)
+        internal static async Task<IResult> UpdateResellerAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, string id, UpdateResellerRequest req, ResellerService svc)
         {
             var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (denied != null) return denied;
@@ -260,7 +207,7 @@ public partial class Program
                 : Results.Ok(new { updated.Id, updated.Name, updated.SeatAllocation, updated.Enabled, updated.Product });
         }
 
-        internal async Task<IResult> CreateTeamMemberAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, NotificationService notify, CreateMemberRequest req)
+        internal static async Task<IResult> AddTeamMemberAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, NotificationService notify, CreateMemberRequest req)
         {
             // Creating members needs the Own capability, stricter than the Manage capability used
             // for tiers and resellers.
@@ -300,7 +247,7 @@ public partial class Program
                 new { created.Member.Id, created.Member.Name, created.Member.Role, created.Token, emailed });
         }
 
-        internal async Task<IResult> ListTeamMembersAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
+        internal static async Task<IResult> ListTeamAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db)
         {
             // Listing members also needs Own, not Read.
             var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Own, team, db);
@@ -308,5 +255,4 @@ public partial class Program
 
             return Results.Ok(await team.ListAsync());
         }
-    }
 }

@@ -13,16 +13,9 @@ using Valvoria.Coverage;
 using Valvoria.IssuingService;
 using Valvoria.IssuingService.Coverage;
 using Valvoria.IssuingService.Data;
-using Valvoria.IssuingService.Notifications;
 using Valvoria.IssuingService.Services;
-using Valvoria.IssuingService.Verify;
 using Valvoria.Licensing;
 using Npgsql;
-
-namespace Valvoria.IssuingService
-{
-    record ActivateResponse(string Status, int Seats, int Used, LicenseSummary? License, string? Lease, string? CoverageBlock = null, CoverageDecisionDto? Coverage = null);
-}
 
 public partial class Program
 {
@@ -238,12 +231,11 @@ public partial class Program
         try { return System.Text.Json.JsonSerializer.Deserialize<CoveragePolicyInput>(j); } catch { return null; }
     }
     internal static DateTime? ParseDate(string s) => DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var t) ? t : null;
-    internal static bool IsLiveLeaseOutcome(Valvoria.Coverage.CoverageStatus s) => s is Valvoria.Coverage.CoverageStatus.Active or Valvoria.Coverage.CoverageStatus.ExpiredInRenewalWindow;
 
     /// <summary>One administrative coverage grant extending support to <paramref name="supportUntil"/>.</summary>
     internal static CoverageService.GrantInput SupportGrantInput(DateTime? supportUntil) =>
         new(null, null, supportUntil is null ? null : new[] { new DateInterval(null, new CalendarDate(supportUntil.Value.Year, supportUntil.Value.Month, supportUntil.Value.Day)) },
-            null, GrantReason.Compensation, "backfill");
+            null, GrantReason.Migration, "backfill");
 
     internal static DateTime? ParseOptionalJsonDate(string? s) => DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var d) ? d : null;
     internal static async Task<bool> IsLastOwnerAsync(TeamMember m, ValvoriaDbContext db) =>

@@ -7,7 +7,7 @@ using Valvoria.IssuingService.Data;
 using Valvoria.IssuingService.Services;
 using Valvoria.Coverage;
 
-namespace Valvoria.IssuingService;
+using Valvoria.IssuingService;
 
 /// <summary>
 /// Issuer-side endpoints for coverage entitlements.
@@ -15,7 +15,7 @@ namespace Valvoria.IssuingService;
 public partial class Program
 {
     /// <summary>Counts how a version's coverage falls across the product's active licences.</summary>
-    private static async Task<IResult> CoverageReleasePreview(string slug, HttpContext ctx, TeamService team, ValvoriaDbContext db,
+    private static async Task<IResult> PreviewReleaseAsync(string slug, HttpContext ctx, TeamService team, ValvoriaDbContext db,
         string version, string? on, string? channel)
     {
         var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
@@ -42,8 +42,8 @@ public partial class Program
             var decision = CoverageEvaluator.Evaluate(set, v, date, channel);
             switch (decision.Status)
             {
-                case CoverageStatus.Entitled: entitled++; break;
-                case CoverageStatus.Forced: forced++; break;
+                case CoverageStatus.Covered: entitled++; break;
+                case CoverageStatus.NotConfigured: forced++; break;
                 // Any status other than Entitled or Forced lands here, so the three counts always
                 // add up to the licence total.
                 default: notEntitled++; break;
@@ -54,7 +54,7 @@ public partial class Program
 
     /// <summary>Previews the effect of a candidate grant on every licence of the product and,
     /// unless <c>dryRun</c>, appends it to each of them.</summary>
-    private static async Task<IResult> CoverageMigratePlan(string slug, CoverageGrantRequest req, HttpContext ctx,
+    private static async Task<IResult> MigrateCoverageAsync(string slug, CoverageGrantRequest req, HttpContext ctx,
         TeamService team, ValvoriaDbContext db, AuditService audit, string version, string? on, string? channel, bool dryRun)
     {
         var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
@@ -82,7 +82,7 @@ public partial class Program
             // The candidate is added to a copy of the grant list, so the licence's own set is not
             // touched by the preview.
             var after = IsEntitled(CoverageEvaluator.Evaluate(
-                new CoverageSet(CoverageMode.None, new List<Grant>(set.Grants) { candidate }, false), v, date, channel).Status);
+                new CoverageSet(CoverageMode.Enforced, new List<Grant>(set.Grants) { candidate }, false), v, date, channel).Status);
             if (before) entitledBefore++;
             if (after) entitledAfter++;
             // Only not-entitled to entitled changes are counted, so entitledAfter minus
@@ -105,4 +105,8 @@ public partial class Program
         // or not it was applied.
         return Results.Ok(new CoverageMigrateView(licenseIds.Count, entitledBefore, entitledAfter, gained, !dryRun));
     }
+
+    private static bool IsEntitled(CoverageStatus status) => status is CoverageStatus.Covered or CoverageStatus.NotConfigured;
+
+    private sealed record Err<T>(T error);
 }

@@ -5,10 +5,6 @@ public sealed record BulkSeatsRequest(SeatChange[] Items);
 
 public sealed record TransferRequest(string ToLicensee, string? Actor, string? Note);
 
-public sealed record TransferView(
-    string Id, string LicenseId, string FromLicensee, string ToLicensee,
-    string Actor, string Note, string At);
-
 /// <summary>
 /// Settings after Name default to null so callers may omit them; this record supplies no fallback
 /// of its own.
@@ -27,3 +23,8 @@ public sealed record CreatePoolRequest(
 public sealed record GrantCreditsRequest(
     long Amount, string? Source = null, string? Reason = null,
     string? IdempotencyKey = null, string? ExpiresUtc = null);
+
+/// <summary>Admin licence issue: Tier defaults to the product's first tier, ExpiryUtc null = perpetual.</summary>
+public sealed record CreateLicenseRequest(string Product, string Licensee, string? Tier = null, int Seats = 1,
+    string? ExpiryUtc = null, string? ContactEmail = null, string? Notes = null, string? OrderRef = null,
+    Dictionary<string, string>? Entitlements = null, bool Trial = false);

@@ -152,7 +152,7 @@ namespace Valvoria.IssuingService.Coverage
                 channel,
                 ParseReason(req.Reason),
                 string.IsNullOrWhiteSpace(req.SourceRef) ? null : req.SourceRef!.Trim(),
-                active: true);
+                recognised: true);
         }
     }
 }

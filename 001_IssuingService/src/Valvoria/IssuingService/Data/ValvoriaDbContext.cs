@@ -1,4 +1,3 @@
-using Valvoria.NET;
 using Microsoft.EntityFrameworkCore;
 
 namespace Valvoria.IssuingService.Data;

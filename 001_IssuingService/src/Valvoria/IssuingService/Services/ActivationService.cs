@@ -5,7 +5,7 @@ namespace Valvoria.IssuingService.Services;
 /// <summary>
 /// NewActivation stays false unless the caller passes true.
 /// </summary>
-public sealed record ActivationOutcome(string Status, int? Seats, int? Used, License License, bool NewActivation = false);
+public sealed record ActivationOutcome(string Status, int? Seats = null, int? Used = null, License? License = null, bool NewActivation = false);
 /// <summary>
 /// Every field defaults to null.
 /// </summary>

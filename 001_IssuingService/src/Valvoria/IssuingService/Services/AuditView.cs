@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Valvoria.IssuingService.ConcurrentData;
-using Valvoria.NET;
 using Microsoft.EntityFrameworkCore;
 
 namespace Valvoria.IssuingService.Services

@@ -60,7 +60,7 @@ public sealed partial class AuthService
             m.TotpSecret = Totp.NewSecret();
             m.MfaEnrolled = true;
             await _db.SaveChangesAsync().ConfigureAwait(false);
-            return new LoginChallenge(true, RequiresEnrollment: true, m.TotpSecret,
+            return new LoginChallenge(true, FirstEnrollment: true, m.TotpSecret,
                 Totp.ProvisioningUri(m.TotpSecret!, _issuerName, m.Email ?? m.Name));
         }
         return new LoginChallenge(true, false, null, null);
@@ -235,6 +235,30 @@ public sealed partial class AuthService
     private static readonly HttpClient _http = new();
     private static readonly object _jwksLock = new();
     private static DateTime _supabaseKeysAt = DateTime.MinValue;
+
+    /// <summary>
+    /// The project's JWKS (cached for an hour; the last good set is kept when a refresh fails) plus the
+    /// HS256 key from the JWT secret when one is configured. Null when neither gives a key.
+    /// </summary>
+    private async Task<IReadOnlyCollection<SecurityKey>?> SupabaseKeysAsync()
+    {
+        IReadOnlyCollection<SecurityKey>? jwks;
+        lock (_jwksLock) jwks = DateTime.UtcNow - _supabaseKeysAt < TimeSpan.FromHours(1) ? _supabaseKeys : null;
+        if (jwks is null)
+        {
+            try
+            {
+                var json = await _http.GetStringAsync(_supabase.JwksUri).ConfigureAwait(false);
+                jwks = new JsonWebKeySet(json).GetSigningKeys().ToList();
+                lock (_jwksLock) { _supabaseKeys = jwks; _supabaseKeysAt = DateTime.UtcNow; }
+            }
+            catch { lock (_jwksLock) jwks = _supabaseKeys; }
+        }
+        var keys = new List<SecurityKey>(jwks ?? []);
+        if (!string.IsNullOrEmpty(_supabase.JwtSecret))
+            keys.Add(new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(_supabase.JwtSecret)));
+        return keys.Count == 0 ? null : keys;
+    }
 
     /// <summary>Issue a (configurable-TTL) bearer token for a resolved member.</summary>
     public Task<string> IssueSessionAsync(TeamMember m, DateTime nowUtc, int ttlHours = 12)

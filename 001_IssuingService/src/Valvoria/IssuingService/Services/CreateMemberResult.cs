@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using Valvoria.IssuingService.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Valvoria.IssuingService.Services;

@@ -1,11 +1,5 @@
 namespace Valvoria.IssuingService.Services;
 
-/// <summary>A license the renewal scan evaluates. Trial licenses get no expiry warnings.</summary>
-public sealed record LicenseSnapshot(string Id, string ContactEmail, DateTime? ExpiryUtc, bool Revoked, int Seats, int Used, bool Trial = false);
-
-/// <summary>One warning the issuer should send for a license.</summary>
-public sealed record DueNotification(string LicenseId, string Kind, string ContactEmail, int? DaysRemaining);
-
 /// <summary>Pure, idempotent policy for "licenses about to expire". No network, no clock reads (nowUtc is a parameter)
 /// so it is unit-testable; the caller supplies the ledger of already-sent (licenseId, kind) pairs.</summary>
 public static class ExpiryScanner

@@ -3,11 +3,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvoria.IssuingService.Services;
 
-public record ExportedActivation(
-    string MachineId,
-    string FirstSeen,
-    string LastSeen);
-
 public record ExportedLicense(
     string Id,
     string Product,
@@ -57,7 +52,7 @@ public sealed class ExportService
         // Both counts are taken from the exported arrays, so they always match what the bundle
         // holds.
         return new ExportBundle(
-            ExportedAt: DateTime.UtcNow.ToString("O"),
+            ExportedAtUtc: DateTime.UtcNow.ToString("O"),
             LicenseCount: exported.Length,
             ActivationCount: exported.Sum(l => l.Activations.Length),
             Licenses: exported);

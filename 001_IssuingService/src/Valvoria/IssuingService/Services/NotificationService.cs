@@ -36,7 +36,7 @@ public sealed class NotificationService
     public Task SendMagicLinkAsync(string toEmail, string link) =>
         _email.SendAsync(new EmailMessage(toEmail,
             UiMessages.Format("email.magicSubject", _brand.Name),
-            UiMessages.Format("email.magicBody", _brand.Name, link) + Signature(), null, ReplyToAddress: ReplyToAddress));
+            UiMessages.Format("email.magicBody", _brand.Name, link) + Signature(), null, ReplyTo: ReplyToAddress));
 
     public Task SendTrialAsync(string toEmail, string productName, string productSlug, string key, string tier, int days, DateTime? expiresUtc,
         bool alreadyIssued = false)
@@ -328,7 +328,7 @@ $"""
         var acceptLink = string.IsNullOrEmpty(_publicUrl) ? "" : _publicUrl + "/dashboard";
         return _email.SendAsync(new EmailMessage(toEmail,
             UiMessages.Format("email.inviteSubject", workspaceName),
-            UiMessages.Format("email.inviteBody", workspaceName, role, acceptLink, toEmail, accessToken) + Signature(), null, ReplyToAddress: ReplyToAddress));
+            UiMessages.Format("email.inviteBody", workspaceName, role, acceptLink, toEmail, accessToken) + Signature(), null, ReplyTo: ReplyToAddress));
     }
 
     public Task SendExpiryWarningAsync(DueNotification n, string licensee, string product)
@@ -338,13 +338,13 @@ $"""
         var when = n.DaysLeft is int d ? (d <= 1 ? UiMessages.Get("email.whenLessDay") : UiMessages.Format("email.whenDays", d)) : UiMessages.Get("email.whenSoon");
         return _email.SendAsync(new EmailMessage(n.Email,
             UiMessages.Format("email.expirySubject", product, when),
-            UiMessages.Format("email.expiryBody", licensee, product, n.LicenseId, when) + Signature(), null, ReplyToAddress: ReplyToAddress));
+            UiMessages.Format("email.expiryBody", licensee, product, n.LicenseId, when) + Signature(), null, ReplyTo: ReplyToAddress));
     }
 
     public Task SendSeatLimitAsync(DueNotification n, string licensee, string product) =>
         _email.SendAsync(new EmailMessage(n.Email,
             UiMessages.Format("email.seatSubject", product),
-            UiMessages.Format("email.seatBody", licensee, product, n.LicenseId) + Signature(), null, ReplyToAddress: ReplyToAddress));
+            UiMessages.Format("email.seatBody", licensee, product, n.LicenseId) + Signature(), null, ReplyTo: ReplyToAddress));
 
     /// <summary>
     /// Plain text only, with no reply-to address. Each entry becomes one bullet line, and an empty

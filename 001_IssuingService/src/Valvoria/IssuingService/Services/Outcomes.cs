@@ -10,7 +10,7 @@ public sealed record ConsumeOutcome(
     long TotalCost,
     long Balance,
     bool Idempotent,
-    string Unit);
+    string? Unit = null);
 
 /// <summary>Result of a block issue.</summary>
 public sealed record BlockIssueOutcome(

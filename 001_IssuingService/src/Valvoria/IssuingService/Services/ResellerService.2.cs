@@ -176,7 +176,7 @@ public sealed class ResellerService
     }
 
     public Task<List<License>> ListLicensesAsync(string resellerId) =>
-        _db.Licenses.Where(l => l.ResellerId == resellerId).OrderByDescending(l => l.CreatedAt).ToListAsync();
+        _db.Licenses.Include(l => l.Activations).Where(l => l.ResellerId == resellerId).OrderByDescending(l => l.CreatedAt).ToListAsync();
 
     public async Task<string> RevokeAsync(Reseller reseller, string licenseId)
     {

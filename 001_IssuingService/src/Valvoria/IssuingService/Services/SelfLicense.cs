@@ -28,4 +28,6 @@ public enum SelfLicenseStatus
     Valid,
     /// <summary>The license verified but has expired.</summary>
     Expired,
+    /// <summary>The instance runs on its instant trial grant.</summary>
+    InstantTrial,
 }
