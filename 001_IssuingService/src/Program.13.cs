@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private static async Task<IResult> ListCreditBlocksAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string pool)
+    private static async Task<IResult> ListCreditBlocksAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, string? pool)
     {
         var (denied, _) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (denied != null)

@@ -204,7 +204,7 @@ public partial class Program
             sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<UsageTelemetryService>>(), sp.GetRequiredService<IHttpClientFactory>(),
             outboundGate, telemetryBuffer,
             () => { var s = sp.GetRequiredService<SelfLicenseHolder>().State; return (s.IsLicensed && !s.IsTrial, string.IsNullOrWhiteSpace(s.Edition) ? "unlicensed" : s.Edition); },
-            UsageTelemetryService.DefaultEndpoint, TimeSpan.FromHours(12)));
+            Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_URL") ?? UsageTelemetryService.DefaultEndpoint, TimeSpan.FromHours(12)));
         builder.Services.AddHttpClient("valvoria-update-check", c => c.Timeout = TimeSpan.FromSeconds(8))
             .AddHttpMessageHandler(() => new TraceContextHandler());
         builder.Services.AddSingleton<UpdateChecker>(sp => new UpdateChecker(
@@ -282,6 +282,28 @@ public partial class Program
         });
 
         var app = builder.Build();
+        // Safety net: a stray unhandled exception becomes an id-correlated 500, is logged, and raises a system error
+        // alert (suppressed for an hour) through a fresh scope, so the failed request's pending changes are not saved again.
+        // A malformed request (thrown only in Development) stays the framework's 400, as in Production.
+        app.Use(async (HttpContext context, Func<Task> next) =>
+        {
+            try { await next(); }
+            catch (Exception ex) when (ex is not BadHttpRequestException)
+            {
+                var errId = "ERR-" + Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
+                app.Logger.LogError(ex, "Unhandled error {ErrorId} on {Method} {Path}", errId, context.Request.Method, context.Request.Path);
+                using (var scope = app.Services.CreateScope())
+                    await scope.ServiceProvider.GetRequiredService<AlertService>().RaiseAsync("default", "system.error", $"[Valvoria] Server error {errId}",
+                        $"An unhandled error occurred on {context.Request.Method} {context.Request.Path}.\nError id: {errId}\n\n{ex.GetType().Name}: {ex.Message}", ex.GetType().Name, TimeSpan.FromHours(1));
+                if (!context.Response.HasStarted)
+                {
+                    context.Response.Clear();
+                    context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                    context.Response.Headers["X-Valvoria-Error-Id"] = errId;
+                    await context.Response.WriteAsJsonAsync(new { type = "about:blank", title = "Internal server error", status = 500, errorId = errId });
+                }
+            }
+        });
         MaintenanceGate gate = app.Services.GetRequiredService<MaintenanceGate>();
         app.Use(async (HttpContext context, Func<Task> next) =>
         {
@@ -518,6 +540,7 @@ public partial class Program
                 {
                     id = d.Id,
                     eventId = d.Id,
+                    type = WebhookDeliveryRunner.EventName(d.Type),
                     createdAt = d.At,
                     state = d.DeliveredUtc != null ? "delivered" : d.Attempts >= 6 ? "failed" : "pending",
                     attempts = d.Attempts,

@@ -341,7 +341,7 @@ public partial class Program
             };
             // The body and media type follow the JSON:API format that this checkout endpoint
             // expects.
-            using var msg = new HttpRequestMessage(HttpMethod.Post, "https://api.lemonsqueezy.com/v1/checkouts")
+            using var msg = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("VALVORIA_LS_API_URL") ?? "https://api.lemonsqueezy.com") + "/v1/checkouts")
             {
                 Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/vnd.api+json")
             };

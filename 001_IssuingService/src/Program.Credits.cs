@@ -255,10 +255,14 @@ public partial class Program
         });
     }
 
-    internal static async Task<IResult> IssueCreditBlockAsync(HttpContext ctx, TeamService team, AuditService audit, CreditService credits, ValvoriaDbContext db, string id, IssueBlockRequest req)
+    internal static async Task<IResult> IssueCreditBlockAsync(HttpContext ctx, TeamService team, AuditService audit, CreditService credits, ValvoriaDbContext db, string id, IssueBlockRequest req, SelfLicenseHolder self)
     {
         var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (denied != null) return denied;
+        // Air-gapped credit blocks are gated at the API by the running edition.
+        if (!self.State.HasFeature(ValvoriaFeatures.Apps))
+            return Results.Json(new {
+                message = "Air-gapped credit blocks are not included in this Valvoria edition. Upgrade to enable them." }, statusCode: 402);
         if (!Guid.TryParse(id, out var poolId))
             return Results.NotFound();
         if (req.Amount <= 0)

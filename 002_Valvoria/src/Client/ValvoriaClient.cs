@@ -312,15 +312,15 @@ public sealed partial class ValvoriaClient
         var build = BuildInfo; // { Version, EntitlementDate, Channel, RequireCoverage }
         var body = System.Text.Json.JsonSerializer.Serialize(new
         {
-            licenseKey,
-            machineFingerprint,
+            key = licenseKey,
+            machineId = machineFingerprint,
             product = _options.Product,
             os,
-            machine,
+            hostname = machine,
             appVersion = appVer,
-            protocolVersion = 1,
+            coverageV = 1,
             coverageVersion = build.Version, // the ask; the server decides, no local parsing
-            coverageDate = build.EntitlementDate?.ToString()
+            coverageOn = build.EntitlementDate?.ToString()
         });
 
         // A caller-supplied handler is not disposed with the client, so the caller keeps ownership
@@ -412,7 +412,7 @@ public sealed partial class ValvoriaClient
         if (string.IsNullOrWhiteSpace(licenseKey)) throw new ArgumentException("License key is required.", nameof(licenseKey));
 
         var fingerprint = MachineFingerprint.Current(_options.MachineComponents).ToBoundString();
-        var body = System.Text.Json.JsonSerializer.Serialize(new { licenseKey, machineFingerprint = fingerprint, product = _options.Product });
+        var body = System.Text.Json.JsonSerializer.Serialize(new { key = licenseKey, machineId = fingerprint, product = _options.Product });
 
         var http = _options.HttpMessageHandler != null ? new HttpClient(_options.HttpMessageHandler, false) : new HttpClient();
         try
@@ -455,7 +455,7 @@ public sealed partial class ValvoriaClient
         // empty values.
         var body = System.Text.Json.JsonSerializer.Serialize(new
         {
-            licenseKey, product = _options.Product, action, quantity, idempotencyKey, dryRun
+            key = licenseKey, product = _options.Product, action, quantity, idempotencyKey, dryRun
         });
         var http = _options.HttpMessageHandler != null ? new HttpClient(_options.HttpMessageHandler, false) : new HttpClient();
         try
@@ -484,7 +484,7 @@ public sealed partial class ValvoriaClient
             throw new InvalidOperationException("ValvoriaOptions.ServiceUrl is required for online activation.");
         if (string.IsNullOrWhiteSpace(licenseKey)) throw new ArgumentException("License key is required.", nameof(licenseKey));
 
-        var body = System.Text.Json.JsonSerializer.Serialize(new { licenseKey, product = _options.Product, pool });
+        var body = System.Text.Json.JsonSerializer.Serialize(new { key = licenseKey, product = _options.Product, pool });
         var http = _options.HttpMessageHandler != null ? new HttpClient(_options.HttpMessageHandler, false) : new HttpClient();
         try
         {

@@ -32,6 +32,7 @@ public sealed class ServiceFactory : WebApplicationFactory<Program>
             ["VALVORIA_KEK"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
             ["VALVORIA_CONFIG_FILE"] = Path.Combine(dir, "config.json"),
             ["VALVORIA_INSTANT_TRIAL_FILE"] = Path.Combine(dir, "trial.json"),
+            ["VALVORIA_INSTANT_TRIAL_MIRROR"] = Path.Combine(dir, "trial-mirror.json"),
             ["VALVORIA_TELEMETRY_DIR"] = dir,
             ["VALVORIA_NO_TELEMETRY"] = "1",
             ["VALVORIA_NO_UPDATE_CHECK"] = "1",

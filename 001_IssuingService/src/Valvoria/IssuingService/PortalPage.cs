@@ -24,6 +24,7 @@ public static class PortalPage
         {
             ["selfLicense"] = UiShell.SelfLicense(license, nowUtc ?? DateTime.UtcNow),
         };
-        return UiShell.Render("portal", "portal.js", brand, UiMessages.Get("portal.yourLicenses"), page);
+        return UiShell.Render("portal", "portal.js", brand, UiMessages.Get("portal.yourLicenses"), page,
+            SelfLicenseBanner.Html(license, nowUtc ?? DateTime.UtcNow), SelfLicenseBanner.CommunityFooterHtml(license));
     }
 }

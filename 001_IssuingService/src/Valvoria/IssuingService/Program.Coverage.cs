@@ -55,7 +55,7 @@ public partial class Program
     /// <summary>Previews the effect of a candidate grant on every licence of the product and,
     /// unless <c>dryRun</c>, appends it to each of them.</summary>
     private static async Task<IResult> MigrateCoverageAsync(string slug, CoverageGrantRequest req, HttpContext ctx,
-        TeamService team, ValvoriaDbContext db, AuditService audit, string version, string? on, string? channel, bool dryRun)
+        TeamService team, ValvoriaDbContext db, AuditService audit, string? version, string? on, string? channel, bool dryRun)
     {
         var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
         if (deny is not null) return deny;

@@ -87,7 +87,7 @@ public static class SetupHost
             // case where the probe raised a warning.
             cfg.Db = db;
             cfg.Save();
-            return Results.Json(new { ok = true, message = probe.message, warn = probe.warn });
+            return Results.Json(new { ok = true, message = probe.message, warning = probe.warn });
         });
 
         app.MapPost("/setup/quick-start", async (HttpContext ctx) =>

@@ -20,7 +20,7 @@ public sealed class CreditBlock
     /// <summary>Credits in the block.</summary>
     public long Amount { get; set; }
 
-    [Required, MaxLength(64)] public string? MachineId { get; set; }
+    [MaxLength(64)] public string? MachineId { get; set; }
 
     public DateTime IssuedUtc { get; set; } = DateTime.UtcNow;
 

@@ -21,7 +21,7 @@ public sealed class CreditLedgerEntry
     public long Delta { get; set; }
 
     /// <summary>Kind of movement.</summary>
-    [Required, MaxLength(32)] public string? Source { get; set; }
+    [MaxLength(32)] public string? Source { get; set; }
 
     /// <summary>
     /// Required with a 200-character cap; an empty string still satisfies the not-null column.

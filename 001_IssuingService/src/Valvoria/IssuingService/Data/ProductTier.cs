@@ -24,7 +24,7 @@ public sealed class ProductTier
     public int Seats { get; set; } = 1;
 
     /// <summary>Tier entitlements signed into the claims.</summary>
-    [Required, MaxLength(8000)] public string? EntitlementsJson { get; set; }
+    [MaxLength(8000)] public string? EntitlementsJson { get; set; }
 
     /// <summary>
     /// UTC creation time.

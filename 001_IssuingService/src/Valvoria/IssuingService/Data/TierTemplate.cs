@@ -14,5 +14,5 @@ public sealed class TierTemplate
     [Required, MaxLength(64)] public string Name { get; set; } = "";
 
     /// <summary>Entitlements JSON.</summary>
-    [Required, MaxLength(8000)] public string? EntitlementsJson { get; set; }
+    [MaxLength(8000)] public string? EntitlementsJson { get; set; }
 }

@@ -380,7 +380,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("MachineId")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -493,7 +492,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(32)");
 
                     b.Property<string>("Source")
-                        .IsRequired()
                         .HasMaxLength(64)
                         .HasColumnType("character varying(64)");
 
@@ -931,7 +929,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(32)");
 
                     b.Property<string>("EntitlementsJson")
-                        .IsRequired()
                         .HasMaxLength(8000)
                         .HasColumnType("character varying(8000)");
 
@@ -1218,7 +1215,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(64)");
 
                     b.Property<string>("EntitlementsJson")
-                        .IsRequired()
                         .HasMaxLength(8000)
                         .HasColumnType("character varying(8000)");
 

@@ -120,7 +120,7 @@ namespace Valvoria.IssuingService.Data.Migrations
                     TenantId = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
                     PoolId = table.Column<Guid>(type: "uuid", nullable: false),
                     Amount = table.Column<long>(type: "bigint", nullable: false),
-                    MachineId = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
+                    MachineId = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: true),
                     IssuedUtc = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     ExpiresUtc = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
                     ReconciledUtc = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
@@ -161,7 +161,7 @@ namespace Valvoria.IssuingService.Data.Migrations
                     TenantId = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
                     PoolId = table.Column<Guid>(type: "uuid", nullable: false),
                     Delta = table.Column<long>(type: "bigint", nullable: false),
-                    Source = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
+                    Source = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: true),
                     Reason = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: false),
                     IdempotencyKey = table.Column<string>(type: "character varying(128)", maxLength: 128, nullable: true),
                     LotId = table.Column<Guid>(type: "uuid", nullable: true),
@@ -280,7 +280,7 @@ namespace Valvoria.IssuingService.Data.Migrations
                     Product = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
                     Name = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
                     Seats = table.Column<int>(type: "integer", nullable: false),
-                    EntitlementsJson = table.Column<string>(type: "character varying(8000)", maxLength: 8000, nullable: false),
+                    EntitlementsJson = table.Column<string>(type: "character varying(8000)", maxLength: 8000, nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     CreditAllowance = table.Column<long>(type: "bigint", nullable: true),
                     CreditUnit = table.Column<string>(type: "character varying(32)", maxLength: 32, nullable: true),
@@ -401,7 +401,7 @@ namespace Valvoria.IssuingService.Data.Migrations
                 {
                     TenantId = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
                     Name = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
-                    EntitlementsJson = table.Column<string>(type: "character varying(8000)", maxLength: 8000, nullable: false)
+                    EntitlementsJson = table.Column<string>(type: "character varying(8000)", maxLength: 8000, nullable: true)
                 },
                 constraints: table =>
                 {

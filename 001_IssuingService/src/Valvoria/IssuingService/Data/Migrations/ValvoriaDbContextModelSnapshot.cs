@@ -377,7 +377,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("MachineId")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -490,7 +489,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(32)");
 
                     b.Property<string>("Source")
-                        .IsRequired()
                         .HasMaxLength(64)
                         .HasColumnType("character varying(64)");
 
@@ -932,7 +930,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(32)");
 
                     b.Property<string>("EntitlementsJson")
-                        .IsRequired()
                         .HasMaxLength(8000)
                         .HasColumnType("character varying(8000)");
 
@@ -1219,7 +1216,6 @@ namespace Valvoria.IssuingService.Data.Migrations
                         .HasColumnType("character varying(64)");
 
                     b.Property<string>("EntitlementsJson")
-                        .IsRequired()
                         .HasMaxLength(8000)
                         .HasColumnType("character varying(8000)");
 
