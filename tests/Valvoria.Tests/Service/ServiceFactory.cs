@@ -39,6 +39,9 @@ public sealed class ServiceFactory : WebApplicationFactory<Program>
             ["VALVORIA_GEOIP_URL"] = " ",
         };
         foreach (var (k, v) in env ?? new Dictionary<string, string?>()) settings[k] = v;
+        // Settings another test set must not leak into this boot.
+        foreach (var k in Environment.GetEnvironmentVariables().Keys.Cast<string>())
+            if (k.StartsWith("VALVORIA_") && k != "VALVORIA_TEST_DB" && !settings.ContainsKey(k)) Environment.SetEnvironmentVariable(k, null);
         foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
     }
 

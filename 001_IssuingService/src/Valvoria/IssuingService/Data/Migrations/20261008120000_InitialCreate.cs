@@ -1,12 +1,16 @@
-﻿using System;
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Valvoria.IssuingService.Data;
 
 #nullable disable
 
 namespace Valvoria.IssuingService.Data.Migrations
 {
     /// <inheritdoc />
-    public partial class InitialCreate : Migration
+    [DbContext(typeof(ValvoriaDbContext))]
+    [Migration("20261008120000_InitialCreate")]
+    public class InitialCreate : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
