@@ -24,7 +24,7 @@ public partial class Program
     {
         var denied = ValidateCronTrigger(ctx, "Notification trigger disabled: VALVORIA_CRON_SECRET is not configured.");
         if (denied is not null) return denied;
-        var sent = await runner.RunOnceAsync(DateTime.UtcNow, null);
+        var sent = await runner.RunOnceAsync(DateTime.UtcNow, vendorEmail);
         return Results.Ok(new { sent });
     }
 

@@ -69,8 +69,6 @@ public partial class Program
         return string.IsNullOrEmpty(tok) || !SecureEquals(tok, platformToken!) ? Results.Unauthorized() : null;
     }
 
-    static bool IsPlatform(HttpRequest request) => RequireOperator(request.HttpContext) is null;
-
     // Cron triggers accept the platform token in operator mode, otherwise the deployment-wide VALVORIA_CRON_SECRET.
     internal static IResult? ValidateCronTrigger(HttpContext ctx, string disabledMessage)
     {
