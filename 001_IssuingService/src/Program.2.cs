@@ -234,8 +234,8 @@ public partial class Program
 
         oauth = new OAuthOptions
         {
-            Google = LoadOAuthCredentials("VALVORIA_OAUTH_GOOGLE_CLIENT_ID", "VALVORIA_OAUTH_GOOGLE_CLIENT_SECRET"),
-            GitHub = LoadOAuthCredentials("VALVORIA_OAUTH_GITHUB_CLIENT_ID", "VALVORIA_OAUTH_GITHUB_CLIENT_SECRET"),
+            Google = BootstrapApp("VALVORIA_OAUTH_GOOGLE_CLIENT_ID", "VALVORIA_OAUTH_GOOGLE_CLIENT_SECRET"),
+            GitHub = BootstrapApp("VALVORIA_OAUTH_GITHUB_CLIENT_ID", "VALVORIA_OAUTH_GITHUB_CLIENT_SECRET"),
         };
         oauthBase = Environment.GetEnvironmentVariable("VALVORIA_OAUTH_BASE_URL");
 
@@ -353,28 +353,28 @@ public partial class Program
                                EventWebhooksEnabled = false, UsageHistoryRetentionDays = 30,
                                MaxCreditBlockAmount = 1000, CreditBlockSyncIntervalHours = 24,
                                Tagline = "Kick the tyres on a real product.", LimitLabel = "25 active devices",
-                               FeaturesJson = ToFeaturesJson(new[] { "25 active devices", "1 product", "Offline + online activation", "Node-locking & seats", "Entitlements & revocation", "All SDKs (.NET, Node, Python, Java)" }) },
+                               FeaturesJson = SqlJsonArray(new[] { "25 active devices", "1 product", "Offline + online activation", "Node-locking & seats", "Entitlements & revocation", "All SDKs (.NET, Node, Python, Java)" }) },
                     new Plan { Key = "starter", Name = "Starter", PriceMonthly = 49, PriceAnnual = 490, MaxActiveDevices = 500,
                                MaxProducts = 3, SelfServe = true, IsPublic = true, SortOrder = 2,
                                EventWebhooksEnabled = false, UsageHistoryRetentionDays = 90,
                                MaxCreditBlockAmount = 10000, CreditBlockSyncIntervalHours = 72,
                                Tagline = "For your first paying customers.", LimitLabel = "500 active devices",
-                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Free", "500 active devices", "3 products", "Self-service trials", "Customer self-service portal", "Merchant-of-Record checkout", "Email support" }) },
+                               FeaturesJson = SqlJsonArray(new[] { "Everything in Free", "500 active devices", "3 products", "Self-service trials", "Customer self-service portal", "Merchant-of-Record checkout", "Email support" }) },
                     new Plan { Key = "growth", Name = "Growth", PriceMonthly = 149, PriceAnnual = 1490, MaxActiveDevices = 3000, SelfServe = true, IsPublic = true, Highlight = true, SortOrder = 3,
                                EventWebhooksEnabled = true, UsageHistoryRetentionDays = 365,
                                MaxCreditBlockAmount = 100000, CreditBlockSyncIntervalHours = 168,
                                Tagline = "Scaling revenue, more control.", LimitLabel = "3,000 active devices",
-                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Starter", "3,000 active devices", "Unlimited products", "Usage-based credit metering", "Outbound webhooks", "Team roles (RBAC)" }) },
+                               FeaturesJson = SqlJsonArray(new[] { "Everything in Starter", "3,000 active devices", "Unlimited products", "Usage-based credit metering", "Outbound webhooks", "Team roles (RBAC)" }) },
                     new Plan { Key = "scale", Name = "Scale", PriceMonthly = 449, PriceAnnual = 4490, MaxActiveDevices = 15000, Sso = true, Sla = true, WhiteLabel = true, SelfServe = true, IsPublic = true, SortOrder = 4,
                                EventWebhooksEnabled = true, UsageHistoryRetentionDays = null,
                                MaxCreditBlockAmount = 1000000, CreditBlockSyncIntervalHours = 720,
                                Tagline = "High volume, enterprise controls.", LimitLabel = "15,000 active devices",
-                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Growth", "15,000 active devices", "SSO (SAML / OIDC)", "White-label portal", "Priority support" }) },
+                               FeaturesJson = SqlJsonArray(new[] { "Everything in Growth", "15,000 active devices", "SSO (SAML / OIDC)", "White-label portal", "Priority support" }) },
                     new Plan { Key = "enterprise", Name = "Enterprise", PriceMonthly = null, PriceAnnual = null, MaxActiveDevices = null, Sso = true, Sla = true, WhiteLabel = true, SelfServe = false, IsPublic = true, SortOrder = 5,
                                EventWebhooksEnabled = true, UsageHistoryRetentionDays = null,
                                MaxCreditBlockAmount = null, CreditBlockSyncIntervalHours = null,
                                Tagline = "Custom scale, SLA & deployment.", LimitLabel = "Unlimited devices",
-                               FeaturesJson = ToFeaturesJson(new[] { "Everything in Scale", "Unlimited active devices", "SLA & dedicated support", "Self-hosted & air-gapped option", "Custom contract & invoicing" }) });
+                               FeaturesJson = SqlJsonArray(new[] { "Everything in Scale", "Unlimited active devices", "SLA & dedicated support", "Self-hosted & air-gapped option", "Custom contract & invoicing" }) });
                 db.SaveChanges();
             }
 

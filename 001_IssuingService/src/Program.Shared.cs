@@ -113,10 +113,6 @@ public partial class Program
     // Rate-limit key: the connection address, already rewritten by UseForwardedHeaders for trusted hops.
     static string EffectiveIp(HttpContext ctx) => ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
 
-    static string ToFeaturesJson(string[] features) => SqlJsonArray(features);
-
-    static OAuthApp? LoadOAuthCredentials(string idEnv, string secretEnv) => BootstrapApp(idEnv, secretEnv);
-
     static void LogEmbeddedPostgres(string message, bool warn)
     {
         if (warn) Console.Error.WriteLine("[embedded-postgres] " + message);
