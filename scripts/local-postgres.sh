@@ -17,10 +17,14 @@ case "${1:-start}" in
       rm -rf "$PG_DIR"; mkdir -p "$PG_DIR"
       [ "$(id -u)" = 0 ] && chown postgres "$PG_DIR"
       as_pg "$PG_BIN/initdb" -D "$PG_DIR" -U postgres --auth=trust -E UTF8 >/dev/null
-      as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" -l "$PG_DIR/log" -w -o "-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null
+      # A port already taken on this machine moves the cluster to the next free one.
+      while (exec 3<>"/dev/tcp/127.0.0.1/$PGPORT") 2>/dev/null; do PGPORT=$((PGPORT + 1)); done
+      as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" -l "$PG_DIR/log" -w -o "-p $PGPORT -k /tmp -c listen_addresses=127.0.0.1" start >/dev/null \
+        || { cat "$PG_DIR/log" >&2; return 1 2>/dev/null || exit 1; }
       psql -h 127.0.0.1 -p "$PGPORT" -U postgres -qc "create role valvoria login createdb password 'valvoria'"
       psql -h 127.0.0.1 -p "$PGPORT" -U postgres -qc "create database valvoria owner valvoria"
     fi
+    PGPORT="$(sed -n 4p "$PG_DIR/postmaster.pid")"
     export PGPORT
     export VALVORIA_TEST_DB="Host=127.0.0.1;Port=$PGPORT;Database=valvoria;Username=valvoria;Password=valvoria"
     ;;
