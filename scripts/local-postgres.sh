@@ -9,7 +9,7 @@ PG_BIN="$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -1)"
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 case "${1:-start}" in
   start)
-    if [ -z "$PG_BIN" ]; then
+    if [ ! -x "$PG_BIN/initdb" ]; then   # the client package alone has no server
       apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql-15 >/dev/null
       PG_BIN=/usr/lib/postgresql/15/bin
     fi
