@@ -501,12 +501,12 @@ public partial class Program
             "mailinator.com","10minutemail.com","guerrillamail.com","yopmail.com","trashmail.com","getnada.com","temp-mail.org",
         };
 
-        app.MapMethods("/v1/trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapMethods("/v1/trial", new[] { "OPTIONS" }, (HttpContext ctx) => { AddPublicCors(ctx); return Results.Ok(); });
         app.MapPost("/v1/trial", RequestTrialAsync).RequireRateLimiting("client");
-        app.MapMethods("/v1/trial/resend", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapMethods("/v1/trial/resend", new[] { "OPTIONS" }, (HttpContext ctx) => { AddPublicCors(ctx); return Results.Ok(); });
         app.MapPost("/v1/trial/resend", ResendTrialAsync).RequireRateLimiting("trial-resend");
 
-        app.MapMethods("/v1/self-trial", new[] { "OPTIONS" }, (HttpContext _) => Results.Ok());
+        app.MapMethods("/v1/self-trial", new[] { "OPTIONS" }, (HttpContext ctx) => { AddPublicCors(ctx); return Results.Ok(); });
         app.MapPost("/v1/self-trial", StartSelfTrialAsync).RequireRateLimiting("client");
 
         app.MapPost("/v1/validate", ValidateLicenseAsync).RequireRateLimiting("client");

@@ -220,13 +220,16 @@ public partial class Program
         }
         else
         {
+            var tierName = string.IsNullOrWhiteSpace(product.TrialTier) ? "pro" : product.TrialTier;
             lic = new License
             {
                 Id = "LIC-" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(10)),
                 TenantId = product.TenantId,
                 Product = slug,
                 Licensee = string.IsNullOrWhiteSpace(req.Company) ? email : req.Company.Trim(),
-                Tier = string.IsNullOrWhiteSpace(product.TrialTier) ? "pro" : product.TrialTier,
+                Tier = tierName,
+                EntitlementsJson = (await db.ProductTiers.IgnoreQueryFilters().AsNoTracking()
+                    .FirstOrDefaultAsync(t => t.TenantId == product.TenantId && t.Product == slug && t.Name == tierName))?.EntitlementsJson,
                 Seats = product.TrialSeats > 0 ? product.TrialSeats : 1,
                 ExpiryUtc = DateTime.UtcNow.AddDays(product.TrialDays),
                 Trial = true,
@@ -262,8 +265,9 @@ public partial class Program
         });
     }
 
-    internal static async Task<IResult> ResendTrialAsync(TrialRequest req, ValvoriaDbContext db, NotificationService notify)
+    internal static async Task<IResult> ResendTrialAsync(HttpContext ctx, TrialRequest req, ValvoriaDbContext db, NotificationService notify)
     {
+        AddPublicCors(ctx);
         // Idempotent resend: NEVER mint a license (no key harvesting) — only re-email the tenant's
         // existing, non-revoked trial for this product+email, rate-limited.
         if (string.IsNullOrWhiteSpace(req.Product) || string.IsNullOrWhiteSpace(req.Email)) return Results.BadRequest(new { error = "product and email are required" });

@@ -81,6 +81,21 @@ public class AdminLicenseTests : IDisposable
     }
 
     [Fact]
+    public async Task ProductRevocationList_SignedByTheProductKey_SdkRefusesTheRevokedLicence()
+    {
+        using var f = new ServiceFactory(); // no platform key: only the product's own key signs
+        var c = f.Admin();
+        await Post(c, "/admin/products", new { name = "App", slug = "app" });
+        var pub = (await Post(c, "/admin/products/app/signing-key", null)).GetProperty("publicKey").GetString()!;
+        var id = (await Post(c, "/admin/licenses", new { product = "app", licensee = "Acme" })).GetProperty("id").GetString()!;
+        var file = (await Get(c, $"/admin/licenses/{id}/file")).GetRawText();
+        await Post(c, $"/admin/licenses/{id}/revoke", null);
+        var list = (await Get(c, "/admin/revocation-list?product=app")).GetRawText();
+        var sdk = Valvoria.Tests.Sdk.SdkKit.NewClient(o => { o.Product = "app"; o.PublicKeyBase64 = pub; o.LicenseString = file; o.RevocationListJson = list; });
+        Assert.Equal(LicenseStatus.Revoked, sdk.Validate().Status);
+    }
+
+    [Fact]
     public async Task Transfer_RecordsHistory_Renew_MovesExpiryAndSeats_BulkSeats()
     {
         using var f = Boot();

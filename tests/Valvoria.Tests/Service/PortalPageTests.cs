@@ -91,7 +91,7 @@ public class PortalPageTests
         var (app, log) = Boot();
         using var _a = app;
         var admin = Admin(app);
-        var id = await IssueAsync(admin, "alice@example.com");
+        var id = await IssueAsync(admin, "Alice@Example.com"); // stored lower-cased, as the portal looks it up
         var c = app.CreateClient();
         Assert.Equal(HttpStatusCode.Accepted, (await c.PostAsJsonAsync("/portal/request-link", new { email = " Alice@Example.com " })).StatusCode);
         var mail = Assert.Single(log.Lines, l => l.Contains("[email:not-sent] to=alice@example.com"));

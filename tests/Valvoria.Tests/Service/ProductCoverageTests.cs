@@ -80,6 +80,21 @@ public class ProductCoverageTests
     }
 
     [Fact]
+    public async Task Issue_TakesTierSeats_TemplateEntitlements_AndCoveragePolicyGrants()
+    {
+        using var f = new ServiceFactory();
+        var c = f.Admin();
+        await ProductAsync(c);
+        await Post(c, P + "/tiers", new { name = "platinum", seats = 4, entitlements = new { }, coveragePolicy = new { preset = "oneMajor", major = 2 } });
+        await Post(c, "/admin/tiers", new { name = "platinum", entitlements = new { collab = "true" } });
+        var lic = await Post(c, "/admin/licenses", new { product = "app", licensee = "Ada", tier = "platinum" });
+        Assert.Equal(("4", "true"), (S(lic, "seats"), S(lic.GetProperty("entitlements"), "collab")));
+        Assert.Equal("Covered/None", await Check(c, S(lic, "id"), "2.9.0", "2099-01-01"));
+        Assert.Equal("NotCovered/OutsideVersionRange", await Check(c, S(lic, "id"), "3.0.0", "2099-01-01"));
+        Assert.Equal("1", S(await Post(c, "/admin/licenses", new { product = "app", licensee = "Bo", tier = "platinum", seats = 1 }), "seats"));
+    }
+
+    [Fact]
     public async Task Grant_Check_Mode_Revoke()
     {
         using var f = new ServiceFactory();
@@ -188,10 +203,12 @@ public class ProductCoverageTests
         using var f = new ServiceFactory();
         var c = f.Admin();
         await ProductAsync(c);
-        await Post(c, P + "/tiers", new { name = "sub", entitlements = new { }, coveragePolicy = new { preset = "subscriptionWithFallback", periodMonths = 12 } });
+        await Post(c, P + "/tiers", new { name = "sub", entitlements = new { } });
         var a = await LicenseAsync(c, "2030-06-30");
         var old = await LicenseAsync(c, "2024-01-31");
         var young = await LicenseAsync(c, "2024-02-29");
+        // The policy comes after issue, so these licences hold no grants yet.
+        await Post(c, P + "/tiers", new { name = "sub", entitlements = new { }, coveragePolicy = new { preset = "subscriptionWithFallback", periodMonths = 12 } });
         await using (var db = new NpgsqlConnection(f.ConnectionString))
         {
             await db.OpenAsync(); // "old" ran four years, "young" two months

@@ -59,6 +59,14 @@ public sealed class TrialTests : IDisposable
         if (trialDays is int d) await Ok(admin.PostAsJsonAsync($"/admin/products/{slug}/trial", new { days = d, tier = "team", seats = 2 }));
     }
 
+    // A browser's preflight: answered with the public CORS headers.
+    static async Task Preflight(HttpClient c, string path)
+    {
+        var r = await c.SendAsync(new HttpRequestMessage(HttpMethod.Options, path));
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        Assert.Equal("*", Assert.Single(r.Headers.GetValues("Access-Control-Allow-Origin")));
+    }
+
     static async Task<(HttpStatusCode, string)> Post(HttpClient c, string path, object body)
     {
         var r = await c.PostAsJsonAsync(path, body);
@@ -70,8 +78,9 @@ public sealed class TrialTests : IDisposable
     {
         var (app, admin, mail) = Boot();
         await AddProduct(admin, "rocket", 14);
+        await Ok(admin.PostAsJsonAsync("/admin/products/rocket/tiers", new { name = "team", entitlements = new Dictionary<string, string> { ["collab"] = "true" } }));
         var anon = app.CreateClient();
-        Assert.Equal(HttpStatusCode.OK, (await anon.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/v1/trial"))).StatusCode);
+        await Preflight(anon, "/v1/trial");
 
         var r = await Ok(anon.PostAsJsonAsync("/v1/trial", new { product = "Rocket", email = "Ann.Lee@Corp.example", company = "Corp" }));
         Assert.True(r.GetProperty("created").GetBoolean());
@@ -82,6 +91,7 @@ public sealed class TrialTests : IDisposable
         var id = lic.GetProperty("licenseId").GetString()!;
         Assert.Equal("team", lic.GetProperty("tier").GetString());
         Assert.Equal(2, lic.GetProperty("seats").GetInt32());
+        Assert.Equal("true", (await Ok(admin.GetAsync("/admin/licenses/" + id))).GetProperty("entitlements").GetProperty("collab").GetString());
         Assert.InRange(DateTimeOffset.Parse(lic.GetProperty("expiryUtc").GetString()!).UtcDateTime, DateTime.UtcNow.AddDays(13.9), DateTime.UtcNow.AddDays(14));
         var m = Assert.Single(mail.Mails);
         Assert.Contains("to=ann.lee@corp.example", m);
@@ -107,7 +117,7 @@ public sealed class TrialTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, code);
         Assert.Contains("personal email providers", body);
         // Without the self-licence tenant and trial tier settings the hosted self-trial is off.
-        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/v1/self-trial"))).StatusCode);
+        await Preflight(c, "/v1/self-trial");
         Assert.Equal((HttpStatusCode.ServiceUnavailable, "{\"error\":\"self-hosted trials are not enabled\"}"), await Post(c, "/v1/self-trial", new { email = "a@corp.example", company = "Corp" }));
         Assert.Empty(mail.Mails);
     }
@@ -118,12 +128,13 @@ public sealed class TrialTests : IDisposable
         var (app, admin, mail) = Boot();
         await AddProduct(admin, "rocket", 7);
         var c = app.CreateClient();
-        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/v1/trial/resend"))).StatusCode);
+        await Preflight(c, "/v1/trial/resend");
         await Ok(c.PostAsJsonAsync("/v1/trial", new { product = "rocket", email = "bo@corp.example" }));
 
         // Unknown trial: the uniform reply, nothing sent and no licence minted.
         Assert.Equal((HttpStatusCode.OK, "{\"issued\":true,\"product\":\"rocket\"}"), await Post(c, "/v1/trial/resend", new { product = "rocket", email = "zed@corp.example" }));
-        await Ok(c.PostAsJsonAsync("/v1/trial/resend", new { product = "rocket", email = "BO@corp.example" }));
+        var resent = await c.PostAsJsonAsync("/v1/trial/resend", new { product = "rocket", email = "BO@corp.example" });
+        Assert.Equal("*", Assert.Single(resent.Headers.GetValues("Access-Control-Allow-Origin")));
         Assert.Equal(2, mail.Mails.Count);
         Assert.Contains("subject=Your Acme rocket trial key (already issued)", mail.Mails[1]);
         Assert.Single((await Ok(admin.GetAsync("/admin/licenses"))).GetProperty("licenses").EnumerateArray());

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Valvoria.Licensing;
 using Valvoria.IssuingService;
+using Valvoria.IssuingService.Coverage;
 using Valvoria.IssuingService.Data;
 using Valvoria.IssuingService.Resources;
 using Valvoria.IssuingService.Services;
@@ -59,18 +60,27 @@ public partial class Program
             var tier = string.IsNullOrWhiteSpace(req.Tier)
                 ? await tiers.OrderBy(t => t.CreatedAt).FirstOrDefaultAsync()
                 : await tiers.FirstOrDefaultAsync(t => t.Name == req.Tier.Trim());
+            // Seats come from the request, else the tier, else 1; a tier without entitlements falls
+            // back to the tier template of the same name.
+            var tierName = tier?.Name ?? req.Tier?.Trim() ?? "pro";
             var license = new License
             {
-                Id = id, TenantId = who!.TenantId, Product = product.Slug, Tier = tier?.Name ?? req.Tier?.Trim() ?? "pro", Seats = req.Seats, ExpiryUtc = expiry,
+                Id = id, TenantId = who!.TenantId, Product = product.Slug, Tier = tierName, Seats = req.Seats is > 0 ? req.Seats.Value : tier?.Seats is > 0 ? tier.Seats : 1, ExpiryUtc = expiry,
                 CreatedAt = now, Licensee = req.Licensee, Trial = req.Trial,
-                EntitlementsJson = req.Entitlements is { Count: > 0 } ? JsonSerializer.Serialize(req.Entitlements) : tier?.EntitlementsJson,
-                ContactEmail = string.IsNullOrWhiteSpace(req.ContactEmail) ? null : req.ContactEmail.Trim(),
+                EntitlementsJson = req.Entitlements is { Count: > 0 } ? JsonSerializer.Serialize(req.Entitlements) : tier?.EntitlementsJson
+                    ?? (await db.TierTemplates.AsNoTracking().FirstOrDefaultAsync(t => t.TenantId == who.TenantId && t.Name == tierName))?.EntitlementsJson,
+                ContactEmail = string.IsNullOrWhiteSpace(req.ContactEmail) ? null : req.ContactEmail.Trim().ToLowerInvariant(),
                 Notes = req.Notes,
                 OrderRef = req.OrderRef
             };
             db.Licenses.Add(license);
             await db.SaveChangesAsync();
             await ApplyTierAllowanceAsync(license, credits, db, now, false);
+            // The tier's coverage policy expands into grants; the licence is already issued.
+            if (!string.IsNullOrEmpty(tier?.CoveragePolicyJson) && JsonSerializer.Deserialize<CoveragePolicyInput>(tier.CoveragePolicyJson) is { } policy
+                && Enum.TryParse<CoveragePreset>(policy.Preset, true, out var preset))
+                foreach (var grant in CoveragePresets.Expand(new(preset, policy.Major, policy.PeriodMonths, policy.Channel), now))
+                    await new CoverageService(db).AppendGrantAsync(who.TenantId, license.Id, grant);
             await audit.RecordAsync(who!, "license.issue", license.Id, detail: license.Product + " / " + license.Tier);
             return Results.Ok(LicenseAdminView(license, 0));
         }
@@ -89,7 +99,7 @@ public partial class Program
         {
             var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
             if (deny is not null) return deny;
-            var revKey = await ResolveTenantSigningKeyAsync(who!.TenantId, db);
+            var revKey = await ResolveSigningKeyAsync(who!.TenantId, product, db);
             if (string.IsNullOrEmpty(revKey)) return Results.Problem(Valvoria.IssuingService.Resources.UiMessages.Get("err.revListUnavailable"), statusCode: 503);
             var q = db.Licenses.Where(l => l.Revoked);
             if (!string.IsNullOrEmpty(product)) q = q.Where(l => l.Product == product);

@@ -25,6 +25,6 @@ public sealed record GrantCreditsRequest(
     string? IdempotencyKey = null, string? ExpiresUtc = null);
 
 /// <summary>Admin licence issue: Tier defaults to the product's first tier, ExpiryUtc null = perpetual.</summary>
-public sealed record CreateLicenseRequest(string Product, string Licensee, string? Tier = null, int Seats = 1,
+public sealed record CreateLicenseRequest(string Product, string Licensee, string? Tier = null, int? Seats = null,
     string? ExpiryUtc = null, string? ContactEmail = null, string? Notes = null, string? OrderRef = null,
     Dictionary<string, string>? Entitlements = null, bool Trial = false);
