@@ -185,7 +185,8 @@ public partial class Program
         builder.Services.AddScoped<AlertService>();
         builder.Services.AddSingleton<NotificationService>(sp => new NotificationService(sp.GetRequiredService<IEmailSender>(), brand, publicUrl));
         builder.Services.AddScoped<NotificationRunner>(sp => new NotificationRunner(
-            sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), sp.GetRequiredService<ILogger<NotificationRunner>>()));
+            sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), vendorEmail,
+            sp.GetRequiredService<AlertService>(), sp.GetRequiredService<SelfLicenseHolder>(), sp.GetRequiredService<ILogger<NotificationRunner>>()));
         builder.Services.AddHostedService<ExpiryNotificationService>(sp => new ExpiryNotificationService(sp, sp.GetRequiredService<ILogger<ExpiryNotificationService>>()));
         builder.Services.AddHttpClient<WebhookDeliveryRunner>(client => client.Timeout = TimeSpan.FromSeconds(10));
         builder.Services.AddHostedService<WebhookDeliveryService>(sp => new WebhookDeliveryService(sp.GetRequiredService<IServiceScopeFactory>(), sp.GetRequiredService<ILogger<WebhookDeliveryService>>()));
@@ -454,10 +455,12 @@ public partial class Program
             "Valvoria is running on the BUILT-IN evaluation database (single machine, no backups, no HA). "
             + "For production, move to your own PostgreSQL: Settings -> Database -> Move to my own PostgreSQL.");
         app.MapGet("/health", GetHealth);
-        app.MapGet("/health/ready", async (ValvoriaDbContext db) =>
+        app.MapGet("/health/ready", async (ValvoriaDbContext db, AlertService alerts) =>
         {
-            try { return await db.Database.CanConnectAsync() ? Results.Ok(new { status = "ready" }) : Results.StatusCode(503); }
-            catch { return Results.StatusCode(503); }
+            try { if (await db.Database.CanConnectAsync()) return Results.Ok(new { status = "ready" }); }
+            catch { }
+            await RaiseDbErrorAsync(alerts);
+            return Results.StatusCode(503);
         });
         app.MapPost("/internal/notifications/run", RunNotificationsAsync);
         app.MapPost("/internal/webhooks/deliver", DeliverWebhooksAsync);

@@ -16,7 +16,7 @@ using Valvoria.IssuingService.Updates;
 public partial class Program
 {
     // Instance status: database, license phase, feature flags, alerting.
-    static async Task<IResult> GetSelfDiagnosticsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, SelfLicenseHolder self, SmtpOptions globalSmtp)
+    static async Task<IResult> GetSelfDiagnosticsAsync(HttpContext ctx, TeamService team, ValvoriaDbContext db, SelfLicenseHolder self, SmtpOptions globalSmtp, AlertService alerts)
     {
         var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Read, team, db);
         if (deny != null) return deny;
@@ -34,10 +34,17 @@ public partial class Program
             catch { }
         }
 
-        var tenantSmtp = await db.AlertSmtpConfigs.FirstOrDefaultAsync(c => c.TenantId == who!.TenantId);
-        var smtpConfigured = (tenantSmtp != null && tenantSmtp.Enabled && !string.IsNullOrWhiteSpace(tenantSmtp.Host)) || !string.IsNullOrWhiteSpace(globalSmtp.Host);
-        var rulesEnabled = await db.AlertRules.CountAsync(r => r.Enabled);
-        var errors24h = await db.AlertLogs.CountAsync(l => l.Event == "system.error" && l.SentUtc >= now.AddHours(-24));
+        // Without a database only the deployment's SMTP is known and nothing is counted.
+        var smtpConfigured = !string.IsNullOrWhiteSpace(globalSmtp.Host);
+        int rulesEnabled = 0, errors24h = 0;
+        if (dbOk)
+        {
+            var tenantSmtp = await db.AlertSmtpConfigs.FirstOrDefaultAsync(c => c.TenantId == who!.TenantId);
+            smtpConfigured |= tenantSmtp != null && tenantSmtp.Enabled && !string.IsNullOrWhiteSpace(tenantSmtp.Host);
+            rulesEnabled = await db.AlertRules.CountAsync(r => r.Enabled);
+            errors24h = await db.AlertLogs.CountAsync(l => l.Event == "system.error" && l.SentUtc >= now.AddHours(-24));
+        }
+        else await RaiseDbErrorAsync(alerts);
 
         DateTime? startedUtc = null;
         try { startedUtc = System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime(); }

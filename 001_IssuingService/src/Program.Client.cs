@@ -24,7 +24,7 @@ public partial class Program
     {
         var denied = ValidateCronTrigger(ctx, "Notification trigger disabled: VALVORIA_CRON_SECRET is not configured.");
         if (denied is not null) return denied;
-        var sent = await runner.RunOnceAsync(DateTime.UtcNow, vendorEmail);
+        var sent = await runner.RunOnceAsync(DateTime.UtcNow);
         return Results.Ok(new { sent });
     }
 
@@ -117,7 +117,7 @@ public partial class Program
     }
 
     // Signed fulfilment events from a tenant's store.
-    internal static async Task<IResult> FulfillTenantWebhookAsync(HttpContext ctx, ValvoriaDbContext db, string tenant, FulfillmentService svc)
+    internal static async Task<IResult> FulfillTenantWebhookAsync(HttpContext ctx, ValvoriaDbContext db, string tenant, FulfillmentService svc, AlertService alerts)
     {
         // The route segment matches either the tenant id or its slug, and query filters are
         // bypassed because no tenant is known before this lookup.
@@ -152,10 +152,11 @@ public partial class Program
         // The tenant from the route overrides whatever tenant the event body carries, so a store
         // can only fulfil into its own tenant.
         var result = await svc.HandleAsync(evt with { Tenant = t.Id });
+        if (result.Status == "revoked") await RaiseRevokedAsync(alerts, t.Id, result.License!.Id);
         return Results.Ok(new { result.Status, LicenseId = result.License?.Id, Product = result.License?.Product });
     }
 
-    internal static async Task<IResult> CommerceWebhookAsync(HttpContext ctx, ValvoriaDbContext db, string provider, string tenant, FulfillmentService svc)
+    internal static async Task<IResult> CommerceWebhookAsync(HttpContext ctx, ValvoriaDbContext db, string provider, string tenant, FulfillmentService svc, AlertService alerts)
     {
         // An unknown provider is rejected before any database lookup.
         if (!CommerceWebhooks.TryParseProvider(provider, out var prov))
@@ -176,6 +177,7 @@ public partial class Program
         if (ev == null) return Results.Ok(new { status = "ignored" });
 
         var result = await svc.HandleAsync(ev);
+        if (result.Status == "revoked") await RaiseRevokedAsync(alerts, t.Id, result.License!.Id);
         return Results.Ok(new { status = result.Status, licenseId = result.License?.Id, product = result.License?.Product });
     }
 

@@ -125,11 +125,12 @@ public partial class Program
             null, null, null, null, null, null, null, null)));
     }
 
-    static async Task<IResult> RevokeResellerLicenseAsync(HttpContext ctx, string id, ResellerService svc)
+    static async Task<IResult> RevokeResellerLicenseAsync(HttpContext ctx, string id, ResellerService svc, AlertService alerts)
     {
         var reseller = await svc.AuthenticateAsync(ctx.Request.Headers["X-Reseller-Token"].ToString());
         if (reseller is null) return HttpResults.Unauthorized();
         var status = await svc.RevokeAsync(reseller, id);
+        if (status == "ok") await RaiseRevokedAsync(alerts, reseller.TenantId, id);
         // Any status other than "ok" is answered as not found, so a reseller cannot tell another
         // reseller's licence from one that does not exist.
         return status == "ok"

@@ -106,6 +106,14 @@ public partial class Program
         return await ResolveTenantSigningKeyAsync(tenantId, db);
     }
 
+    // The database could not be reached: a system alert for the default tenant, at most once an hour.
+    static Task RaiseDbErrorAsync(AlertService alerts) => alerts.RaiseAsync("default", "system.db_error", "[Valvoria] Database unreachable",
+        "The service could not reach its database.", null, TimeSpan.FromHours(1));
+
+    // A revoked licence raises its tenant's alert, once per licence.
+    internal static Task RaiseRevokedAsync(AlertService alerts, string tenantId, string licenseId) => alerts.RaiseAsync(tenantId, "license.revoked",
+        $"[Valvoria] License {licenseId} revoked", $"License {licenseId} was revoked.", licenseId);
+
     // Body as JSON; a malformed or empty body throws with the reason.
     static async Task<T> JsonBody<T>(HttpRequest request)
         => await request.ReadFromJsonAsync<T>() ?? throw new JsonException("Request body is empty.");

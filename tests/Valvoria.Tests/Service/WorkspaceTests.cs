@@ -4,6 +4,11 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Npgsql;
 
 namespace Valvoria.Tests.Service;
 
@@ -73,17 +78,21 @@ public class WorkspaceTests : IDisposable
     }
 
     [Fact]
-    public async Task ExpiringLicence_IsMailedOnce_AcrossCronPasses()
+    public async Task ExpiringLicence_IsMailedOnce_AcrossCronPasses_ExpiredOneAlertedOnce()
     {
+        using var smtp = new SmtpSink();
         using var f = Boot();
         var c = f.Admin();
+        await AlertsTo(c, smtp, "license.expired");
         await Post(c, "/admin/products", new { name = "App", slug = "app" });
         var soon = await Licence(c, "Soon", 10, "buyer@x.test");
         await Licence(c, "Later", 200, "later@x.test");
         await Licence(c, "NoMail", 5);
+        var past = await Licence(c, "Past", -1);
         var run = () => Call(f.CreateClient(), HttpMethod.Post, "/internal/notifications/run", cron: Cron);
         Assert.Equal(1, (await run()).GetProperty("sent").GetInt32());
         Assert.Equal(0, (await run()).GetProperty("sent").GetInt32());
+        Assert.Contains($"License {past} expired", Assert.Single(smtp.Messages));
         var n = Assert.Single((await Get(c, "/admin/notifications")).GetProperty("items").EnumerateArray());
         Assert.Equal((soon, "expiry-14"), (n.GetProperty("licenseId").GetString(), n.GetProperty("kind").GetString()));
         Assert.Empty((await Get(c, "/admin/notifications?license=other")).GetProperty("items").EnumerateArray());
@@ -157,6 +166,79 @@ public class WorkspaceTests : IDisposable
         Assert.All(smtp.Messages, m => Assert.Contains("Server error ERR-", m));
         Assert.Contains(smtp.Messages, m => m.Contains("sec@x.test"));
         Assert.Single((await Get(c, "/admin/alerts")).GetProperty("rules").EnumerateArray());
+    }
+
+    // The tenant's alert SMTP points at the sink, with a rule for each event.
+    static async Task AlertsTo(HttpClient c, SmtpSink smtp, params string[] events)
+    {
+        await Post(c, "/admin/alerts/smtp", new { enabled = true, host = "127.0.0.1", port = smtp.Port, fromAddress = "alerts@x.test", useSsl = false });
+        foreach (var e in events) await Post(c, "/admin/alerts/rules", new { @event = e, enabled = true, recipients = "ops@x.test" });
+    }
+
+    [Fact]
+    public async Task RevokedAlert_MailsOncePerLicence_FromAdminAndBulkRevoke()
+    {
+        using var smtp = new SmtpSink();
+        using var f = Boot();
+        var c = f.Admin();
+        await AlertsTo(c, smtp, "license.revoked");
+        await Post(c, "/admin/products", new { name = "App", slug = "app" });
+        var a = await Licence(c, "A", 100);
+        var b = await Licence(c, "B", 100);
+        await Post(c, $"/admin/licenses/{a}/revoke", new { });
+        await Post(c, "/admin/licenses/bulk-revoke", new { ids = new[] { a, b } });
+        Assert.Equal(2, smtp.Messages.Count);
+        Assert.Single(smtp.Messages, m => m.Contains($"License {a} revoked"));
+        Assert.Single(smtp.Messages, m => m.Contains($"License {b} revoked"));
+    }
+
+    [Fact]
+    public async Task HourlyPass_MailsVendorDigestAndExpiringAlert_FailedWebhookPassRaisesCronFailed()
+    {
+        using var smtp = new SmtpSink();
+        var log = new ConcurrentQueue<string>();
+        using var f = new ServiceFactory(new Dictionary<string, string?> { ["VALVORIA_VENDOR_EMAIL"] = "vendor@x.test" });
+        using var app = f.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<ILoggerProvider>(new LogLines(log))));
+        var c = app.CreateClient(); // the host starts here: the webhook pass runs after 20 s, the notice pass after 30 s
+        c.DefaultRequestHeaders.Add("X-Admin-Token", ServiceFactory.AdminToken);
+        await AlertsTo(c, smtp, "license.expiring", "system.cron_failed");
+        await Post(c, "/admin/products", new { name = "App", slug = "app" });
+        var soon = await Licence(c, "Soon", 10, "buyer@x.test");
+        await using (var db = new NpgsqlConnection(f.ConnectionString))
+        {
+            await db.OpenAsync(); // the webhook pass's tenant query now fails
+            await new NpgsqlCommand("alter table \"Tenants\" rename column \"EventWebhookUrl\" to \"Gone\"", db).ExecuteNonQueryAsync();
+        }
+        for (var i = 0; i < 120 && !(smtp.Messages.Count >= 2 && log.Any(l => l.Contains("to=vendor@x.test"))); i++) await Task.Delay(500);
+        Assert.Equal(2, smtp.Messages.Count);
+        Assert.Single(smtp.Messages, m => m.Contains($"License {soon} expires in 10 day(s)"));
+        Assert.Single(smtp.Messages, m => m.Contains("Scheduled job failed: webhook delivery pass"));
+        Assert.Contains(soon, Assert.Single(log, l => l.Contains("to=vendor@x.test")));
+    }
+
+    [Fact]
+    public async Task SelfDiagnostics_ReportDatabaseDown_InsteadOfFailing()
+    {
+        using var f = Boot();
+        var c = f.Admin();
+        Assert.True((await Get(c, "/admin/self-diagnostics")).GetProperty("database").GetProperty("ok").GetBoolean());
+        await using (var db = new NpgsqlConnection(Environment.GetEnvironmentVariable("VALVORIA_TEST_DB") ?? new NpgsqlConnectionStringBuilder(f.ConnectionString) { Database = "valvoria" }.ConnectionString))
+        {
+            await db.OpenAsync();
+            await new NpgsqlCommand($"drop database \"{new NpgsqlConnectionStringBuilder(f.ConnectionString).Database}\" with (force)", db).ExecuteNonQueryAsync();
+        }
+        var d = await Get(c, "/admin/self-diagnostics");
+        Assert.False(d.GetProperty("database").GetProperty("ok").GetBoolean());
+        await Get(c, "/health/ready", HttpStatusCode.ServiceUnavailable);
+    }
+
+    sealed class LogLines(ConcurrentQueue<string> lines) : ILoggerProvider, ILogger
+    {
+        public ILogger CreateLogger(string category) => this;
+        public IDisposable? BeginScope<T>(T state) where T : notnull => null;
+        public bool IsEnabled(LogLevel level) => true;
+        public void Log<T>(LogLevel level, EventId id, T state, Exception? ex, Func<T, Exception?, string> fmt) => lines.Enqueue(fmt(state, ex));
+        public void Dispose() { }
     }
 
     /// <summary>Just enough SMTP on 127.0.0.1 to take plain messages; each DATA block is recorded with its envelope.</summary>

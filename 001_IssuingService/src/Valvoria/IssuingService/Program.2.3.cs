@@ -116,12 +116,13 @@ public partial class Program
             return Results.Ok(bundle);
         }
 
-        internal static async Task<IResult> BulkRevokeLicensesAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkRevokeRequest req, BulkAdminService svc)
+        internal static async Task<IResult> BulkRevokeLicensesAsync(HttpContext ctx, TeamService team, AuditService audit, ValvoriaDbContext db, BulkRevokeRequest req, BulkAdminService svc, AlertService alerts)
         {
             var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (deny is not null) return deny;
             var results = await svc.BulkRevokeAsync(req.Ids ?? []);
             await audit.RecordAsync(who!, "license.bulk-revoke", detail: $"{req.Ids?.Length ?? 0} id(s)");
+            foreach (var r in results.Where(r => r.Status == "ok")) await RaiseRevokedAsync(alerts, who!.TenantId, r.Id);
             return Results.Ok(results);
         }
 
@@ -135,7 +136,7 @@ public partial class Program
             return Results.Ok(results);
         }
 
-        internal static async Task<IResult> RevokeLicenseAsync(HttpContext ctx, TeamService team, AuditService audit, string id, ValvoriaDbContext db)
+        internal static async Task<IResult> RevokeLicenseAsync(HttpContext ctx, TeamService team, AuditService audit, string id, ValvoriaDbContext db, AlertService alerts)
         {
             var (deny, who) = await RequireCapabilityAsync(ctx, Capability.Manage, team, db);
             if (deny is not null) return deny;
@@ -144,6 +145,7 @@ public partial class Program
             license.Revoked = true;
             await db.SaveChangesAsync();
             await audit.RecordAsync(who!, "license.revoke", id);
+            await RaiseRevokedAsync(alerts, license.TenantId, id);
             return Results.Ok(new { status = "revoked", id = id });
         }
 

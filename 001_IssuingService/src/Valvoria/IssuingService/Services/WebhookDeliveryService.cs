@@ -14,7 +14,7 @@ public sealed class WebhookDeliveryService:BackgroundService
             // A fresh scope per pass gives the runner its own DbContext, so tracked events do not
             // pile up across passes.
             try{using var scope=_scopes.CreateScope();var svc=scope.ServiceProvider.GetRequiredService<WebhookDeliveryRunner>();var done=await svc.RunOnceAsync(DateTime.UtcNow).ConfigureAwait(false);if(done>0)_log.LogInformation("Delivered {Count} credit webhook(s).",done);}
-            catch(Exception ex){_log.LogError(ex,"Credit webhook delivery failed.");}
+            catch(Exception ex){_log.LogError(ex,"Credit webhook delivery failed.");await ExpiryNotificationService.CronFailedAsync(_scopes.CreateScope(),"webhook delivery pass",ex).ConfigureAwait(false);}
             try{await Task.Delay(_interval,stoppingToken).ConfigureAwait(false);}catch(OperationCanceledException){break;}
         }
     }
