@@ -298,7 +298,7 @@ public static class SetupPage
       var r = await fetch('/setup/validate-license', { method:'POST', headers:headers(), body:JSON.stringify({ license: lic }) });
       var out = await r.json();
       if (r.ok && out.ok){ setMsg('msgLic','ok', out.message || 'Key accepted and saved.'); okL=true; }
-      else { setMsg('msgLic','err', out.error || ('HTTP '+r.status)); btnLic.disabled=false; }
+      else { setMsg('msgLic','err', out.message || ('HTTP '+r.status)); btnLic.disabled=false; }
     } catch(e){ setMsg('msgLic','err','Could not reach the server.'); btnLic.disabled=false; }
   });
 
@@ -315,7 +315,7 @@ public static class SetupPage
       var r = await fetch('/setup/test-db', { method:'POST', headers:headers(), body:JSON.stringify({ db: db }) });
       var out = await r.json();
       if (r.ok && out.ok){ setMsg('msgDb', out.warning ? 'warn':'ok', out.message || 'Connection OK.'); okD=true; prim.disabled=false; }
-      else setMsg('msgDb','err', out.error || ('HTTP '+r.status));
+      else setMsg('msgDb','err', out.message || ('HTTP '+r.status));
       btnDb.disabled=false;
     } catch(e){ setMsg('msgDb','err','Could not reach the server.'); btnDb.disabled=false; }
   });
@@ -328,7 +328,7 @@ public static class SetupPage
       var out = await r.json();
       btnQuick.classList.remove('busy');
       if (r.ok && out.ok){ setMsg('msgQuick','ok', out.message || 'Built-in database is ready.'); okD=true; prim.disabled=false; }
-      else { setMsg('msgQuick','err', out.error || ('HTTP '+r.status)); btnQuick.disabled=false; }
+      else { setMsg('msgQuick','err', out.message || ('HTTP '+r.status)); btnQuick.disabled=false; }
     } catch(e){ btnQuick.classList.remove('busy'); setMsg('msgQuick','err','Could not reach the server.'); btnQuick.disabled=false; }
   });
 
@@ -348,7 +348,7 @@ public static class SetupPage
           go(3);
           goDashboard();
         }
-      } else { applied=false; prim.disabled=false; prim.innerHTML='Save &amp; start Valvoria &rarr;'; setMsg('msgQuick','err', out.error || ('HTTP '+r.status)); setMsg('msgDb','err', out.error || ('HTTP '+r.status)); }
+      } else { applied=false; prim.disabled=false; prim.innerHTML='Save &amp; start Valvoria &rarr;'; setMsg('msgQuick','err', out.message || ('HTTP '+r.status)); setMsg('msgDb','err', out.message || ('HTTP '+r.status)); }
     } catch(e){ applied=false; prim.disabled=false; prim.innerHTML='Save &amp; start Valvoria &rarr;'; }
   }
 
