@@ -92,6 +92,10 @@ public class ProductCoverageTests
         Assert.Equal("Covered/None", await Check(c, S(lic, "id"), "2.9.0", "2099-01-01"));
         Assert.Equal("NotCovered/OutsideVersionRange", await Check(c, S(lic, "id"), "3.0.0", "2099-01-01"));
         Assert.Equal("1", S(await Post(c, "/admin/licenses", new { product = "app", licensee = "Bo", tier = "platinum", seats = 1 }), "seats"));
+        // A policy that can't expand (no major) still issues, without grants.
+        await Post(c, P + "/tiers", new { name = "odd", entitlements = new { }, coveragePolicy = new { preset = "oneMajor" } });
+        var odd = await Post(c, "/admin/licenses", new { product = "app", licensee = "Cy", tier = "odd" });
+        Assert.Equal("NotConfigured/None", await Check(c, S(odd, "id"), "2.0.0", "2099-01-01"));
     }
 
     [Fact]

@@ -76,11 +76,18 @@ public partial class Program
             db.Licenses.Add(license);
             await db.SaveChangesAsync();
             await ApplyTierAllowanceAsync(license, credits, db, now, false);
-            // The tier's coverage policy expands into grants; the licence is already issued.
+            // The tier's coverage policy expands into grants. Best effort: the licence is already
+            // issued, and an invalid policy leaves it without grants.
             if (!string.IsNullOrEmpty(tier?.CoveragePolicyJson) && JsonSerializer.Deserialize<CoveragePolicyInput>(tier.CoveragePolicyJson) is { } policy
                 && Enum.TryParse<CoveragePreset>(policy.Preset, true, out var preset))
-                foreach (var grant in CoveragePresets.Expand(new(preset, policy.Major, policy.PeriodMonths, policy.Channel), now))
-                    await new CoverageService(db).AppendGrantAsync(who.TenantId, license.Id, grant);
+            {
+                try
+                {
+                    foreach (var grant in CoveragePresets.Expand(new(preset, policy.Major, policy.PeriodMonths, policy.Channel), now))
+                        await new CoverageService(db).AppendGrantAsync(who.TenantId, license.Id, grant);
+                }
+                catch (ArgumentException) { }
+            }
             await audit.RecordAsync(who!, "license.issue", license.Id, detail: license.Product + " / " + license.Tier);
             return Results.Ok(LicenseAdminView(license, 0));
         }
