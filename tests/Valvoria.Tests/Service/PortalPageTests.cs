@@ -20,7 +20,7 @@ public class PortalPageTests
     const string Secret = "portal-test-secret";
 
     // Collects every log line, so the magic link mailed by the LoggingEmailSender can be read back.
-    sealed class LogSink : ILoggerProvider, ILogger
+    internal sealed class LogSink : ILoggerProvider, ILogger
     {
         public readonly ConcurrentQueue<string> Lines = new();
         public ILogger CreateLogger(string categoryName) => this;

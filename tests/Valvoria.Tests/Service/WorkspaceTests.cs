@@ -196,9 +196,9 @@ public class WorkspaceTests : IDisposable
     public async Task HourlyPass_MailsVendorDigestAndExpiringAlert_FailedWebhookPassRaisesCronFailed()
     {
         using var smtp = new SmtpSink();
-        var log = new ConcurrentQueue<string>();
+        var log = new PortalPageTests.LogSink();
         using var f = new ServiceFactory(new Dictionary<string, string?> { ["VALVORIA_VENDOR_EMAIL"] = "vendor@x.test" });
-        using var app = f.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<ILoggerProvider>(new LogLines(log))));
+        using var app = f.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton<ILoggerProvider>(log)));
         var c = app.CreateClient(); // the host starts here: the webhook pass runs after 20 s, the notice pass after 30 s
         c.DefaultRequestHeaders.Add("X-Admin-Token", ServiceFactory.AdminToken);
         await AlertsTo(c, smtp, "license.expiring", "system.cron_failed");
@@ -209,11 +209,11 @@ public class WorkspaceTests : IDisposable
             await db.OpenAsync(); // the webhook pass's tenant query now fails
             await new NpgsqlCommand("alter table \"Tenants\" rename column \"EventWebhookUrl\" to \"Gone\"", db).ExecuteNonQueryAsync();
         }
-        for (var i = 0; i < 120 && !(smtp.Messages.Count >= 2 && log.Any(l => l.Contains("to=vendor@x.test"))); i++) await Task.Delay(500);
+        for (var i = 0; i < 120 && !(smtp.Messages.Count >= 2 && log.Lines.Any(l => l.Contains("to=vendor@x.test"))); i++) await Task.Delay(500);
         Assert.Equal(2, smtp.Messages.Count);
         Assert.Single(smtp.Messages, m => m.Contains($"License {soon} expires in 10 day(s)"));
         Assert.Single(smtp.Messages, m => m.Contains("Scheduled job failed: webhook delivery pass"));
-        Assert.Contains(soon, Assert.Single(log, l => l.Contains("to=vendor@x.test")));
+        Assert.Contains(soon, Assert.Single(log.Lines, l => l.Contains("to=vendor@x.test")));
     }
 
     [Fact]
@@ -230,15 +230,6 @@ public class WorkspaceTests : IDisposable
         var d = await Get(c, "/admin/self-diagnostics");
         Assert.False(d.GetProperty("database").GetProperty("ok").GetBoolean());
         await Get(c, "/health/ready", HttpStatusCode.ServiceUnavailable);
-    }
-
-    sealed class LogLines(ConcurrentQueue<string> lines) : ILoggerProvider, ILogger
-    {
-        public ILogger CreateLogger(string category) => this;
-        public IDisposable? BeginScope<T>(T state) where T : notnull => null;
-        public bool IsEnabled(LogLevel level) => true;
-        public void Log<T>(LogLevel level, EventId id, T state, Exception? ex, Func<T, Exception?, string> fmt) => lines.Enqueue(fmt(state, ex));
-        public void Dispose() { }
     }
 
     /// <summary>Just enough SMTP on 127.0.0.1 to take plain messages; each DATA block is recorded with its envelope.</summary>
