@@ -311,7 +311,7 @@ var staticFileOptions = new StaticFileOptions
 };
 // This must come before UseStaticFiles. It only rewrites a directory path to its default document,
 // and the static file middleware then serves that document.
-app.UseDefaultFiles();
+app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = publicProvider });
 app.UseStaticFiles(staticFileOptions);
 
 // Outside a request there is no HttpContext, so the callers get default IssuingOptions rather than
