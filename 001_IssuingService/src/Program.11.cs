@@ -45,7 +45,7 @@ if (Directory.Exists(secretsDir))
         ["Database:Password"] = "DB_PASSWORD",
         ["OAuthGoogle:ClientSecret"] = "OAUTH_GOOGLE_CLIENT_SECRET",
         ["OAuthGitHub:ClientSecret"] = "OAUTH_GITHUB_CLIENT_SECRET",
-        ["SigningCa:PassphraseFile"] = "SIGNING_CA_PASSPHRASE",
+        ["SigningCa:Passphrase"] = "SIGNING_CA_PASSPHRASE",
         ["Smtp:Password"] = "SMTP_PASSWORD",
         ["BootstrapTenantKey"] = "BOOTSTRAP_TENANT_KEY",
         ["AdminApiKey"] = "ADMIN_API_KEY"
@@ -250,7 +250,7 @@ if (isProduction)
     var badSecrets = new[]
     {
         ("SigningCa:Passphrase",     IsKnownDevCaPassphrase(caPassphrase) ? "changeme"       : null),
-        ("SigningCa:Passphrase",     IsShortSecret(caPassphrase)          ? "shorter than 32" : null),
+        ("SigningCa:Passphrase",     IsShortSecret(caPassphraseFileValue ?? caPassphrase) ? "shorter than 32" : null),
         ("BootstrapTenantKey",       string.Equals(bootstrapTenantKey, "dev-tenant-key", StringComparison.Ordinal)
                                                                          ? "dev-tenant-key" : null),
         ("BootstrapTenantKey",       string.Equals(bootstrapTenantKey, "dev-tenant-key\n", StringComparison.Ordinal)
@@ -308,6 +308,7 @@ app.UseForwardedHeaders();
 app.UseRateLimiter();
 app.UseMiddleware<CorrelationIdMiddleware>();
 app.UseMiddleware<TelemetryMiddleware>();
+app.UseSecurityHeaders();
 app.UseDefaultFiles();
 app.UseStaticFiles(new StaticFileOptions
 {
@@ -330,7 +331,6 @@ app.UseStaticFiles(new StaticFileOptions
             headers["Cache-Control"] = "public, max-age=31536000, immutable";
     }
 });
-app.UseSecurityHeaders();
 
 // Redirect /admin-ui and / to /admin-ui/ so relative links inside admin-ui/index.html resolve.
 app.MapGet("/admin-ui", () => Results.Redirect("/admin-ui/"));
