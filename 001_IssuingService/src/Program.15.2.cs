@@ -58,7 +58,8 @@ builder.Services.AddScoped<IHostedAppService, HostedAppService>();
 builder.Services.AddScoped<IWriterService, WriterService>();
 builder.Services.AddScoped<MaintenanceActions>();
 builder.Services.AddScoped<IEmailService, SmtpEmailService>();
-builder.Services.AddHostedService<SmtpAutoDisableHostedService>();
+builder.Services.AddSingleton<SmtpAutoDisableHostedService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SmtpAutoDisableHostedService>());
 builder.Services.AddHostedService<EntitlementsCatchUpService>();
 builder.Services.AddHostedService<LiveCatchUpService>();
 builder.Services.AddHostedService<EntitlementsSignalGuard>();
@@ -273,7 +274,7 @@ if (dbProvisioning)
         // database's connection details.
         if (autoUa && dbReset && !autoHybridEnrollment)
             await AemDatabaseProvisioner.UseAutoProvisionedConnectionStringIfDbResetAsync(app.Configuration);
-        Console.WriteLine(MsgFormat.Format("Console.autoBootProvisionDone", boot.ProjectRef, boot.ConnectionString));
+        Console.WriteLine(MsgFormat.Format("Console.autoBootProvisionDone", boot.ProjectRef, new NpgsqlConnectionStringBuilder(boot.ConnectionString) { Password = null }.ToString()));
         if (autoUa)
             await EnrollmentDeploy.PrepareLocalServerDeploymentAsync(effectiveCfg, redeploy: false, CancellationToken.None);
     }
