@@ -18,7 +18,7 @@ var builder = WebApplication.CreateBuilder(args);
 var seedValue = builder.Configuration["KR_SEED"];
 Valvoria.ValvoriaSigner signer;
 if (!string.IsNullOrWhiteSpace(seedValue))
-    signer = new Valvoria.ValvoriaSigner(Valvoria.ValvoriaSigner.GenerateNew().PrivateKey, Valvoria.Base64Url.Decode(seedValue));
+    signer = new Valvoria.ValvoriaSigner(Valvoria.Base64Url.Decode(seedValue), Valvoria.Base64Url.Decode(builder.Configuration["Kr:Kid"] ?? "dev-root-2026"));
 else
 {
     var dataDir = builder.Configuration["KR_DATA_DIR"] ?? "/data";
