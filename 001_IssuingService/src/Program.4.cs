@@ -105,7 +105,7 @@ builder.Services.AddSingleton<TelemetryBuffer>(sp => new TelemetryBuffer(sp.GetR
 var telemetryBuffer = builder.Services.BuildServiceProvider().GetRequiredService<TelemetryBuffer>();
 
 builder.Services.AddSingleton(sp => new NotificationService(sp.GetRequiredService<IEmailSender>(), sp.GetRequiredService<BrandConfig>(), publicUrl));
-builder.Services.AddSingleton(sp => new NotificationRunner(sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), vendorEmail,
+builder.Services.AddScoped(sp => new NotificationRunner(sp.GetRequiredService<ValvoriaDbContext>(), sp.GetRequiredService<NotificationService>(), vendorEmail,
     sp.GetRequiredService<AlertService>(), sp.GetRequiredService<SelfLicenseHolder>()));
 builder.Services.AddHttpClient<OutboundNotifier>().AddHttpMessageHandler(() => new OutboundGateHandler(outboundGate));
 builder.Services.AddHostedService<LeaseSweeper>();
