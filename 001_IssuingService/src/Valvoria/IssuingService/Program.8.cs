@@ -25,11 +25,10 @@ public partial class Program
         string? sec = Environment.GetEnvironmentVariable(secretKey);
         return (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(sec)) ? null : new OAuthApp(id, sec);
     }
-    /// <summary>Client IP (left-most X-Forwarded-For, else the socket peer, else "unknown").</summary>
+    /// <summary>Client IP (the connection's remote address, as set by forwarded-headers handling for known proxies, else "unknown").</summary>
     internal static string ClientIp(HttpContext ctx)
     {
-        string fwd = ctx.Request.Headers["X-Forwarded-For"].ToString();
-        return string.IsNullOrEmpty(fwd) ? (ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown") : fwd.Split(',')[0].Trim();
+        return ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
     }
     /// <summary>JSON-serialise a string array.</summary>
     internal static string SqlJsonArray(params string[] items) => System.Text.Json.JsonSerializer.Serialize(items);
@@ -152,8 +151,7 @@ public partial class Program
     }
     internal static string? ClientIpOf(HttpContext ctx)
     {
-        string fwd = ctx.Request.Headers["X-Forwarded-For"].ToString();
-        return string.IsNullOrEmpty(fwd) ? ctx.Connection.RemoteIpAddress?.ToString() : fwd.Split(',')[0].Trim();
+        return ctx.Connection.RemoteIpAddress?.ToString();
     }
 
     /// <summary>Short device line: OS, host name and "v" + app version joined by " · "; null when all are blank.</summary>
