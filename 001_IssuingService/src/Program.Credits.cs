@@ -354,7 +354,9 @@ public partial class Program
         var quantity = req.Quantity ?? 1;
         if (quantity <= 0)
             return Results.BadRequest(new { error = "quantity must be greater than zero." });
-        var outcome = await credits.ConsumeByActionAsync(who.TenantId, license, req.Action.Trim(), quantity, req.IdempotencyKey, DateTime.UtcNow, req.DryRun);
+        ConsumeOutcome outcome;
+        try { outcome = await credits.ConsumeByActionAsync(who.TenantId, license, req.Action.Trim(), quantity, req.IdempotencyKey, DateTime.UtcNow, req.DryRun); }
+        catch (OverflowException) { return Results.BadRequest(new { error = "quantity is too large." }); }
         return Results.Ok(new { status = outcome.Status, action = outcome.Action, unitCost = outcome.UnitCost, quantity = outcome.Quantity, totalCost = outcome.TotalCost, balance = outcome.Balance, poolId = outcome.PoolId?.ToString(), idempotent = outcome.Idempotent, unit = outcome.Unit, dryRun = req.DryRun });
     }
 

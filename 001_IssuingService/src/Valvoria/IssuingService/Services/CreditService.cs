@@ -297,6 +297,10 @@ public sealed class CreditService
         // Consumed sums are negative, so a lot of 50 with -20 consumed contributes 30. A lot with
         // no consumption rows contributes its full delta.
         var balance = lots.Sum(l => l.Delta + (consumedByLot.TryGetValue(l.Id, out var c) ? c : 0));
+        // Negative rows tied to no lot (adjustments, overage debt) also reduce the balance.
+        balance += await _db.CreditLedger
+            .Where(x => x.PoolId == poolId && x.LotId == null && x.Delta < 0)
+            .SumAsync(x => (long?)x.Delta).ConfigureAwait(false) ?? 0;
         return (OrderForBurn(lots, burnOrder), consumedByLot, balance);
     }
 
@@ -473,6 +477,9 @@ public sealed class CreditService
     {
         if (amount <= 0)
             throw new ArgumentOutOfRangeException(nameof(amount), "amount must be greater than zero.");
+
+        if (await IsVoidedAsync(pool, nowUtc).ConfigureAwait(false))
+            return new BlockIssueOutcome("insufficient", Guid.Empty, 0, "", "", 0);
 
         // No idempotency key exists here, so only serialization failures are retried, and every
         // retry issues a fresh block id.
@@ -838,7 +845,7 @@ public sealed class CreditService
         if (cost is null)
             return new ConsumeOutcome("unknown_action", null, action, 0, quantity, 0, 0, false);
         // Total credits = cost per action × quantity; for example, 3 credits × 4 actions = 12.
-        var total = cost.Credits * quantity;
+        var total = checked(cost.Credits * quantity);
 
         // Resolve the target pool.
         var pools = await _db.CreditPools.Where(p => p.LicenseId == license.Id).ToListAsync().ConfigureAwait(false);
