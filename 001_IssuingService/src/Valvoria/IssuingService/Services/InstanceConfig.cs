@@ -66,7 +66,12 @@ public sealed class InstanceConfig
         path ??= SourcePath ?? ResolvePath();
         string? dir = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        File.WriteAllText(path, JsonSerializer.Serialize(this, WriteOpts));
+        string json = JsonSerializer.Serialize(this, WriteOpts);
+        var fsOpts = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) fsOpts.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var fs = new FileStream(path, fsOpts))
+        using (var writer = new StreamWriter(fs))
+            writer.Write(json);
         // Owner-only on POSIX (0600). Best-effort — never throws if the FS doesn't support chmod.
         TryRestrictPermissions(path);
         // SourcePath is updated only after the write succeeds; a throwing write leaves it
