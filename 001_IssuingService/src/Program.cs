@@ -330,11 +330,9 @@ async Task SeedIncludedTierPoolAsync(License license, CreditService credits, Val
             "tier-refill:" + license.Id + ":" + period, now);
 }
 
-// Takes the first X-Forwarded-For entry, otherwise the connection address. It can return null.
+// The connection address, as UseForwardedHeaders sets it for trusted proxies. It can return null.
 static string GetClientIp(HttpContext ctx)
 {
-    var xf = ctx.Request.Headers["X-Forwarded-For"].ToString();
-    if (!string.IsNullOrEmpty(xf)) return xf.Split(',')[0].Trim();
     return ctx.Connection.RemoteIpAddress?.ToString();
 }
 
