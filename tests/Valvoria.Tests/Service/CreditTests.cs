@@ -92,6 +92,14 @@ public class CreditTests
         var over = await Post(c, $"/admin/credit-pools/{src}/transfer", new { toPoolId = dst, amount = 31 });
         Assert.Equal("insufficient", over.GetProperty("status").GetString());
         Assert.Equal((70L, 30L), (over.GetProperty("destBalance").GetInt64(), over.GetProperty("sourceBalance").GetInt64()));
+
+        // A soft pool's overage debt counts against its next lot: 100 granted, 150 spent, 100 topped up leaves 50.
+        var soft = (await Post(c, "/admin/credit-pools", new { licenseId = lic, product = "meter", name = "soft", overagePolicy = "soft" }, HttpStatusCode.Created)).GetProperty("id").GetString();
+        await Post(c, $"/admin/credit-pools/{soft}/grant", new { amount = 100 });
+        await Post(c, $"/admin/credit-pools/{soft}/deduct", new { amount = 150 });
+        await Post(c, $"/admin/credit-pools/{soft}/topup", new { amount = 100 });
+        over = await Post(c, $"/admin/credit-pools/{soft}/transfer", new { toPoolId = dst, amount = 80 });
+        Assert.Equal(("insufficient", 50L), (over.GetProperty("status").GetString(), over.GetProperty("sourceBalance").GetInt64()));
     }
 
     [Fact]
@@ -124,7 +132,7 @@ public class CreditTests
     {
         using var f = new ServiceFactory();
         var c = f.Admin();
-        var (_, pool) = await Setup(c, 100);
+        var (lic, pool) = await Setup(c, 100);
         var keys = LicenseSigner.GenerateKeyPair();
         await Post(c, "/admin/products/meter/signing-key", new { privateKeyPkcs8Base64 = keys.PrivateKeyPkcs8Base64 });
 
@@ -147,5 +155,9 @@ public class CreditTests
         Assert.Equal((25L, 85L), (rec.GetProperty("returned").GetInt64(), rec.GetProperty("poolBalance").GetInt64()));
         rec = await Post(c, $"/admin/credit-blocks/{id}/reconcile", new { consumed = 0 });
         Assert.Equal((15L, 85L), (rec.GetProperty("consumed").GetInt64(), rec.GetProperty("poolBalance").GetInt64()));
+
+        // A revoked licence voids its pool: no block is issued from it.
+        await Post(c, $"/admin/licenses/{lic}/revoke", new { });
+        Assert.Equal("insufficient", (await Post(c, $"/admin/credit-pools/{pool}/blocks", new { amount = 10 })).GetProperty("status").GetString());
     }
 }
