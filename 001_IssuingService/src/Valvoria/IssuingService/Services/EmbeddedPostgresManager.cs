@@ -121,8 +121,10 @@ public sealed class EmbeddedPostgresManager
         string pwFile = Path.Combine(_dataRoot, ".pg-initdb-" + Guid.NewGuid().ToString("N"));
         try
         {
-            File.WriteAllText(pwFile, superPw);
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(pwFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            var fsOpts = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows()) fsOpts.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var writer = new StreamWriter(new FileStream(pwFile, fsOpts)))
+                writer.Write(superPw);
             Check("initdb", Run("initdb", null, capture: true, "-D", _dataDir, "-U", SuperUser, "--pwfile=" + pwFile,
                 "--auth=scram-sha-256", "-E", "UTF8", "--no-locale"));
         }
