@@ -5,7 +5,7 @@ public partial class Program { }
 namespace Valvoria.IssuingService
 {
     /// <summary>
-    /// Kapsam kararının iletim biçimi: durum, gerekçe ve kapsanan en yeni sürüm.
+    /// Transport form of the coverage decision: status, reason and the newest covered version.
     /// </summary>
     public sealed record CoverageDecisionDto(string Status, string Reason, string? NewestCovered);
 }

@@ -20,7 +20,7 @@ public partial class Program
             // Query filters are bypassed, so tenant scoping rests on the explicit TenantId match
             // here.
             var existing = await db.Products.IgnoreQueryFilters().FirstOrDefaultAsync(p => p.TenantId == who.TenantId && p.Slug == slug);
-            // A self-licensed instance defines up to its edition's product cap (§5.8). Renaming/updating an existing product never counts; only a brand-new one does.
+            // A self-licensed instance defines up to its edition's product cap. Renaming/updating an existing product never counts; only a brand-new one does.
             if (existing is null && self.State.IsLicensed && self.State.MaxProducts is int slpCap)
             {
                 // This count also ignores query filters and has no tenant condition, so the cap

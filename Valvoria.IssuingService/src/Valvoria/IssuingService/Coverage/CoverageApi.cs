@@ -7,7 +7,7 @@ using Valvoria.IssuingService.Data;
 namespace Valvoria.IssuingService.Coverage
 {
     /// <summary>
-    /// The request body for POST /v1/coverage/grants (spec §6f.1). Wire-shape only: the handler maps it
+    /// The request body for POST /v1/coverage/grants. Wire-shape only: the handler maps it
     /// into a grant through the <see cref="Valvoria.Coverage"/> constructor.
     /// </summary>
     public sealed record CoverageGrantRequest(
@@ -21,7 +21,7 @@ namespace Valvoria.IssuingService.Coverage
     /// <summary>One calendar window on the wire; <c>YYYY-MM-DD</c> or null for an open end.</summary>
     public sealed record CoverageDateInput(string? From, string? To);
 
-    /// <summary>POST /v1/coverage/revocations (spec §6f.2): revokes the named grant.</summary>
+    /// <summary>POST /v1/coverage/revocations: revokes the named grant.</summary>
     public sealed record CoverageRevokeRequest([Required] System.Guid GrantId);
 
     /// <summary>
@@ -32,7 +32,7 @@ namespace Valvoria.IssuingService.Coverage
     public sealed record CoverageGrantResponse(CoverageGrantView Grant, long? CoverageSeq, bool? DryRun);
 
     /// <summary>
-    /// One ledger row on the wire — the wire grant (spec §3a) plus ledger bookkeeping. A date-set member
+    /// One ledger row on the wire — the wire grant plus ledger bookkeeping. A date-set member
     /// with a null <see cref="From"/> (or <see cref="To"/>) equals from the dawn of time (or forever).
     /// </summary>
     public sealed record CoverageGrantView(

@@ -9,10 +9,9 @@ using Valvoria.IssuingService.Data;
 namespace Valvoria.IssuingService.Coverage
 {
     /// <summary>
-    /// The coverage ledger rows a <see cref="CoverageSet"/> is computed from
-    /// (<c>specifications/key-update-auth-system.md</c> §6f.5), persisted by
+    /// The coverage ledger rows a <see cref="CoverageSet"/> is computed from, persisted by
     /// <c>CoverageService</c>. The ledger is append-only: its grant rows are immutable, and walking
-    /// it is deterministic, so the set is recomputed per update — no persisted derived table (§4a).
+    /// it is deterministic, so the set is recomputed per update — no persisted derived table.
     /// </summary>
     public static class CoverageLedger
     {
@@ -36,7 +35,7 @@ namespace Valvoria.IssuingService.Coverage
         /// <summary>
         /// Computes the wire coverage set from the active ledger rows via the library constructors.
         /// Not configured maps to <see cref="CoverageSet.NotConfigured"/> — the empty set, so every
-        /// update's covered predicate is false and the entitlement clause stands alone (§6f.3).
+        /// update's covered predicate is false and the entitlement clause stands alone.
         /// </summary>
         public static CoverageSet ToCoverageSet(bool configured, CoverageMode mode, IEnumerable<CoverageGrant> ledger)
         {
@@ -118,7 +117,7 @@ namespace Valvoria.IssuingService.Coverage
         /// <summary>
         /// The derived <c>supportUntil</c> (UTC midnight): the greatest <c>toInclusive</c>
         /// over the active grants IF the ledger is leak-free — at least one date-set member and none with
-        /// an open end. Otherwise null (the lifetime-grant convention; §6a.1).
+        /// an open end. Otherwise null (the lifetime-grant convention).
         /// </summary>
         public static System.DateTime? DeriveSupportUntilUtc(IEnumerable<CoverageGrant> ledger)
         {

@@ -5,8 +5,8 @@ using Valvoria.Coverage;
 namespace Valvoria.IssuingService.Coverage
 {
     /// <summary>
-    /// A coverage policy: a <see cref="CoveragePreset"/> plus its parameters
-    /// (spec §6f.2). Expanded into concrete grants at issuance by <see cref="CoveragePresets.Expand"/>.
+    /// A coverage policy: a <see cref="CoveragePreset"/> plus its parameters.
+    /// Expanded into concrete grants at issuance by <see cref="CoveragePresets.Expand"/>.
     /// </summary>
     public sealed record CoveragePolicy(
         CoveragePreset Preset,
@@ -16,10 +16,10 @@ namespace Valvoria.IssuingService.Coverage
 
 
     /// <summary>
-    /// Expands a <see cref="CoveragePolicy"/> into the concrete grants it names at issuance time
-    /// (<c>specifications/key-update-auth-system.md</c> §6f.2). The expansion is done on the ISSUER,
+    /// Expands a <see cref="CoveragePolicy"/> into the concrete grants it names at issuance time.
+    /// The expansion is done on the ISSUER,
     /// which signs real grants into the signed manifest — what the client verifies is those grants,
-    /// never the preset name (§6f.3).
+    /// never the preset name.
     /// </summary>
     public static class CoveragePresets
     {

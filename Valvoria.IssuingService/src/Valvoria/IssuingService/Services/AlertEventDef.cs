@@ -1,8 +1,8 @@
 namespace Valvoria.IssuingService.Services;
 
 /// <summary>
-/// Définition d'un événement d'alerte système dans le marketplace :
-/// une clé stable, un libellé, une description et une catégorie.
+/// Definition of a system alert event in the marketplace:
+/// a stable key, a label, a description and a category.
 /// </summary>
 public sealed record AlertEventDef(
     string Key,

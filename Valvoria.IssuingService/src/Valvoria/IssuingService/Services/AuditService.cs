@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvoria.IssuingService.Services;
 
-/// <summary>Append-only, human-readable admin audit log (EXT-1). Who did what, when. Per tenant
+/// <summary>Append-only, human-readable admin audit log. Who did what, when. Per tenant
 /// through <see cref="ValvoriaDbContext"/>'s global query filter.</summary>
 public sealed class AuditService
 {
@@ -50,7 +50,7 @@ public sealed class AuditService
         => await ListAsync(target, limit, null, null, null, null, null, 0)
                .ConfigureAwait(false);
 
-    /// <summary>Filtered, paged read (AUDIT-1), newest first. Scoped to the tenant by the EF
+    /// <summary>Filtered, paged read, newest first. Scoped to the tenant by the EF
     /// global query filter; all filters are applied server-side.</summary>
     public async Task<List<AuditView>> ListAsync(string? target, int limit,
         string? actor, string? action, string? q,

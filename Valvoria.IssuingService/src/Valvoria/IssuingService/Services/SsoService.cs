@@ -9,7 +9,7 @@ using Microsoft.IdentityModel.Tokens;
 
 namespace Valvoria.IssuingService.Services;
 
-/// <summary>SSO configuration (EXT-5). Optional: when <see cref="Enabled"/> is false no SSO
+/// <summary>SSO configuration. Optional: when <see cref="Enabled"/> is false no SSO
 /// verification target is configured. Point it at either our own issuer (dev/interop) via a raw
 /// public key or an enterprise IdP via <see cref="Authority"/> + <see cref="Audience"/>.</summary>
 public sealed record SsoOptions(
