@@ -196,7 +196,7 @@ public partial class Program
         evalTelemetryEnabled = EvalTelemetryGate.Enabled(operatorMode, Environment.GetEnvironmentVariable("VALVORIA_NO_TELEMETRY"));
         string telemetryDir = Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_DIR") ?? builder.Configuration["Valvoria:TelemetryDir"]
                     ?? Path.Combine(builder.Environment.ContentRootPath, ".valvoria");
-        int telemetryBufferMax = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_BUFFER_MAX"), out var bufferMax) && bufferMax > 0 ? bufferMax : 500;
+        int telemetryBufferMax = int.TryParse(Environment.GetEnvironmentVariable("VALVORIA_TELEMETRY_BUFFER_MAX"), out var bufferMax) && bufferMax > 0 ? bufferMax : TelemetryBuffer.DefaultCapacity;
         var telemetryBuffer = new TelemetryBuffer(Path.Combine(telemetryDir, "telemetry-buffer.jsonl"), telemetryBufferMax);
         builder.Services.AddSingleton(telemetryBuffer);
         builder.Services.AddHttpClient("valvoria-telemetry", c => c.Timeout = TimeSpan.FromSeconds(5))
@@ -534,8 +534,8 @@ public partial class Program
             if (t == null) return Results.Unauthorized();
             var query = db.CreditEvents.AsNoTracking().Where(d => d.TenantId == t.Id);
             if (state == "delivered") query = query.Where(d => d.DeliveredUtc != null);
-            else if (state == "failed") query = query.Where(d => d.DeliveredUtc == null && d.Attempts >= 6);
-            else if (state == "pending") query = query.Where(d => d.DeliveredUtc == null && d.Attempts < 6);
+            else if (state == "failed") query = query.Where(d => d.DeliveredUtc == null && d.Attempts >= WebhookDeliveryRunner.MaxAttempts);
+            else if (state == "pending") query = query.Where(d => d.DeliveredUtc == null && d.Attempts < WebhookDeliveryRunner.MaxAttempts);
             var take = Math.Clamp(limit ?? 50, 1, 200);
             var rows = await query.OrderByDescending(d => d.At)
                 .Take(take)
@@ -545,9 +545,9 @@ public partial class Program
                     eventId = d.Id,
                     type = WebhookDeliveryRunner.EventName(d.Type),
                     createdAt = d.At,
-                    state = d.DeliveredUtc != null ? "delivered" : d.Attempts >= 6 ? "failed" : "pending",
+                    state = d.DeliveredUtc != null ? "delivered" : d.Attempts >= WebhookDeliveryRunner.MaxAttempts ? "failed" : "pending",
                     attempts = d.Attempts,
-                    maxAttempts = 6,
+                    maxAttempts = WebhookDeliveryRunner.MaxAttempts,
                     nextAttemptAt = d.NextAttemptUtc,
                     deliveredAt = d.DeliveredUtc,
                     lastError = d.LastError,

@@ -80,13 +80,12 @@ public partial class Program
                 q = q.Where(e => e.DeliveredUtc != null);
                 break;
             case "failed":
-                // Six attempts is the cutoff between failed and pending; the same number is used
-                // in the pending filter and in the per-event status below, so all three must
-                // change together.
-                q = q.Where(e => e.DeliveredUtc == null && e.Attempts >= 6);
+                // The delivery runner's attempt cap is the cutoff between failed and pending, here,
+                // in the pending filter and in the per-event status below.
+                q = q.Where(e => e.DeliveredUtc == null && e.Attempts >= WebhookDeliveryRunner.MaxAttempts);
                 break;
             case "pending":
-                q = q.Where(e => e.DeliveredUtc == null && e.Attempts < 6);
+                q = q.Where(e => e.DeliveredUtc == null && e.Attempts < WebhookDeliveryRunner.MaxAttempts);
                 break;
             default:
                 return Results.BadRequest(new
@@ -110,7 +109,7 @@ public partial class Program
                 attempts = e.Attempts,
                 nextAttemptAt = e.NextAttemptUtc.HasValue ? e.NextAttemptUtc.Value.ToString("O") : null,
                 lastError = e.LastError,
-                status = e.DeliveredUtc.HasValue ? "delivered" : (e.Attempts >= 6 ? "failed" : "pending")
+                status = e.DeliveredUtc.HasValue ? "delivered" : (e.Attempts >= WebhookDeliveryRunner.MaxAttempts ? "failed" : "pending")
             })
         });
     }

@@ -28,7 +28,7 @@ public static class CoverageBlockSigner
         // The block version is fixed at 1 here; a different payload layout has to go through
         // SignRaw.
         var payload = CoverageBlock.BuildPayload(
-            1, keyId, seq, mode, notConfigured,
+            CoverageBlock.CurrentVersion, keyId, seq, mode, notConfigured,
             licenseId, product, issuedUtc, grants);
         // The same RSA instance that yielded the key id also signs, so key id and signature come
         // from one imported key.
