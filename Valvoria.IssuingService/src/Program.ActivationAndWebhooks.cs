@@ -24,7 +24,7 @@ public partial class Program
             bool offerTrial = self.State.Status == SelfLicenseStatus.Missing && instantTrial.Enabled && !instantTrial.UsedOnThisMachine();
             bool needsSetup = !operatorMode && !await db.TeamMembers.IgnoreQueryFilters().AnyAsync();
             var html = DashboardPage.Render(brand, supabaseAuth, oauth.Has("google"), oauth.Has("github"), self.State, DateTime.UtcNow,
-                SetupState() with { NeedsSetup = needsSetup }, appVersion);
+                BuildUiAuthMethods() with { NeedsSetup = needsSetup }, appVersion);
             return Results.Content(html, "text/html");
         }
 
@@ -393,7 +393,7 @@ public partial class Program
         }
 
         // Sign-in methods the dashboard shell offers: only configured providers get a button.
-        static UiAuthMethods SetupState()
+        static UiAuthMethods BuildUiAuthMethods()
         {
             var supabase = supabaseAuth.Enabled && !string.IsNullOrEmpty(supabaseAuth.AnonKey);
             var google = oauth.Has("google");

@@ -124,9 +124,9 @@ public partial class Program
         if (deny != null) return deny;
         if (!fileCfg.IsEmbedded || embeddedPg == null) return Results.BadRequest(new { message = "This instance isn't on the built-in database." });
         var body = await ctx.Request.ReadFromJsonAsync<Dictionary<string, string>>();
-        var db2 = body != null && body.TryGetValue("db", out var v) ? v?.Trim() : null;
-        if (string.IsNullOrWhiteSpace(db2)) return Results.BadRequest(new { message = "Provide the target PostgreSQL connection string." });
-        bool started = mig.TryStartMove(embeddedPg, fileCfg, dataRoot, kek, db2!, SetupHost.ProbeDatabaseAsync, () => Restarter.RestartIntoNormalMode(log));
+        var targetConnString = body != null && body.TryGetValue("db", out var v) ? v?.Trim() : null;
+        if (string.IsNullOrWhiteSpace(targetConnString)) return Results.BadRequest(new { message = "Provide the target PostgreSQL connection string." });
+        bool started = mig.TryStartMove(embeddedPg, fileCfg, dataRoot, kek, targetConnString!, SetupHost.ProbeDatabaseAsync, () => Restarter.RestartIntoNormalMode(log));
         if (!started) return Results.Conflict(new { message = "A move is already in progress." });
         return Results.Accepted("/admin/database/move/status", mig.StatusView());
     }

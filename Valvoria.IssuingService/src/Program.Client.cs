@@ -39,7 +39,7 @@ public partial class Program
 
     internal static IResult GetRoot(SelfLicenseHolder self) => Results.Content(DashboardPage.Render(
         brand, supabaseAuth, oauth.Has("google"), oauth.Has("github"),
-        self.State, DateTime.UtcNow, SetupState(), appVersion), "text/html");
+        self.State, DateTime.UtcNow, BuildUiAuthMethods(), appVersion), "text/html");
 
     internal static async Task<IResult> ConsumeAsync(HttpContext ctx, ConsumeRequest req, CreditService credits, ValvoriaDbContext db)
     {

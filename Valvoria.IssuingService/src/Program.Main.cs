@@ -591,7 +591,7 @@ public partial class Program
         app.MapGet("/admin/licenses/{id}/coverage/block", GetCoverageBlockAsync);
         app.MapGet("/admin/licenses/{id}/coverage/check", CheckLicenseCoverageAsync);
         app.MapPost("/admin/licenses/{id}/renew", RenewLicenseAsync);
-        app.MapPost("/admin/licenses/{id}/free-seat", GrantFreeSeatAsync);
+        app.MapPost("/admin/licenses/{id}/free-seat", FreeSeatAsync);
         app.MapGet("/admin/audit", GetAuditAsync);
 
         app.MapGet("/admin/notifications", ListNotificationsAsync);

@@ -17,16 +17,16 @@ public partial class Program
     // Create a tenant with its own unpredictable webhook secret and an initial owner.
     static async Task<IResult> CreateTenantAsync(HttpContext ctx, ValvoriaDbContext db, TeamService team, CreateTenantRequest req)
     {
-        if (RequireOperator(ctx) is { } fb) return fb;
+        if (RequireOperator(ctx) is { } denied) return denied;
         if (string.IsNullOrWhiteSpace(req.Name) || string.IsNullOrWhiteSpace(req.Slug))
             return Results.BadRequest(new { error = UiMessages.Get("err.nameSlugRequired") });
         // Slugs are stored trimmed and lowercase, so "Acme " and "acme" count as duplicates.
         string slug = req.Slug.Trim().ToLowerInvariant();
         if (await db.Tenants.AnyAsync(t => t.Slug == slug))
             return Results.Conflict(new { error = UiMessages.Format("err.slugExists", slug) });
-        var (pub, encSeed) = TenantSigning.Generate(kek);
+        var (pub, protectedKey) = TenantSigning.Generate(kek);
         var tenant = new Tenant { Name = req.Name.Trim(), Slug = slug, Plan = req.Plan, WebhookSecret = NewWebhookSecret(),
-            SigningKeyEnc = encSeed, SigningPublicKey = pub, SubscriptionRenewsUtc = ParseUtcOpt(req.RenewsUtc), SubscriptionStatus = string.IsNullOrWhiteSpace(req.Status) ? null : req.Status };
+            SigningKeyEnc = protectedKey, SigningPublicKey = pub, SubscriptionRenewsUtc = ParseUtcOpt(req.RenewsUtc), SubscriptionStatus = string.IsNullOrWhiteSpace(req.Status) ? null : req.Status };
         db.Tenants.Add(tenant);
         await db.SaveChangesAsync();
         // `owner.Token` is returned only in this creation response.
@@ -42,7 +42,7 @@ public partial class Program
 
     static async Task<IResult> UpdateTenantAsync(HttpContext ctx, ValvoriaDbContext db, string id, UpdateTenantRequest req)
     {
-        if (RequireOperator(ctx) is { } fb) return fb;
+        if (RequireOperator(ctx) is { } denied) return denied;
         var t = await db.Tenants.FirstOrDefaultAsync(x => x.Id == id);
         if (t is null) return Results.NotFound(new { error = UiMessages.Format("err.tenantNotFound", id) });
         if (req.Enabled is not null) t.Enabled = req.Enabled.Value;
@@ -68,7 +68,7 @@ public partial class Program
     // The plan catalog, including each plan's detail sheet.
     static async Task<IResult> ListPlatformPlansAsync(HttpContext ctx, ValvoriaDbContext db)
     {
-        if (RequireOperator(ctx) is { } fb) return fb;
+        if (RequireOperator(ctx) is { } denied) return denied;
         var plans = await db.Plans.OrderBy(p => p.SortOrder).ToListAsync();
         return Results.Ok(new { plans = plans.Select(p => PlanCardRow(p, true)) });
     }

@@ -252,7 +252,7 @@ public static partial class Endpoints
     }
 
     /// <summary>Free the seat a machine holds on a license.</summary>
-    internal static async Task<IResult> GrantFreeSeatAsync(HttpContext ctx, TeamService team, AuditService audit,
+    internal static async Task<IResult> FreeSeatAsync(HttpContext ctx, TeamService team, AuditService audit,
         ValvoriaDbContext db, string id, AdminFreeSeatRequest req, ActivationService svc)
     {
         var (denied, who) = await RequireCapabilityAsync(ctx, Capability.Write, team, db);

@@ -34,7 +34,7 @@ public partial class Program
             .Where(l => l.TenantId == who.TenantId && l.Product == slug && !l.Revoked)
             .Select(l => l.Id).ToListAsync();
 
-        int entitled = 0, notEntitled = 0, forced = 0;
+        int covered = 0, notCovered = 0, notConfigured = 0;
         foreach (var licenseId in licenseIds)
         {
             var view = await coverage.ReadAsync(who.TenantId, licenseId);
@@ -42,14 +42,14 @@ public partial class Program
             var decision = CoverageEvaluator.Evaluate(set, v, date, channel);
             switch (decision.Status)
             {
-                case CoverageStatus.Covered: entitled++; break;
-                case CoverageStatus.NotConfigured: forced++; break;
-                // Any status other than Entitled or Forced lands here, so the three counts always
+                case CoverageStatus.Covered: covered++; break;
+                case CoverageStatus.NotConfigured: notConfigured++; break;
+                // Any status other than Covered or NotConfigured lands here, so the three counts always
                 // add up to the licence total.
-                default: notEntitled++; break;
+                default: notCovered++; break;
             }
         }
-        return Results.Ok(new ReleasePreviewView(slug, version, entitled, notEntitled, forced, licenseIds.Count));
+        return Results.Ok(new ReleasePreviewView(slug, version, covered, notCovered, notConfigured, licenseIds.Count));
     }
 
     /// <summary>Previews the effect of a candidate grant on every licence of the product and,

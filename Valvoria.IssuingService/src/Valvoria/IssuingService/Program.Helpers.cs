@@ -86,8 +86,8 @@ public partial class Program
         if (!refill || cadence == "once") return; // 'once' = one-shot, never auto-refreshed
 
         string period = cadence == "annual" ? now.ToString("yyyy") : now.ToString("yyyy-MM");
-        long cfg = await credits.BalanceAsync(pool.Id);
-        long delta = allowance - cfg;
+        long balance = await credits.BalanceAsync(pool.Id);
+        long delta = allowance - balance;
         if (delta > 0)
             await credits.AppendAsync(pool.Id, license.TenantId, delta,
                 "reset", "included", "tier-refill:" + license.Id + ":" + period, now);
@@ -116,9 +116,9 @@ public partial class Program
         string domain = at > 0 ? email[(at + 1)..] : "";
         string[] free = { "gmail.com", "googlemail.com", "outlook.com", "hotmail.com", "live.com", "yahoo.com", "icloud.com", "proton.me", "protonmail.com", "aol.com" };
         string[] labels = domain.Split('.');
-        string mid = labels.Length > 0 && labels[0].Length > 0 ? labels[0] : local;
+        string firstLabel = labels.Length > 0 && labels[0].Length > 0 ? labels[0] : local;
         string baseName = string.IsNullOrEmpty(domain) || Array.IndexOf(free, domain.ToLowerInvariant()) >= 0
-            ? local : mid;
+            ? local : firstLabel;
         baseName = baseName.Trim();
         return string.IsNullOrEmpty(baseName) ? "My workspace" : char.ToUpperInvariant(baseName[0]) + baseName[1..];
     }

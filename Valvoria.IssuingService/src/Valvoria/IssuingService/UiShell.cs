@@ -71,7 +71,7 @@ public static class UiShell
         var version = config.TryGetValue("version", out var vo) ? vo?.ToString() : null;
         // A missing or empty version gives "?v=0". "1.4 beta" gives "?v=1.4+beta". The same query
         // goes on the stylesheet and on the entry module.
-        var ua = "?v=" + WebUtility.UrlEncode(version is { Length: > 0 } v ? v : "0");
+        var versionQuery = "?v=" + WebUtility.UrlEncode(version is { Length: > 0 } v ? v : "0");
         return "<!doctype html>\n" +
                "<html lang=\"" + WebUtility.HtmlEncode(lang) + "\">\n" +
                "<head>\n" +
@@ -80,14 +80,14 @@ public static class UiShell
                "<meta name=\"color-scheme\" content=\"light dark\">\n" +
                "<title>" + WebUtility.HtmlEncode(brand.Name) + " — " + WebUtility.HtmlEncode(title) + "</title>\n" +
                "<link rel=\"icon\" href=\"/ui/favicon.svg\" type=\"image/svg+xml\">\n" +
-               "<link rel=\"stylesheet\" href=\"/ui/kr.css" + ua + "\">\n" +
+               "<link rel=\"stylesheet\" href=\"/ui/kr.css" + versionQuery + "\">\n" +
                "<style>:root{--brand-accent:" + WebUtility.HtmlEncode(accent) + "}</style>\n" +
                "<script>window.KR_CONFIG=" + json + ";</script>\n" +
                "</head>\n<body>\n" +
                topNotice +
                "<div id=\"kr-root\"></div>\n" +
                "<noscript><p style=\"padding:24px;font:15px system-ui\">" + WebUtility.HtmlEncode(Resources.UiMessages.Get("ui.noscript")) + "</p></noscript>\n" +
-               "<script type=\"module\" src=\"/ui/" + entryModule + ua + "\"></script>\n" +
+               "<script type=\"module\" src=\"/ui/" + entryModule + versionQuery + "\"></script>\n" +
                footer +
                "</body>\n</html>\n";
     }

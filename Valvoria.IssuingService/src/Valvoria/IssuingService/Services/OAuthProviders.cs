@@ -123,11 +123,11 @@ public static class OAuthProviders
         using var tr = await Http.SendAsync(tokenReq);
         if (!tr.IsSuccessStatusCode) return null;
         using var td = JsonDocument.Parse(await tr.Content.ReadAsStringAsync());
-        if (!td.RootElement.TryGetProperty("access_token", out var at) || at.GetString() is not { } toolAccess) return null;
+        if (!td.RootElement.TryGetProperty("access_token", out var at) || at.GetString() is not { } accessToken) return null;
 
         // GitHub token now in hand — list the user's verified emails.
         using var emailsReq = new HttpRequestMessage(HttpMethod.Get, "https://api.github.com/user/emails");
-        emailsReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", toolAccess);
+        emailsReq.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
         // The user/emails call sends a User-Agent header; without one the API rejects the request.
         emailsReq.Headers.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("Valvoria", "1.0"));
         emailsReq.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/vnd.github+json"));

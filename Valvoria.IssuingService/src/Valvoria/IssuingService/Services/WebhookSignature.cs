@@ -16,9 +16,9 @@ public static class WebhookSignature
         // The secret's UTF-8 bytes are the key, and the body must be the exact raw text;
         // re-serialized JSON produces a different hash.
         using var h = new HMACSHA256(Encoding.UTF8.GetBytes(secret));
-        var hex = h.ComputeHash(Encoding.UTF8.GetBytes(body));
-        var sb = new StringBuilder(hex.Length * 2);
-        foreach (var b in hex) sb.Append(b.ToString("x2"));
+        var digest = h.ComputeHash(Encoding.UTF8.GetBytes(body));
+        var sb = new StringBuilder(digest.Length * 2);
+        foreach (var b in digest) sb.Append(b.ToString("x2"));
         return sb.ToString();
     }
 
