@@ -263,19 +263,19 @@ public partial class Program
         builder.Services.AddRateLimiter(options =>
         {
             options.AddPolicy("client", context => RateLimitPartition.GetFixedWindowLimiter(
-                partitionKey: EffectiveIp(context),
+                partitionKey: ClientIp(context),
                 factory: _ => new FixedWindowRateLimiterOptions
                 {
                     PermitLimit = 15, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
                 }));
             options.AddPolicy("auth", context => RateLimitPartition.GetFixedWindowLimiter(
-                partitionKey: EffectiveIp(context),
+                partitionKey: ClientIp(context),
                 factory: _ => new FixedWindowRateLimiterOptions
                 {
                     PermitLimit = 20, Window = TimeSpan.FromMinutes(1), QueueLimit = 0
                 }));
             options.AddPolicy("trial-resend", context => RateLimitPartition.GetFixedWindowLimiter(
-                partitionKey: EffectiveIp(context),
+                partitionKey: ClientIp(context),
                 factory: _ => new FixedWindowRateLimiterOptions
                 {
                     PermitLimit = 3, Window = TimeSpan.FromMinutes(1), QueueLimit = 0

@@ -118,9 +118,6 @@ public partial class Program
     static async Task<T> JsonBody<T>(HttpRequest request)
         => await request.ReadFromJsonAsync<T>() ?? throw new JsonException("Request body is empty.");
 
-    // Rate-limit key: the connection address, already rewritten by UseForwardedHeaders for trusted hops.
-    static string EffectiveIp(HttpContext ctx) => ctx.Connection.RemoteIpAddress?.ToString() ?? "unknown";
-
     static void LogEmbeddedPostgres(string message, bool warn)
     {
         if (warn) Console.Error.WriteLine("[embedded-postgres] " + message);
