@@ -415,11 +415,12 @@ async Task<IResult> PreviewReleaseAsync(string slug, HttpContext ctx, TeamServic
 // the edge so its first pass can read live products. Reads synchronously at
 // startup but never compares with the served JSON — fidelity is the publisher's
 // single job (.manifest-build.lock), never this process's.
-var releaseArchiveService = app.Services.GetRequiredService<StaticReleaseArchiveService>();
+var archiveWatcherScope = app.Services.CreateScope();
+var releaseArchiveService = archiveWatcherScope.ServiceProvider.GetRequiredService<StaticReleaseArchiveService>();
 var releaseArchiveSource = builder.Configuration["Public:ReleasesRoot"];
-// This context comes from the root provider and lives as long as the watcher, not as long as a
+// This context comes from a scope that lives as long as the watcher, not as long as a
 // request.
-var archiveWatcherDb = app.Services.GetRequiredService<ValvoriaDbContext>();
+var archiveWatcherDb = archiveWatcherScope.ServiceProvider.GetRequiredService<ValvoriaDbContext>();
 // The watcher starts after Build and before Run. Its first pass happens before the server accepts
 // requests.
 releaseArchiveService.StartPublicWatcher(

@@ -187,13 +187,16 @@ app.Use(async (context, next) =>
 var uiRoot = ResolveUiDirectory(builder.Environment);
 if (uiRoot is not null)
 {
+    var uiFiles = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(uiRoot);
     app.UseDefaultFiles(new DefaultFilesOptions
     {
+        FileProvider = uiFiles,
         RequestPath = "",
         DefaultFileNames = new List<string> { UiAssetPaths.MarketingHtml, UiAssetPaths.PortalHtml, "index.html" },
     });
     app.UseStaticFiles(new StaticFileOptions
     {
+        FileProvider = uiFiles,
         RequestPath = "",
     });
 }
@@ -380,7 +383,7 @@ await using (var scope = app.Services.CreateAsyncScope())
             RevocationEpoch = 7340032,
             RevocationDelta = highestHex,
             TelemetryConsent = true,
-            WebhookSecret = "REPLACE_WITH_WEBHOOK_SECRET",
+            WebhookSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
         };
         db.Tenants.Add(platformValvoria);
         await db.SaveChangesAsync();

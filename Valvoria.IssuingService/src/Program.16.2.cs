@@ -34,11 +34,11 @@ builder.Services.AddRateLimiter(o =>
 
 var app = builder.Build();
 app.UseMiddleware<CorrelationMiddleware>();
-app.UseRateLimiter();
 app.UseForwardedHeaders(new ForwardedHeadersOptions
 {
     ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto | ForwardedHeaders.XForwardedHost,
 });
+app.UseRateLimiter();
 
 var store = app.Services.GetRequiredService<RedisLicenceStore>();
 var auth = app.Services.GetRequiredService<ICurrentPrincipalAccessor>();
@@ -126,12 +126,12 @@ app.MapGet("/auth/portal", AuthEndpoints.Portal);
 
 app.MapPost("/admin/licenses", async Task<IResult> (HttpContext ctx, IssueRequest body) =>
 {
-    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.IssueLicence, app.Services.GetRequiredService<TeamService>(), app.Services.GetRequiredService<ValvoriaDbContext>());
+    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.IssueLicence, ctx.RequestServices.GetRequiredService<TeamService>(), ctx.RequestServices.GetRequiredService<ValvoriaDbContext>());
     if (denied is not null) return denied;
     try
     {
-        var issued = await app.Services.GetRequiredService<LicenceService>().IssueAsync(body);
-        await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "licence.issued", "licence", issued.LicenceId, new() { ["licensee"] = issued.Licensee, ["product"] = issued.Product, ["tier"] = issued.Tier });
+        var issued = await ctx.RequestServices.GetRequiredService<LicenceService>().IssueAsync(body);
+        await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "licence.issued", "licence", issued.LicenceId, new() { ["licensee"] = issued.Licensee, ["product"] = issued.Product, ["tier"] = issued.Tier });
         events.Append(EventTypes.LicenceIssued, issued.LicenceId, new() { ["licensee"] = issued.Licensee, ["product"] = issued.Product, ["tier"] = issued.Tier });
         _ = Task.Run(() => webhooks.PublishAsync(EventTypes.LicenceIssued, new { licenceId = issued.LicenceId, licensee = issued.Licensee, product = issued.Product, tier = issued.Tier, expiresAt = issued.ExpiresAt, type = issued.Type, issuerId = issued.IssuerId }));
         _ = Task.Run(() => transparency.AppendAsync(EventTypes.LicenceIssued, issued.LicenceId, new() { ["licensee"] = issued.Licensee, ["product"] = issued.Product, ["tier"] = issued.Tier }));
@@ -252,12 +252,12 @@ app.MapGet("/admin/products/{product}/revocations", async (HttpContext ctx, stri
 
 app.MapPost("/admin/products/{product}/revocations", async (HttpContext ctx, string product, RevokeRequest body) =>
 {
-    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.EditPolicy, app.Services.GetRequiredService<TeamService>(), app.Services.GetRequiredService<ValvoriaDbContext>());
+    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.EditPolicy, ctx.RequestServices.GetRequiredService<TeamService>(), ctx.RequestServices.GetRequiredService<ValvoriaDbContext>());
     if (denied is not null) return denied;
     if (string.IsNullOrWhiteSpace(body.LicenceHash))
         return BadRequest("revocation update must name the licenceHash to revoke");
     await revocation.RevokeAsync(product, body.LicenceHash.Trim(), body.Reason);
-    await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "revocation.added", "product", product, new() { ["licenceHash"] = body.LicenceHash.Trim(), ["reason"] = body.Reason });
+    await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "revocation.added", "product", product, new() { ["licenceHash"] = body.LicenceHash.Trim(), ["reason"] = body.Reason });
     events.Append(EventTypes.RevocationChanged, product, new() { ["licenceHash"] = body.LicenceHash.Trim(), ["revoked"] = "true" });
     _ = Task.Run(() => webhooks.PublishAsync(EventTypes.RevocationChanged, new { product, licenceHash = body.LicenceHash.Trim(), revoked = true, reason = body.Reason }));
     var crl = await revocation.GetCrlAsync(product);
@@ -269,14 +269,14 @@ app.MapPost("/admin/products/{product}/revocations", async (HttpContext ctx, str
 
 app.MapPost("/admin/products/{product}/revocations/clear", async (HttpContext ctx, string product, ClearRevocationsRequest body) =>
 {
-    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.EditPolicy, app.Services.GetRequiredService<TeamService>(), app.Services.GetRequiredService<ValvoriaDbContext>());
+    var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.EditPolicy, ctx.RequestServices.GetRequiredService<TeamService>(), ctx.RequestServices.GetRequiredService<ValvoriaDbContext>());
     if (denied is not null) return denied;
     if (body.All is not true)
         return BadRequest("revocation clear must name specific licenceHashes, or all=true");
     if (body.All is true)
     {
         await revocation.ClearAllAsync(product);
-        await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "revocation.cleared", "product", product, new() { ["all"] = "true" });
+        await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "revocation.cleared", "product", product, new() { ["all"] = "true" });
         events.Append(EventTypes.RevocationChanged, product, new() { ["all"] = "true", ["revoked"] = "false" });
         _ = Task.Run(() => webhooks.PublishAsync(EventTypes.RevocationChanged, new { product, all = true, revoked = false }));
         var crlAll = await revocation.GetCrlAsync(product);
@@ -297,7 +297,7 @@ app.MapGet("/crl/{product}", async (string product) =>
 // ===== Teams (tenant administration: members + service identities) =======
 app.MapGet("/admin/team", async (HttpContext ctx) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.TeamRead, team, db);
     if (denied is not null) return denied;
     return Results.Ok(TeamEndpoints.TeamOf(await team.GetAsync(principal!)));
@@ -305,7 +305,7 @@ app.MapGet("/admin/team", async (HttpContext ctx) =>
 
 app.MapGet("/admin/team/members", async (HttpContext ctx) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.TeamRead, team, db);
     if (denied is not null) return denied;
     var t = await team.GetAsync(principal!);
@@ -314,21 +314,21 @@ app.MapGet("/admin/team/members", async (HttpContext ctx) =>
 
 app.MapPost("/admin/team/members", async (HttpContext ctx, MemberChangeRequest body) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.TeamManage, team, db);
     if (denied is not null) return denied;
     var t = await team.EnsureMemberAsync(principal!, body.Subject, body.DisplayName, body.Assign, body.Role, body.Email ?? string.Empty);
-    await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "team.member.upserted", "tenant", t.Definition.TenantId, new() { ["subject"] = body.Subject, ["assign"] = body.Assign, ["role"] = body.Role ?? t.Members[body.Subject] });
+    await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "team.member.upserted", "tenant", t.Definition.TenantId, new() { ["subject"] = body.Subject, ["assign"] = body.Assign, ["role"] = body.Role ?? t.Members[body.Subject] });
     return Results.Ok(new { tenant = t.Definition.TenantId, members = t.Members });
 });
 
 app.MapDelete("/admin/team/members/{subject}", async (HttpContext ctx, string subject) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.TeamManage, team, db);
     if (denied is not null) return denied;
     var t = await team.RemoveMemberAsync(principal!, subject);
-    await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "team.member.removed", "tenant", t.Definition.TenantId, new() { ["subject"] = subject });
+    await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "team.member.removed", "tenant", t.Definition.TenantId, new() { ["subject"] = subject });
     return Results.Ok(new { tenant = t.Definition.TenantId, members = t.Members });
 });
 
@@ -367,7 +367,7 @@ app.MapGet("/admin/team/service-accounts", async (HttpContext ctx) =>
 // ===== API keys ==========================================================
 app.MapGet("/admin/api-keys", async (HttpContext ctx) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
     var (_, keys) = await apiKeys.ListAsync(principal!);
@@ -376,13 +376,13 @@ app.MapGet("/admin/api-keys", async (HttpContext ctx) =>
 
 app.MapPost("/admin/api-keys", async (HttpContext ctx, ApiKeyCreateRequest body) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
     try
     {
         var issued = await apiKeys.CreateAsync(principal!, body);
-        await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.created", "apikey", issued.Id, new() { ["name"] = issued.Name });
+        await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.created", "apikey", issued.Id, new() { ["name"] = issued.Name });
         return Results.Ok(issued);
     }
     catch (ArgumentException ex)
@@ -393,30 +393,30 @@ app.MapPost("/admin/api-keys", async (HttpContext ctx, ApiKeyCreateRequest body)
 
 app.MapPost("/admin/api-keys/{id}/revoke", async (HttpContext ctx, string id) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
     var key = await apiKeys.RevokeAsync(principal!, id);
     if (key is null) return Results.NotFound();
-    await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.revoked", "apikey", key.Id, new() { ["name"] = key.Name });
+    await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.revoked", "apikey", key.Id, new() { ["name"] = key.Name });
     return Results.Ok(key);
 });
 
 app.MapPost("/admin/api-keys/{id}/rotate", async (HttpContext ctx, string id) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, principal) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
     var issued = await apiKeys.RotateAsync(principal!, id);
     if (issued is null) return Results.NotFound();
-    await app.Services.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.rotated", "apikey", issued.Id, new() { ["name"] = issued.Name });
+    await ctx.RequestServices.GetRequiredService<AuditLog>().RecordAsync(principal!.Name, "apikey.rotated", "apikey", issued.Id, new() { ["name"] = issued.Name });
     return Results.Ok(issued);
 });
 
 // ===== Audit + insights ==================================================
 app.MapGet("/admin/audit", async (HttpContext ctx, string? action, string? actor, string? q, string? from, string? to, int? page, int? pageSize) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, _) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
 
@@ -447,7 +447,7 @@ app.MapGet("/admin/audit", async (HttpContext ctx, string? action, string? actor
 
 app.MapGet("/admin/audit/export", async (HttpContext ctx, string? action, string? q, string? from, string? to) =>
 {
-    var db = app.Services.GetRequiredService<ValvoriaDbContext>();
+    var db = ctx.RequestServices.GetRequiredService<ValvoriaDbContext>();
     var (denied, _) = await GateWithPrincipalAsync(ctx, Capability.Read, team, db);
     if (denied is not null) return denied;
     var list = await AuditRecord.QueryAsync(db, action, null, q, from, to);

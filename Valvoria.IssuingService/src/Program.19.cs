@@ -568,10 +568,10 @@ public partial class Program
             if (!DashboardAccess.PlatformOk(http, valvoriaPlatformToken)) return Microsoft.AspNetCore.Http.Results.Unauthorized();
             var t = await db.Tenants.FirstOrDefaultAsync(x => x.Id == id || x.Slug == id);
             if (t == null) return Microsoft.AspNetCore.Http.Results.NotFound();
-            var imported = string.IsNullOrWhiteSpace(request.SigningKey) ? TenantSigning.GenerateSigningKey() : request.SigningKey.Trim();
+            var imported = string.IsNullOrWhiteSpace(request.SigningKey) ? TenantSigning.GenerateSigningKey().Item2 : request.SigningKey.Trim();
             try { _ = SigningProvider.FromSigningKey(imported); }
             catch (Exception ex) { return Microsoft.AspNetCore.Http.Results.BadRequest(ErrorResponse.From(ex.Message)); }
-            t.PublicKey = imported;
+            t.PublicKey = TenantSigning.PublicFromPrivate(imported);
             t.SigningKey = imported;
             await db.SaveChangesAsync();
             return Microsoft.AspNetCore.Http.Results.Ok(new { publicKey = t.PublicKey, signingKey = MigrationService.ExportModeOnly(t.SigningKey) });

@@ -52,7 +52,7 @@ public partial class Program
 
         internal async Task<IResult> ListEventDeliveries(HttpContext ctx, TeamService team, ValvoriaDbContext db, int? limit, string? status)
         {
-            var (deny, _) = await RequireCap(ctx, Capability.Read, team, db);
+            var (deny, who) = await RequireCap(ctx, Capability.Read, team, db);
             if (deny is not null) return deny;
             var take = Math.Clamp(limit ?? 100, 1, 500);
             // EF cannot translate the typed-enum ToString() in a query (it compares
@@ -61,6 +61,7 @@ public partial class Program
             // practice — then project + apply the optional status filter in memory.
             var fetchCap = Math.Min(5000, take * 20);
             var window = await db.EventDeliveries.AsNoTracking()
+                .Where(x => x.TenantId == who!.TenantId)
                 .OrderByDescending(x => x.CreatedAt)
                 .Take(fetchCap)
                 .ToListAsync();
